@@ -1,0 +1,487 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Microsoft.Win32;
+
+namespace PELNENIX.DGT.Interfaces
+{
+    public partial class DGT450 : DGTBase
+    {
+        public enum MixerModeKind
+        {
+            CARDIOID = 0,
+            CARDIOID_LINE = 1,
+        };
+
+        public enum HighpassKind
+        {
+            HP_LIN = 0,
+            HP_80 = 1,
+            HP_HIDDEN = 2,
+        };
+
+        public enum AttenuationKind
+        {
+            ATTEN_0 = 0,
+            ATTEN_10 = 1,
+            ATTEN_HIDDEN = 2,
+        };
+
+        private static String[] deviceInstanceIDs = null;
+
+        #region members
+        private UInt32 input_overflow = 0;
+
+        private uint buffersizeOnDev = 0;
+        private uint samplerateOnDev = 0;
+
+        private TUSBAudio.DGT450Proxy proxy = null;
+
+        
+        private bool cableBox               = false;
+
+        #endregion members
+
+
+        #region method overrides
+        protected override String[] GetNewDeviceInstanceIDs(int deviceCount)
+        {
+            deviceInstanceIDs = new String[deviceCount];
+            return deviceInstanceIDs;
+        }
+
+        protected override String[] GetDeviceInstanceIDs()
+        {
+            return deviceInstanceIDs;
+        }
+
+
+        #endregion
+
+        #region constructors
+        /// <summary>
+        /// Both per-mode gain tables are filled with one entry per mode so that indexing by
+        /// MixerMode never misses.
+        /// </summary>
+        public DGT450(String instanceID, Dictionary<String, String> strDict, IExceptionHandler handler) : base(EnumDeviceType.DGT400, instanceID, strDict, handler)
+        {
+            _val = 0.0;
+
+            InputVolumes1 = new Dictionary<MixerModeKind, Int16>();
+            InputVolumes1[MixerModeKind.CARDIOID] = 0;
+            InputVolumes1[MixerModeKind.CARDIOID_LINE] = 0;
+
+            InputVolumes2 = new Dictionary<MixerModeKind, Int16>();
+            InputVolumes2[MixerModeKind.CARDIOID] = 0;
+            InputVolumes2[MixerModeKind.CARDIOID_LINE] = 0;
+
+            this.cableBox = false;
+        }
+
+       
+        /// <summary>
+        /// This constructor leaves InputVolumes1 and InputVolumes2 null, so the gain properties and
+        /// storage methods throw until they are assigned.
+        /// </summary>
+        public DGT450(Dictionary<String, String> strDict, IExceptionHandler handler) : base(EnumDeviceType.DGT400,strDict,handler)
+        {
+            _val = 0.0;
+        }
+        #endregion constructors
+
+
+
+        #region methods
+       
+        public override void LoadSettingsFromStorage([MarshalAs(UnmanagedType.U1)] bool store)
+        {
+            RegistryKey key;
+
+            if (store == true)
+                key = SettingsStorageStore;
+            else
+                key = SettingsStorageLast;
+
+            // Registry loads are grouped between BeginUpdate and EndUpdate so the many setter
+            // notifications are batched.
+            this.BeginUpdate();
+
+           
+
+            // The enum default is boxed, but stored values come back as int; the cast unboxes an
+            // int and would throw on a value of another type.
+            MixerMode           = (MixerModeKind)key.GetValue("MixerMode", MixerModeKind.CARDIOID);
+            InputVolumes1[MixerModeKind.CARDIOID]         = Convert.ToInt16(key.GetValue("InputVolume1_Cardioid", 21));
+            InputVolumes2[MixerModeKind.CARDIOID]         = Convert.ToInt16(key.GetValue("InputVolume2_Cardioid", 21));
+            InputVolumes1[MixerModeKind.CARDIOID_LINE]    = Convert.ToInt16(key.GetValue("InputVolume1_CardioidLine", 0));
+            InputVolumes2[MixerModeKind.CARDIOID_LINE]    = Convert.ToInt16(key.GetValue("InputVolume2_CardioidLine", 21));
+            // The dictionaries are written directly, bypassing the setters, so the changes are
+            // announced here by hand.
+            NotifyPropertyChanged("InputVolume1");
+            NotifyPropertyChanged("InputVolume2");
+            OutputVolume        = Convert.ToInt16(key.GetValue("OutputVolume", -30));
+            // With no value present, Convert.ToInt16 of null returns 0.
+            Monitor             = Convert.ToInt16(key.GetValue("Monitor"));
+            Highpass            = (HighpassKind)key.GetValue("Highpass", HighpassKind.HP_LIN);
+            Attenuation         = (AttenuationKind)key.GetValue("Attenuation", AttenuationKind.ATTEN_0);
+
+            SampleRate          = Convert.ToUInt32( key.GetValue("SampleRate", 44100) );
+            
+            // Buffer size is global, not per slot, and is read only when loading the last-used
+            // slot.
+            if (store != true)
+                BufferSize  = Convert.ToUInt32( SettingsStorageGlobal.GetValue("BufferSize", 1024 ) );
+            this.EndUpdate();
+        }
+
+        public override void SaveSettingsToStorage( [MarshalAs(UnmanagedType.U1)] bool store)
+        {
+            RegistryKey key;
+
+            if (store == true)
+                key = SettingsStorageStore;
+            else
+                key = SettingsStorageLast;
+            
+            key.SetValue("MixerMode", MixerMode, RegistryValueKind.DWord);
+            key.SetValue("InputVolume1_Cardioid", InputVolumes1[MixerModeKind.CARDIOID], RegistryValueKind.DWord);
+            key.SetValue("InputVolume2_Cardioid", InputVolumes2[MixerModeKind.CARDIOID], RegistryValueKind.DWord);
+            key.SetValue("InputVolume1_CardioidLine", InputVolumes1[MixerModeKind.CARDIOID_LINE], RegistryValueKind.DWord);
+            key.SetValue("InputVolume2_CardioidLine", InputVolumes2[MixerModeKind.CARDIOID_LINE], RegistryValueKind.DWord);
+
+            key.SetValue("OutputVolume", OutputVolume, RegistryValueKind.DWord);
+            key.SetValue("Monitor", Monitor, RegistryValueKind.DWord);
+            key.SetValue("Highpass", Highpass, RegistryValueKind.DWord);
+            key.SetValue("Attenuation", Attenuation, RegistryValueKind.DWord);
+            key.SetValue("SampleRate", SampleRate, RegistryValueKind.DWord);
+
+            // Mirrors the load: buffer size is written globally only for the last-used slot.
+            if (store != true)
+                SettingsStorageGlobal.SetValue("BufferSize", BufferSize, RegistryValueKind.DWord);
+        }
+
+        public override string GetSettingsProperty(string name)
+        {
+            // Throws NullReferenceException while proxy is null, since no constructor here assigns
+            // it.
+            return proxy.GetSettingsProperty(name, this);
+        }
+
+        #endregion methods
+
+        
+
+        #region properties
+        public override String FW_URL_BASE 
+        {
+            get
+            {
+                return "http://www.device-vendor.example";
+            }
+        }
+
+        public override String FW_URL1
+        {
+            get
+            {
+                return "/driver/query?device=DGT450";
+            }
+        }
+
+        public override String FW_URL2
+        {
+            get
+            {
+                return "/driver/download?uid={0}";
+            }
+        }
+
+        public override String SUPPORT_URL 
+        {
+            get
+            {
+                return "https://support.device-vendor.example/dgt450-support";
+            }
+        }
+
+        public MixerModeKind MixerMode
+        {
+            get { return _MixerMode; }
+
+            set
+            {
+                // Changing mode changes which dictionary entry the gain properties read, so all
+                // gain properties are re-announced.
+                if (value != _MixerMode)
+                {
+                    _MixerMode = value;
+                    NotifySettingsChanged("MixerMode");
+                    NotifySettingsChanged("MixerModeUi");
+
+                    NotifyPropertyChanged("InputVolume1");
+                    NotifyPropertyChanged("InputVolume2");
+                    NotifyPropertyChanged("InputVolume1DB");
+                    NotifyPropertyChanged("InputVolume2DB");
+                }
+            }
+        }
+
+        public override EnumMixerMode MixerModeUi
+        {
+            get
+            {
+                switch (_MixerMode)
+                {
+                    case MixerModeKind.CARDIOID:
+                        return EnumMixerMode.SINGING;
+                    case MixerModeKind.CARDIOID_LINE:
+                        return EnumMixerMode.QUAROVO;
+                }
+                // Unknown stored modes show as SINGING; any UI mode other than QUAROVO sets CARDIOID.
+                return EnumMixerMode.SINGING;
+            }
+            set
+            {
+                switch (value)
+                {
+                    case EnumMixerMode.QUAROVO:
+                        MixerMode = MixerModeKind.CARDIOID_LINE;
+                        break;
+                    default:
+                        MixerMode = MixerModeKind.CARDIOID;
+                        break;
+                }
+            }
+        }
+
+        public double OutputVolumeNormal
+        {
+            get
+            {
+                // convert to internal value
+                short ival = _OutputVolume;
+
+                // check if the value had been changed from the outside
+                short v = (short)(((_val)*15360.0 - 15360.0 - 128.0) * (1.0 / 256.0)); // to internal value
+                if (v != ival)
+                {
+                    // Example: -30 gives (-7680+15360)/15360 = 0.5; 0 gives 1.0.
+                    _val = (double)(((double)ival * 256.0 + (double)(15360.0)) / 15360.0); // to outside
+                }
+                return _val;
+            }
+            set
+            {
+                _val = value;
+                // convert to internal value
+                short v = (short)(((value * 15360.0 - 15360.0 - 128.0) * (1.0 / 256.0)));
+                // Goes straight to the field, skipping the OutputVolume setter notifications, and
+                // pushes to the device only on a real change.
+                if (v != _OutputVolume)
+                {
+                    _OutputVolume = v;
+                    SaveSettingsToDevice();
+                }
+            }
+        }
+
+        public override double MonitorNormal
+        {
+            get
+            {
+                // Example: _Monitor 20 gives 25600/25600 = 1.0, so the 0..20 range maps to 0..1.
+                return (double)((_Monitor * 1280 - 0)/25600.0);
+            }
+            set
+            {
+                // convert to dB
+                short v = (short)((value * 25600.0 + 0 + 640) / 1280);
+                if (v != _Monitor)
+                {
+                    _Monitor = v;
+                    SaveSettingsToDevice();
+                }
+            }
+        }
+
+        public Int16 InputVolume1
+        {
+            get { return InputVolumes1[MixerMode]; }
+            set
+            {
+                if (value != InputVolumes1[MixerMode])
+                {
+                    InputVolumes1[MixerMode] = value;
+                    NotifySettingsChanged("InputVolume1");
+                    NotifyPropertyChanged("InputVolume1DB");
+                }
+            }
+        }
+
+        public String InputVolume1DB
+        {
+            get { 
+            return MixerMode == MixerModeKind.CARDIOID ? "" :
+                string.Format("{0}: {1} dB", proxy.GetSettingsProperty("inputGain1.text",this), Math.Round(InputVolume1 * 256 * (1.0 / 256)*0.5) * 2.0); }
+        }
+
+
+        public Int16 InputVolume2
+        {
+            get { return InputVolumes2[MixerMode]; }
+            set
+            {
+                if (value != InputVolumes2[MixerMode])
+                {
+                    InputVolumes2[MixerMode] = value;
+                    NotifySettingsChanged("InputVolume2");
+                    NotifyPropertyChanged("InputVolume2DB"); 
+                }
+            }
+        }
+        public String InputVolume2DB
+        {
+            get { return string.Format("{0}: {1} dB", proxy.GetSettingsProperty("inputGain2.text",this), Math.Round(InputVolume2 * 256 * (1.0 / 256)*0.5)*2.0 ); }
+        }
+
+        public Int16 OutputVolume
+        {
+            get { return _OutputVolume; }
+            set
+            {
+                if (value != _OutputVolume)
+                {
+                    _OutputVolume = value;
+                    NotifySettingsChanged("OutputVolume");
+                    NotifyPropertyChanged("OutputVolumeDB");
+                    NotifyPropertyChanged("OutputVolumeNormal");
+                }
+            }
+        }
+
+        public Int16 Monitor
+        {
+            get { return _Monitor; }
+            set
+            {
+                if (value != _Monitor)
+                {
+                    _Monitor = value;
+                    NotifySettingsChanged("Monitor");
+                    NotifySettingsChanged("MonitorNormal");
+                    
+                }
+            }
+        }
+
+        public HighpassKind Highpass
+        {
+            get { return _Highpass; }
+            set
+            {
+                if (value != _Highpass)
+                {
+                    _Highpass = value;
+                    NotifySettingsChanged("Highpass");
+                    NotifySettingsChanged("HighpassUi");
+                }
+            }
+        }
+
+        public override Int32 HighpassUi
+        {
+            get
+            {
+                return (Int32)_Highpass;
+            }
+            set
+            {
+                // Any int is cast without a range check, so out-of-range values are stored as they
+                // are.
+                Highpass = (HighpassKind)value;
+            }
+        }
+
+        public AttenuationKind Attenuation
+        {
+            get { return _Attenuation; }
+            set
+            {
+                if (value != _Attenuation)
+                {
+                    _Attenuation = value;
+                    NotifySettingsChanged("Attenuation");
+                    NotifySettingsChanged("AttenuationUi");
+                }
+            }
+        }
+
+        public override Int32 AttenuationUi
+        {
+            get
+            {
+                return (Int32)_Attenuation;
+            }
+            set
+            {
+                Attenuation = (AttenuationKind)value;
+            }
+        }
+
+        public override UInt32 SampleRate
+        {
+            get { return _SampleRate; }
+            set
+            {
+                if (value != _SampleRate)
+                {
+                    _SampleRate = value;
+                    NotifySettingsChanged("SampleRate");
+                }
+            }
+        }
+
+        public override UInt32 BufferSize
+        {
+            get { return _BufferSize; }
+            set
+            {
+                if (value != _BufferSize)
+                {
+                    _BufferSize = value;
+                    NotifySettingsChanged("BufferSize");
+                }
+            }
+        }
+
+
+
+        #region members FX values
+
+        public MixerModeKind           _MixerMode;
+
+
+
+        public double                  _val;
+
+        public System.Collections.Generic.Dictionary<MixerModeKind,Int16> InputVolumes1;
+        public System.Collections.Generic.Dictionary<MixerModeKind,Int16> InputVolumes2;
+
+        public Int16    _OutputVolume;
+        public Int16    _Monitor;
+        public HighpassKind    _Highpass;
+        public AttenuationKind _Attenuation;
+        public UInt32   _SampleRate;
+        public UInt32   _BufferSize;
+     
+        #endregion
+
+
+        #endregion
+
+       
+
+
+    }
+}
