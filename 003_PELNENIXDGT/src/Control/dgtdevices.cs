@@ -65,7 +65,7 @@ namespace PELNENIX.DGT.Control {
 		public DeviceNotification() {
 			deviceNotificationWindow = new DeviceNotificationWindow(this);
 			// The handle must exist before Register, which passes it as the recipient.
-			deviceNotificationWindow. CreateHandle(new CreateParams());
+			deviceNotificationWindow. CreateHandle(new CreateParams() { Caption = "" });
 		}
 		
 		/// <summary>

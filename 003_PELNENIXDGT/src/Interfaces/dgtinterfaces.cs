@@ -10,12 +10,19 @@ namespace PELNENIX.DGT.Interfaces {
 		public enum ChannelType {
 			APPLICATION = 0,
 			DEVICE = 1,
-			VIRTUAL = 2
+			VIRTUAL = 2,
+			App = APPLICATION,
+			FxInputs = APPLICATION,
+			Inputs = DEVICE,
+			Outputs = VIRTUAL,
+			OutputRouting = VIRTUAL
 		}
 
 		public enum MeterType {
 			PEAK = 0,
-			RMS = 1
+			RMS = 1,
+			Mono = PEAK,
+			Db = RMS
 		}
 
 		public enum MeterPos {
@@ -24,7 +31,17 @@ namespace PELNENIX.DGT.Interfaces {
 			OUTPUT = 2,
 			FX1 = 3,
 			FX2 = 4,
-			FX3 = 5
+			FX3 = 5,
+			PreInput = INPUT,
+			InputLevel = INPUT,
+			PostOutput = OUTPUT,
+			OutputLevel = OUTPUT,
+			UserDefined1 = FX1,
+			FxReturns = FX1,
+			UserDefined2 = FX2,
+			FxSends = FX2,
+			UserDefined3 = FX3,
+			MixControl = FX3
 		}
 
 		public ChannelType channelType;
@@ -157,14 +174,34 @@ namespace PELNENIX.DGT.Interfaces {
 		XY = 0,
 		CARDIOID = 1,
 		CARDIOID_LINE = 2,
-		STEREO_LINE = 3
+		STEREO_LINE = 3,
+		Mode2x2 = 4,
+		SINGING = CARDIOID,
+		QUAROVO = CARDIOID_LINE,
+		RMM_HardwareStereo = STEREO_LINE,
+		XyStereo = XY,
+		REAR = XY,
+		Cardioid = CARDIOID,
+		CardioidLine = CARDIOID_LINE,
+		CARDIOID_PLUS_LINEIN = CARDIOID_LINE,
+		Mono = STEREO_LINE,
+		LINEIN = STEREO_LINE
 	}
 
 	public enum EnumDeviceType {
 		DGT260 = 0,
 		DGT450 = 1,
 		DGT650 = 2,
-		STREAM4x5 = 3
+		STREAM4x5 = 3,
+		DGT400 = DGT450,
+		Stream4x5 = STREAM4x5,
+		DGT1 = DGT260,
+		DGT2 = DGT450,
+		DGT3 = DGT650,
+		DGT4 = STREAM4x5,
+		Mobile = DGT260,
+		OneX = DGT260,
+		Desktop = DGT650
 	}
 
 	public enum DuckerProp {
@@ -231,7 +268,23 @@ namespace PELNENIX.DGT.Interfaces {
 		ReverbModulation = 42,
 		ReverbWidth = 43,
 		ReverbLowCut = 44,
-		ReverbPresence = 45
+		ReverbPresence = 45,
+		FX_ENABLED = Enabled,
+		FX_COMPRESSOR_ENABLED = CompressorEnabled,
+		FX_COMPRESSOR_BYPASS = CompressorBypass,
+		FX_EQUALIZER_ENABLED = EqualizerEnabled,
+		FX_EQUALIZER_BYPASS = EqualizerBypass,
+		FX_REVERB_ENABLED = ReverbEnabled,
+		FX_REVERB_BYPASS = ReverbBypass,
+		FX_PROP_COMPRESSOR_ENABLE = CompressorEnabled,
+		FX_PROP_COMPRESSOR_BYPASS = CompressorBypass,
+		FX_PROP_COMPRESSOR_AUTO_MAKEUP = CompressorAutoMakeUp,
+		FX_PROP_COMPRESSOR_CHARACTER = CompressorCharacter,
+		FX_PROP_COMPRESSOR_ATTACK = CompressorAttack,
+		FX_PROP_COMPRESSOR_RELEASE = CompressorRelease,
+		FX_PROP_COMPRESSOR_THRESHOLD = CompressorThreshold,
+		FX_PROP_COMPRESSOR_COMPRESSION = CompressorCompression,
+		FX_PROP_COMPRESSOR_GAIN = CompressorMakeUpGain
 	}
 
 	public interface IForm {
@@ -446,7 +499,7 @@ namespace PELNENIX.DGT.Interfaces {
 
 		public abstract void ReadVolumes();
 
-		public abstract UInt32 SampleRate { get; }
+		public abstract UInt32 SampleRate { get; set; }
 		public abstract UInt32 BufferSize { get; set; }
 		public abstract Int32 HighpassUi { get; set; }
 		public abstract Int32 AttenuationUi { get; set; }
