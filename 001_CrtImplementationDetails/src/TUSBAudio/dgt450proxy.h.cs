@@ -16,6 +16,15 @@ namespace TUSBAudio
 
         #endregion
 
+        #region constructors
+        public DGT450Proxy(Dictionary<string,string> stringDict, Dictionary<string,string> keyval, [MarshalAs(UnmanagedType.U1)] bool cableBox)
+        {
+            this.stringDict = stringDict;
+            this.keyval = keyval;
+            this.cableBox = cableBox;
+        }
+        #endregion
+
         #region methods
         /// <summary>
         /// Names that match no branch fall through to the keyval lookup; names not found there and

@@ -163,9 +163,118 @@ namespace PELNENIX.DGT.Interfaces
 
         public override string GetSettingsProperty(string name)
         {
-            // Throws NullReferenceException while proxy is null, since no constructor here assigns
-            // it.
+            // proxy is built by Open.
             return proxy.GetSettingsProperty(name, this);
+        }
+
+        /// <summary>
+        /// Brings settings and device together: the last stored settings go into the device, or
+        /// with deviceToStorage the device's settings go into storage.
+        /// </summary>
+        protected override void Open(UInt32 version, [MarshalAs(UnmanagedType.U1)] bool reload)
+        {
+            this.reload = reload;
+            // After a firmware update the device has lost its sample rate and buffer size.
+            if (reload)
+            {
+                samplerateOnDev = 0;
+                buffersizeOnDev = 0;
+            }
+            proxy = new TUSBAudio.DGT450Proxy(StringDict, GetKeyValues(), cableBox);
+
+            if (deviceToStorage)
+            {
+                LoadSettingsFromDevice();
+                SaveSettingsToStorage(false);
+            }
+            else
+            {
+                LoadSettingsFromStorage(false);
+                SaveSettingsToDevice();
+            }
+        }
+
+        public override void LoadSettingsFromDevice()
+        {
+            this.BeginUpdate();
+            try
+            {
+                MixerMode           = (MixerModeKind)(int)GetDeviceValue("mixerMode");
+                foreach (MixerModeKind mode in Enum.GetValues(typeof(MixerModeKind)))
+                {
+                    InputVolumes1[mode] = Convert.ToInt16(GetDeviceValue("inputVolume1." + mode));
+                    InputVolumes2[mode] = Convert.ToInt16(GetDeviceValue("inputVolume2." + mode));
+                }
+                NotifyPropertyChanged("InputVolume1");
+                NotifyPropertyChanged("InputVolume2");
+                OutputVolume        = Convert.ToInt16(GetDeviceValue("outputVolume"));
+                Monitor             = Convert.ToInt16(GetDeviceValue("monitor"));
+                Highpass            = (HighpassKind)(int)GetDeviceValue("highpass");
+                Attenuation         = (AttenuationKind)(int)GetDeviceValue("attenuation");
+                SampleRate          = samplerateOnDev = (UInt32)GetDeviceValue("sampleRate");
+                BufferSize          = buffersizeOnDev = (UInt32)GetDeviceValue("bufferSize");
+            }
+            finally
+            {
+                this.EndUpdate();
+            }
+        }
+
+        public override void SaveSettingsToDevice()
+        {
+            SetDeviceValue("mixerMode", (int)_MixerMode);
+            foreach (MixerModeKind mode in Enum.GetValues(typeof(MixerModeKind)))
+            {
+                SetDeviceValue("inputVolume1." + mode, InputVolumes1[mode]);
+                SetDeviceValue("inputVolume2." + mode, InputVolumes2[mode]);
+            }
+            SetDeviceValue("outputVolume", _OutputVolume);
+            SetDeviceValue("monitor", _Monitor);
+            SetDeviceValue("highpass", (int)_Highpass);
+            SetDeviceValue("attenuation", (int)_Attenuation);
+
+            // Sample rate and buffer size restart the stream, so they are sent only when changed.
+            if (_SampleRate != samplerateOnDev)
+            {
+                SetDeviceValue("sampleRate", _SampleRate);
+                samplerateOnDev = _SampleRate;
+            }
+            if (_BufferSize != buffersizeOnDev)
+            {
+                SetDeviceValue("bufferSize", _BufferSize);
+                buffersizeOnDev = _BufferSize;
+            }
+        }
+
+        /// <summary>
+        /// Peak and RMS of both inputs and of the output pair; input_overflow holds one clip bit
+        /// per input. meterErrorTicks counts the failed reads in a row.
+        /// </summary>
+        public override void ReadVolumes()
+        {
+            try
+            {
+                InputVolumePeak  = new Int16[2];
+                InputVolumeRMS   = new Int16[2];
+                OutputVolumePeak = new Int16[2];
+                OutputVolumeRMS  = new Int16[2];
+                for (int i = 0; i < 2; i++)
+                {
+                    InputVolumePeak[i]  = Convert.ToInt16(GetDeviceValue("inputVolumePeak" + i));
+                    InputVolumeRMS[i]   = Convert.ToInt16(GetDeviceValue("inputVolumeRMS" + i));
+                    OutputVolumePeak[i] = Convert.ToInt16(GetDeviceValue("outputVolumePeak" + i));
+                    OutputVolumeRMS[i]  = Convert.ToInt16(GetDeviceValue("outputVolumeRMS" + i));
+                }
+                input_overflow = (UInt32)GetDeviceValue("inputOverflow");
+                InputClipping1 = (input_overflow & 1) != 0;
+                InputClipping2 = (input_overflow & 2) != 0;
+                meterErrorTicks = 0;
+            }
+            catch (DeviceInterfaceException)
+            {
+                meterErrorTicks++;
+                throw;
+            }
         }
 
         #endregion methods

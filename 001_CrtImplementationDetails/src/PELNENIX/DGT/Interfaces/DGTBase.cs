@@ -39,7 +39,7 @@ namespace PELNENIX.DGT.Interfaces
 
         public abstract override String FW_URL1 { get; }
         public abstract override String FW_URL2 { get; }
-        public abstract override UInt32 SampleRate { get; }
+        public abstract override UInt32 SampleRate { get; set; }
         public abstract override UInt32 BufferSize { get; set; }
         public abstract override Int32 HighpassUi { get; set; }
         public abstract override Int32 AttenuationUi { get; set; }

@@ -74,7 +74,7 @@ namespace PELNENIX.DGT.Interfaces
 
         public abstract override string FW_URL2 { get; }
 
-        public abstract override uint SampleRate { get; }
+        public abstract override uint SampleRate { get; set; }
 
         public abstract override uint BufferSize { get; set; }
 

@@ -119,6 +119,7 @@ namespace PELNENIX.DGT.Interfaces
         public abstract override UInt32 SampleRate
         {
             get;
+            set;
         }
 
         public abstract override UInt32 BufferSize
