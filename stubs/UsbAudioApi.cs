@@ -55,6 +55,15 @@ public unsafe struct TUsbAudioApiDll
         return instance;
     }
 
+    /// <summary>Handles are also closed from finalizers, on their own thread.</summary>
+    private static UsbAudioDevice Find(uint handle)
+    {
+        UsbAudioDevice d;
+        lock (opened)
+            opened.TryGetValue(handle, out d);
+        return d;
+    }
+
     public string GetLibraryVersion()
     {
         return typeof(TUsbAudioApiDll).Assembly.GetName().Version.ToString();
@@ -116,14 +125,18 @@ public unsafe struct TUsbAudioApiDll
         handle = 0;
         if (index >= attached.Count)
             return StatusInvalidIndex;
-        handle = ++lastHandle;
-        opened[handle] = attached[(int)index];
+        lock (opened)
+        {
+            handle = ++lastHandle;
+            opened[handle] = attached[(int)index];
+        }
         return StatusOk;
     }
 
     public uint CloseDevice(uint handle)
     {
-        return opened.Remove(handle) ? StatusOk : StatusInvalidHandle;
+        lock (opened)
+            return opened.Remove(handle) ? StatusOk : StatusInvalidHandle;
     }
 
     public uint DownloadFirmware(uint index, byte[] image)
@@ -136,7 +149,7 @@ public unsafe struct TUsbAudioApiDll
 
     public uint GetSampleRates(uint handle, out uint[] rates)
     {
-        rates = opened.ContainsKey(handle) ? (uint[])sampleRates.Clone() : null;
+        rates = Find(handle) != null ? (uint[])sampleRates.Clone() : null;
         return rates != null ? StatusOk : StatusInvalidHandle;
     }
 
@@ -154,8 +167,8 @@ public unsafe struct TUsbAudioApiDll
 
     public uint SetValue(uint handle, string name, double value)
     {
-        UsbAudioDevice d;
-        if (!opened.TryGetValue(handle, out d))
+        UsbAudioDevice d = Find(handle);
+        if (d == null)
             return StatusInvalidHandle;
         d.Values[name] = value;
         return StatusOk;
@@ -164,9 +177,9 @@ public unsafe struct TUsbAudioApiDll
     /// <summary>Reads a value and, with reset, sets it back to 0.</summary>
     public uint GetCounter(uint handle, string name, bool reset, out double value)
     {
-        UsbAudioDevice d;
+        UsbAudioDevice d = Find(handle);
         value = 0;
-        if (!opened.TryGetValue(handle, out d))
+        if (d == null)
             return StatusInvalidHandle;
         value = d.Read(name, reset);
         return StatusOk;
@@ -175,8 +188,8 @@ public unsafe struct TUsbAudioApiDll
     /// <summary>The counters of one stream ("audioStreamIn", "audioStreamOut", "feedbackStreamIn").</summary>
     public uint GetIsoStreamStatistics(uint handle, string stream, tagTUsbAudioIsoStreamStatistics* stats, bool reset)
     {
-        UsbAudioDevice d;
-        if (!opened.TryGetValue(handle, out d))
+        UsbAudioDevice d = Find(handle);
+        if (d == null)
             return StatusInvalidHandle;
         stats->inUse = (int)d.Read(stream + ".inUse", reset);
         stats->errRestartInitiated = (int)d.Read(stream + ".errRestartInitiated", reset);
