@@ -11,6 +11,7 @@ namespace quarovo.Tests
         {
             // XmlHelper's folder goes under a fresh application data folder (Mono reads XDG_CONFIG_HOME).
             string home = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
             string xml = Path.Combine(home, "Pelnenix", "quarovo", "DGT650", "duckerResponse.xml");
 
@@ -29,6 +30,7 @@ namespace quarovo.Tests
             Assert.Equal(Properties.Resources.duckerResponse, File.ReadAllText(xml));
             File.WriteAllText(xml, "broken");
             Assert.Equal(20.0, new DuckerResponse(XmlHelper.EnumDeviceType.DGT650).GetTick(-20).delayMs);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
             Directory.Delete(home, true);
         }
     }

@@ -6,7 +6,7 @@ namespace quarovo
     /// <summary>
     /// Data files kept per device type in {SpecialFolder.ApplicationData}\Pelnenix\quarovo\{type}.
     /// </summary>
-    class XmlHelper
+    static class XmlHelper
     {
         public enum EnumDeviceType
         {
