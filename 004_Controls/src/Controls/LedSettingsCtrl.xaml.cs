@@ -288,6 +288,98 @@ namespace Controls
 			SetLeds(data, isetleds, isetducker);
 		}
 
+		/// <summary>
+		/// Sends the preset in data to the LEDs as the LedSettings class of its effect. The ducker
+		/// presets are driven by ledducker until another preset is sent.
+		/// </summary>
+		public static int SetLeds(quarovo.PresetLedSettingsData data, ISetLeds isetleds, ISetDucker isetducker)
+		{
+			LedSettings settings;
+			Preset preset = (Preset)(data.index);
+			if (ledducker != null && preset != Preset.DUCKER && preset != Preset.DUCKER_INVERSE)
+			{
+				ledducker.Stop();
+			}
+			switch (preset)
+			{
+				case Preset.INPUT_METER:
+					settings = new LedSettings();
+					settings.effect = LedSettings.Effect.INPUT_MONITOR;
+					break;
+
+				case Preset.OUTPUT_METER:
+					settings = new LedSettings();
+					settings.effect = LedSettings.Effect.OUTPUT_MONITOR;
+					break;
+
+				case Preset.INPUT_COLOR_CHANGE_1:
+				case Preset.INPUT_COLOR_CHANGE_2:
+				case Preset.OUTPUT_COLOR_CHANGE_1:
+				case Preset.OUTPUT_COLOR_CHANGE_2:
+					LedColorChange colorChange = new LedColorChange();
+					colorChange.effect = (preset == Preset.INPUT_COLOR_CHANGE_1 || preset == Preset.INPUT_COLOR_CHANGE_2) ?
+						LedSettings.Effect.INPUT_COLOR_CHANGE : LedSettings.Effect.OUTPUT_COLOR_CHANGE;
+					colorChange.effect_index = (preset == Preset.INPUT_COLOR_CHANGE_1 || preset == Preset.OUTPUT_COLOR_CHANGE_1) ? 0 : 1;
+					colorChange.threshold = data.threshold;
+					settings = colorChange;
+					break;
+
+				case Preset.CANDLE:
+					LedCandle candle = new LedCandle();
+					candle.effect    = LedSettings.Effect.CANDLE;
+					candle.red       = data.colorRed;
+					candle.green     = data.colorGreen;
+					candle.blue      = data.colorBlue;
+					candle.white     = data.colorWhite;
+					candle.yellow    = data.colorYellow;
+					candle.speed     = data.speed;
+					candle.threshold = data.threshold;
+					settings = candle;
+					break;
+
+				case Preset.GUNSHOT:
+					LedGunshot gunshot = new LedGunshot();
+					gunshot.effect    = LedSettings.Effect.GUNSHOT;
+					gunshot.threshold = data.threshold;
+					settings = gunshot;
+					break;
+
+				case Preset.DUCKER:
+				case Preset.DUCKER_INVERSE:
+					if (ledducker == null)
+					{
+						ledducker = new LedDucker();
+					}
+					return ledducker.Start(data, isetleds, isetducker, preset == Preset.DUCKER_INVERSE);
+
+				case Preset.ANIMATION_1:
+				case Preset.ANIMATION_2:
+				case Preset.ANIMATION_3:
+				case Preset.ANIMATION_4:
+				case Preset.ANIMATION_5:
+					LedAnimation animation = new LedAnimation();
+					animation.effect = LedSettings.Effect.ANIMATION;
+					animation.index  = preset - Preset.ANIMATION_1;
+					animation.speed  = data.speed;
+					settings = animation;
+					break;
+
+				default:
+					// CLIPPING and the fixed colours
+					LedColorPicker picker = new LedColorPicker();
+					picker.effect = preset == Preset.CLIPPING ? LedSettings.Effect.CLIPPING : LedSettings.Effect.COLOR_PICKER;
+					picker.red    = data.colorRed;
+					picker.green  = data.colorGreen;
+					picker.blue   = data.colorBlue;
+					picker.white  = data.colorWhite;
+					picker.yellow = data.colorYellow;
+					settings = picker;
+					break;
+			}
+			settings.gain = data.gain;
+			return isetleds.SetLedsSafe(settings, data, SetLedsAction.BOTH);
+		}
+
 		public static int Red
 		{
 			get { return red; }

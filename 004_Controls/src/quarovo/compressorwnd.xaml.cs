@@ -659,7 +659,7 @@ namespace quarovo
 
             if (iFxParent != null)
             {
-                iFxParent.FxEnabled(Controls.FxType.FX_COMPRESSOR, instance, enabled);
+                iFxParent.FxEnabled(FxType.FX_COMPRESSOR, instance, enabled);
             }
 
             SetDirty();

@@ -1,0 +1,10 @@
+namespace quarovo
+{
+	public class PresetFxDirty
+	{
+		public bool fxDirty;
+		public bool fxCompressorDirty;
+		public bool fxEqualizerDirty;
+		public bool fxReverbDirty;
+	}
+}
