@@ -7,13 +7,12 @@ namespace quarovo
 {
 	/// <summary>
 	/// Preset handling shared by the effect presets. The one factory preset holds the values of
-	/// the parameterless constructor. User presets are XML files named after the preset, one
-	/// folder per type below Folder.
+	/// the parameterless constructor. User presets are XML files named after the preset, in
+	/// {SpecialFolder.ApplicationData}\Pelnenix\quarovo\Presets\{type}.
 	/// </summary>
 	public abstract class PresetFxBase<T> : PresetDataBase, IPreset where T : PresetFxBase<T>, new()
 	{
 		public const string FactoryName = "Default";
-		public static string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pelnenix", "Presets");
 
 		protected IApplyPreset iapplypreset;
 
@@ -34,7 +33,7 @@ namespace quarovo
 
 		private static string UserFolder
 		{
-			get { return Path.Combine(Folder, typeof(T).Name); }
+			get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Pelnenix", "quarovo", "Presets", typeof(T).Name); }
 		}
 
 		private static string UserFile(string name)
