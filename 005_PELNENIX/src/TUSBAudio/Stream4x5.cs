@@ -19,6 +19,13 @@ namespace TUSBAudio
         
         private bool isPre185;
 
+        public Stream4x5Proxy(Dictionary<string, string> stringDict, Dictionary<string, string> keyval, [MarshalAs(UnmanagedType.U1)] bool isPre185)
+        {
+            this.stringDict = stringDict;
+            this.keyval = keyval;
+            this.isPre185 = isPre185;
+        }
+
         /**
          * This proxy handles property requests in such ways that the old interface can work with the new one.
          */
@@ -384,8 +391,126 @@ namespace PELNENIX.DGT.Interfaces
         /// <returns>The string of the property</returns>
         public override string GetSettingsProperty(string name)
         {
-            // proxy must be assigned before this is called; the constructors shown do not set it.
+            // proxy is built by Open.
             return proxy.GetSettingsProperty(name, this);
+        }
+
+        /// <summary>
+        /// Brings settings and device together: the last stored settings go into the device, or
+        /// with deviceToStorage the device's settings go into storage.
+        /// </summary>
+        protected override void Open(UInt32 version, [MarshalAs(UnmanagedType.U1)] bool reload)
+        {
+            this.reload = reload;
+            // After a firmware update the device has lost its sample rate and buffer size.
+            if (reload)
+            {
+                samplerateOnDev = 0;
+                buffersizeOnDev = 0;
+            }
+            proxy = new TUSBAudio.Stream4x5Proxy(StringDict, GetKeyValues(), version < 0x185);
+
+            if (deviceToStorage)
+            {
+                LoadSettingsFromDevice();
+                SaveSettingsToStorage(false);
+            }
+            else
+            {
+                LoadSettingsFromStorage(false);
+                SaveSettingsToDevice();
+            }
+        }
+
+        public override void LoadSettingsFromDevice()
+        {
+            BeginUpdate();
+            try
+            {
+                this.InputVolume1 = Convert.ToInt16(GetDeviceValue("inputVolume1"));
+                this.InputVolume2 = Convert.ToInt16(GetDeviceValue("inputVolume2"));
+                this.InputVolume34 = Convert.ToInt16(GetDeviceValue("inputVolume34"));
+                this.OutputVolume12 = Convert.ToInt16(GetDeviceValue("outputVolume12"));
+                this.OutputVolume34 = Convert.ToInt16(GetDeviceValue("outputVolume34"));
+                this.OutputVolume56 = Convert.ToInt16(GetDeviceValue("outputVolume56"));
+                this.PhantomPower1 = GetDeviceValue("phantomPower1") != 0;
+                this.PhantomPower2 = GetDeviceValue("phantomPower2") != 0;
+                this.Highpass1 = (int)GetDeviceValue("highpass1");
+                this.Highpass2 = (int)GetDeviceValue("highpass2");
+                this.PhaseInvert1 = (int)GetDeviceValue("phaseInvert1");
+                this.PhaseInvert2 = (int)GetDeviceValue("phaseInvert2");
+                this.InternalClock = GetDeviceValue("internalClock") != 0;
+                this.SampleRate = samplerateOnDev = (UInt32)GetDeviceValue("sampleRate");
+                this.BufferSize = buffersizeOnDev = (UInt32)GetDeviceValue("bufferSize");
+            }
+            finally
+            {
+                EndUpdate();
+            }
+        }
+
+        public override void SaveSettingsToDevice()
+        {
+            SetDeviceValue("inputVolume1", _InputVolume1);
+            SetDeviceValue("inputVolume2", _InputVolume2);
+            SetDeviceValue("inputVolume34", _InputVolume34);
+            SetDeviceValue("outputVolume12", _OutputVolume12);
+            SetDeviceValue("outputVolume34", _OutputVolume34);
+            SetDeviceValue("outputVolume56", _OutputVolume56);
+            SetDeviceValue("phantomPower1", _PhantomPower1 ? 1 : 0);
+            SetDeviceValue("phantomPower2", _PhantomPower2 ? 1 : 0);
+            SetDeviceValue("highpass1", _Highpass1);
+            SetDeviceValue("highpass2", _Highpass2);
+            SetDeviceValue("phaseInvert1", _PhaseInvert1);
+            SetDeviceValue("phaseInvert2", _PhaseInvert2);
+            SetDeviceValue("internalClock", _InternalClock ? 1 : 0);
+
+            // Sample rate and buffer size restart the stream, so they are sent only when changed.
+            if (_SampleRate != samplerateOnDev)
+            {
+                SetDeviceValue("sampleRate", _SampleRate);
+                samplerateOnDev = _SampleRate;
+            }
+            if (_BufferSize != buffersizeOnDev)
+            {
+                SetDeviceValue("bufferSize", _BufferSize);
+                buffersizeOnDev = _BufferSize;
+            }
+        }
+
+        /// <summary>
+        /// Peak and RMS of the four inputs and six outputs; input_overflow holds the clip state
+        /// of each input. meterErrorTicks counts the failed reads in a row.
+        /// </summary>
+        public override void ReadVolumes()
+        {
+            try
+            {
+                InputVolumePeak = new Int16[4];
+                InputVolumeRMS = new Int16[4];
+                OutputVolumePeak = new Int16[6];
+                OutputVolumeRMS = new Int16[6];
+                input_overflow = new UInt32[4];
+                for (int i = 0; i < 4; i++)
+                {
+                    InputVolumePeak[i] = Convert.ToInt16(GetDeviceValue("inputVolumePeak" + i));
+                    InputVolumeRMS[i] = Convert.ToInt16(GetDeviceValue("inputVolumeRMS" + i));
+                    input_overflow[i] = (UInt32)GetDeviceValue("inputOverflow" + i);
+                }
+                for (int i = 0; i < 6; i++)
+                {
+                    OutputVolumePeak[i] = Convert.ToInt16(GetDeviceValue("outputVolumePeak" + i));
+                    OutputVolumeRMS[i] = Convert.ToInt16(GetDeviceValue("outputVolumeRMS" + i));
+                }
+                InputClipping1 = input_overflow[0] != 0;
+                InputClipping2 = input_overflow[1] != 0;
+                meterErrorTicks = 0;
+            }
+            catch (DeviceInterfaceException)
+            {
+                meterErrorTicks++;
+                throw;
+            }
         }
         #endregion
         #region Properties
