@@ -11,6 +11,16 @@ namespace TUSBAudio
         private uint version;
 
         /// <summary>
+        /// version is the firmware version's four hex digits read as a decimal number ("0541" is 541).
+        /// </summary>
+        public DGT650Proxy(Dictionary<string, string> stringDict, Dictionary<string, string> keyval, uint version)
+        {
+            this.stringDict = stringDict;
+            this.keyval = keyval;
+            this.version = version;
+        }
+
+        /// <summary>
         /// The maximum mic gain in raw device units depends on the firmware version: 541 and later
         /// allow 13950, earlier versions allow 10230. Every mic trackmax and labelmax below is
         /// derived from this value.
