@@ -8,6 +8,9 @@ namespace quarovo
     /// </summary>
     public partial class PresetWnd : Window
     {
+        private const double width = 200;
+        private const double height = 400;
+
         private Button presetButton;
 
         public PresetWnd()
@@ -22,6 +25,9 @@ namespace quarovo
             {
                 Zoom.ScaleX = value;
                 Zoom.ScaleY = value;
+                // A fixed size, which CompressorWnd.TryClosePresetCtrl compares the mouse with.
+                Width = width * value;
+                Height = height * value;
             }
         }
 
