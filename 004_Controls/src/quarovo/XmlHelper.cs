@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml.Serialization;
 
 namespace quarovo
 {
@@ -39,6 +40,32 @@ namespace quarovo
                 File.WriteAllText(path, defaultContent);
             }
             return File.ReadAllText(path);
+        }
+
+        public static void Save<T>(EnumDeviceType type, string fileName, T data)
+        {
+            using (FileStream f = File.Create(GetPath(type, fileName)))
+            {
+                new XmlSerializer(typeof(T)).Serialize(f, data);
+            }
+        }
+
+        /// <summary>
+        /// A missing or unreadable file gives null.
+        /// </summary>
+        public static T Load<T>(EnumDeviceType type, string fileName) where T : class
+        {
+            try
+            {
+                using (FileStream f = File.OpenRead(GetPath(type, fileName)))
+                {
+                    return (T)new XmlSerializer(typeof(T)).Deserialize(f);
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
     }
 }

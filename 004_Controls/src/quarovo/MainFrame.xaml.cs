@@ -1,0 +1,946 @@
+using System;
+using System.ComponentModel;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using Controls;
+using PELNENIX.DGT.Control;
+using PELNENIX.DGT.Interfaces;
+
+namespace quarovo
+{
+    /// <summary>
+    /// The main window: opens the devices, keeps the live settings of the active one (PresetData,
+    /// the effect chains, the LEDs) and joins the panels, the mixer and the device.
+    /// </summary>
+    public partial class MainFrame : Window, IGetDeviceInfo, ISetMixer, ISetFx, ISetDucker, ISetLeds, IUpdate,
+        ILinkSettings, IPreampCtrlButtonPressed, IFxParent, IApplyPreset, MeteringSource
+    {
+        private const string RegPath = @"SOFTWARE\Pelnenix GmbH\quarovo";
+        private const string PresetFile = "PresetData.xml";
+        private const int FxCount = 2;
+
+        /// <summary>
+        /// PresetData's names of the mixer inputs, in the link order of SettingsCtrl.
+        /// </summary>
+        private static readonly string[] inIds = { "00", "01", "02", "1", "2", "3" };
+
+        private static MainFrame instance;
+
+        private Devices devices;
+        private Device device;
+        private Mixer mixer;
+        private PresetData presetData = new PresetData();
+        private PresetFxData[] fxData = new PresetFxData[FxCount];
+        private PresetLedSettingsData ledData;
+        private DuckerResponse duckerResponse;
+        private Updater updater;
+        private CompressorWnd[] compressorWnd = new CompressorWnd[FxCount];
+        private DispatcherTimer meterTimer;
+
+        private class ExceptionHandler : IExceptionHandler
+        {
+            public void HandleException(Exception ex) { Logger.GetInstance().Err(ex.ToString() + "\n"); }
+            public void Log(string msg) { Logger.GetInstance().Err(msg); }
+            public void Info(string msg) { Logger.GetInstance().Info(msg); }
+        }
+
+        #region start, stop
+        public MainFrame(bool restart)
+        {
+            instance = this;
+            InitializeComponent();
+            RestorePos("Main_", this, true);
+            Preamp.setIPreampCtrlButtonPressed(this);
+            PreampMic.setIPreampCtrlButtonPressed(this);
+            for (int i = 0; i < FxCount; i++)
+            {
+                fxData[i] = new PresetFxData(this);
+            }
+
+            devices = new Devices(ResourceStrings.Dict, restart, new ExceptionHandler());
+            devices.Refresh();
+            devices.ListChanged += OnDevicesChanged;
+            SelectDevice();
+
+            meterTimer = new DispatcherTimer();
+            meterTimer.Tick += OnMeterTimer;
+            meterTimer.Interval = TimeSpan.FromMilliseconds(50);
+
+            updater = new Updater(this);
+            updater.AutoUpdate();
+        }
+
+        public static MainFrame GetInstance()
+        {
+            return instance;
+        }
+
+        /// <summary>
+        /// The first device becomes the active one; Open has already brought its last settings
+        /// into it.
+        /// </summary>
+        private void SelectDevice()
+        {
+            SaveSettings();
+            device = devices.Count > 0 ? devices[0] : null;
+            if (device != null)
+            {
+                device.IsActive = true;
+            }
+            SetupDevice();
+        }
+
+        private void OnDevicesChanged(object sender, ListChangedEventArgs e)
+        {
+            if (device == null ? devices.Count > 0 : !devices.Contains(device))
+            {
+                SelectDevice();
+            }
+        }
+
+        private XmlHelper.EnumDeviceType FileType()
+        {
+            return (XmlHelper.EnumDeviceType)(int)device.DeviceType;
+        }
+
+        private static string FxFile(int i)
+        {
+            return "PresetFx" + i + ".xml";
+        }
+
+        /// <summary>
+        /// Loads the device's saved presets and sends them, with the mixer of its model, to it.
+        /// </summary>
+        private void SetupDevice()
+        {
+            Docked.Content = null;
+            DockedPreset.Content = null;
+            mixer = null;
+            if (device != null)
+            {
+                XmlHelper.EnumDeviceType type = FileType();
+                presetData = XmlHelper.Load<PresetData>(type, PresetFile) ?? new PresetData();
+                presetData.deviceMode = device.MixerModeUi;
+                for (int i = 0; i < FxCount; i++)
+                {
+                    PresetFxData d = XmlHelper.Load<PresetFxData>(type, FxFile(i));
+                    fxData[i] = new PresetFxData(this);
+                    if (d != null)
+                    {
+                        fxData[i].Copy(d);
+                        fxData[i].name = d.name;
+                    }
+                }
+                duckerResponse = new DuckerResponse(type);
+            }
+
+            Preamp.SetupDevice(this);
+            Preamp.ApplyPreset(this);
+            PreampMic.SetupDevice(this);
+            PreampMic.ApplyPreset(this);
+
+            if (device != null)
+            {
+                mixer = device.DeviceType == EnumDeviceType.STREAM4x5 ? (Mixer)new Mixer8x6(this) : new Mixer6x2(this);
+                presetData.input0Link = presetData.preampLink;
+                mixer.SetupDevice(presetData, presetData.input0Link);
+                for (int i = 0; i < FxCount; i++)
+                {
+                    SetFxData(i);
+                }
+            }
+            SettingsButton.IsEnabled = Fx1Button.IsEnabled = Fx2Button.IsEnabled = device != null;
+            LedsButton.Visibility = device != null && device.HasLeds() ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        public void SaveSettings()
+        {
+            if (device == null)
+            {
+                return;
+            }
+            try
+            {
+                Preamp.SavePreset(this);
+                PreampMic.SavePreset(this);
+                XmlHelper.EnumDeviceType type = FileType();
+                XmlHelper.Save(type, PresetFile, presetData);
+                for (int i = 0; i < FxCount; i++)
+                {
+                    XmlHelper.Save(type, FxFile(i), fxData[i]);
+                }
+                device.SaveSettingsToStorage(false);
+            }
+            catch (Exception ex)
+            {
+                Logger.GetInstance().Err(string.Format("SaveSettings(): {0}\n", ex.Message));
+            }
+        }
+
+        public void Resume()
+        {
+            Show();
+            meterTimer.Start();
+            foreach (CompressorWnd w in compressorWnd)
+            {
+                if (w != null) w.Resume();
+            }
+        }
+
+        /// <summary>
+        /// exit: the program ends, the effect windows are closed; otherwise all is hidden.
+        /// </summary>
+        public void Suspend(bool exit)
+        {
+            SavePos();
+            SaveSettings();
+            meterTimer.Stop();
+            for (int i = 0; i < FxCount; i++)
+            {
+                if (compressorWnd[i] == null) continue;
+                if (exit) FxCloseChild(compressorWnd[i]);
+                else compressorWnd[i].Suspend();
+            }
+            if (!exit)
+            {
+                Hide();
+            }
+        }
+
+        public void OnPowerState(PowerState state)
+        {
+            switch (state)
+            {
+                case PowerState.SESSION_ENDING:
+                    Suspend(true);
+                    break;
+                case PowerState.SUSPEND:
+                    SaveSettings();
+                    meterTimer.Stop();
+                    break;
+                case PowerState.RESUME:
+                    devices.Refresh();
+                    SetupDevice();
+                    if (IsVisible) meterTimer.Start();
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Closing the window hides it; the tray's Exit ends the program.
+        /// </summary>
+        private void OnClosing(object sender, CancelEventArgs e)
+        {
+            e.Cancel = true;
+            Suspend(false);
+        }
+
+        public void SavePos()
+        {
+            SavePos("Main_", this);
+        }
+
+        public static void SavePos(string keyPrefix, Window w)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RegPath))
+            {
+                key.SetValue(keyPrefix + "Left", (int)w.Left, RegistryValueKind.DWord);
+                key.SetValue(keyPrefix + "Top", (int)w.Top, RegistryValueKind.DWord);
+            }
+        }
+
+        /// <summary>
+        /// keepOnScreen: a stored position outside the screens is not used.
+        /// </summary>
+        public static void RestorePos(string keyPrefix, Window w, bool keepOnScreen)
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegPath))
+            {
+                object left = key == null ? null : key.GetValue(keyPrefix + "Left");
+                object top = key == null ? null : key.GetValue(keyPrefix + "Top");
+                if (left == null || top == null)
+                {
+                    return;
+                }
+                double x = Convert.ToDouble(left), y = Convert.ToDouble(top);
+                if (keepOnScreen && (x < SystemParameters.VirtualScreenLeft || x >= SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth
+                    || y < SystemParameters.VirtualScreenTop || y >= SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight))
+                {
+                    return;
+                }
+                w.WindowStartupLocation = WindowStartupLocation.Manual;
+                w.Left = x;
+                w.Top = y;
+            }
+        }
+        #endregion
+
+        #region helpers
+        private static void Safe(string call, Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                Logger.GetInstance().Err(string.Format("{0}: {1}\n", call, ex.Message));
+            }
+        }
+
+        /// <summary>
+        /// For values polled by timers: a failed read gives the fallback, unlogged.
+        /// </summary>
+        private static double Get(Func<double> read, double fallback)
+        {
+            try
+            {
+                return read();
+            }
+            catch (Exception)
+            {
+                return fallback;
+            }
+        }
+
+        private static FieldInfo Field(string name)
+        {
+            return typeof(PresetData).GetField(name);
+        }
+
+        private bool Flag(string name)
+        {
+            return (bool)Field(name).GetValue(presetData);
+        }
+
+        private void SetFlag(string name, bool value)
+        {
+            Field(name).SetValue(presetData, value);
+        }
+
+        /// <summary>
+        /// The hardware output pairs the mixer routes: speaker, headphone, phone, In56 for 8x6;
+        /// headphone and In56 for 6x2.
+        /// </summary>
+        private int[] HwPairs()
+        {
+            return mixer is Mixer8x6 ? new int[] { 0, 1, 2, 3 } : new int[] { 1, 3 };
+        }
+
+        private OutSelectionHW HwSel(int idxHw)
+        {
+            return (OutSelectionHW)Field("hwSel" + idxHw).GetValue(presetData);
+        }
+
+        /// <summary>
+        /// After a solo change every pair is routed again, as solo replaces its selection.
+        /// </summary>
+        private void RouteAll()
+        {
+            if (mixer == null)
+            {
+                return;
+            }
+            foreach (int h in HwPairs())
+            {
+                mixer.RouteHw(presetData, presetData.input0Link, h, HwSel(h));
+            }
+            mixer.UpdateAttenuation(presetData);
+        }
+
+        /// <summary>
+        /// The preamp's link is the link of the first input pair in the mixer.
+        /// </summary>
+        private void SyncLink()
+        {
+            if (presetData.input0Link != presetData.preampLink)
+            {
+                presetData.input0Link = presetData.preampLink;
+                if (mixer != null) mixer.UpdateMatrix(presetData, presetData.input0Link);
+            }
+        }
+        #endregion
+
+        #region panels
+        private void Dock(UserControl ctrl)
+        {
+            DockedPreset.Content = null;
+            Docked.Content = ctrl;
+        }
+
+        private void Click_Settings(object sender, RoutedEventArgs e)
+        {
+            SettingsCtrl ctrl = new SettingsCtrl(this, this);
+            ctrl.SetSettingsData(this, presetData);
+            Dock(ctrl);
+        }
+
+        private void Click_Fx(object sender, RoutedEventArgs e)
+        {
+            int i = sender == Fx1Button ? 0 : 1;
+            FxCtrl ctrl = new FxCtrl(i, this, this);
+            ctrl.FxTitle = string.Format(ResourceStrings.Dict["Title_Fx_Input"], i + 1);
+            Dock(ctrl);
+        }
+
+        private void Click_Leds(object sender, RoutedEventArgs e)
+        {
+            onPreampCtrlLedsButtonPressed();
+        }
+
+        private PresetLedSettingsData LedData
+        {
+            get
+            {
+                if (ledData == null) ledData = new PresetLedSettingsData(this);
+                return ledData;
+            }
+        }
+
+        public void CloseDockedSettingsCtrl()
+        {
+            Dock(null);
+        }
+
+        public void CloseDockedLedSettingsCtrl()
+        {
+            Dock(null);
+        }
+
+        /// <summary>
+        /// closePresetCtrl: the preset control goes too; closeFxWindows: the effect windows too.
+        /// </summary>
+        public void CloseDockedFxCtrl(bool closePresetCtrl, bool closeFxWindows)
+        {
+            Docked.Content = null;
+            if (closePresetCtrl)
+            {
+                DockedPreset.Content = null;
+            }
+            for (int i = 0; closeFxWindows && i < FxCount; i++)
+            {
+                if (compressorWnd[i] != null) FxCloseChild(compressorWnd[i]);
+            }
+        }
+
+        public void OpenDockedPresetCtrl(string title, IPreset preset, bool dirty)
+        {
+            PresetCtrl ctrl = new PresetCtrl();
+            ctrl.Title = title;
+            ctrl.Init(preset, dirty);
+            DockedPreset.Content = ctrl;
+        }
+
+        /// <summary>
+        /// data is the panel's copy; the preset control works on the live settings, which
+        /// SetLedsSafe keeps equal to it.
+        /// </summary>
+        public void OpenDockedLedsPresetCtrl(PresetLedSettingsData data)
+        {
+            LedData.Copy(data);
+            OpenDockedPresetCtrl(ResourceStrings.Dict["Led_Settings"], LedData, false);
+        }
+
+        /// <summary>
+        /// A press outside the docked preset control closes it, and the effect windows' preset
+        /// popups.
+        /// </summary>
+        public void TryClosePresetCtrl()
+        {
+            if (DockedPreset.Content != null && !DockedPreset.IsMouseOver)
+            {
+                DockedPreset.Content = null;
+            }
+            foreach (CompressorWnd w in compressorWnd)
+            {
+                if (w != null) w.TryClosePresetCtrl();
+            }
+        }
+
+        private void OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            TryClosePresetCtrl();
+        }
+        #endregion
+
+        #region meters
+        private static double MeterLevel(short peak)
+        {
+            return SliderCtrl.dbToLin(20.0 * Math.Log10(Math.Abs((double)peak) / 32767.0));
+        }
+
+        /// <summary>
+        /// Input levels and clip lights of the preamp panel; a failed read leaves them as they are.
+        /// </summary>
+        private void OnMeterTimer(object sender, EventArgs e)
+        {
+            if (device == null)
+            {
+                return;
+            }
+            try
+            {
+                device.ReadVolumes();
+            }
+            catch (Exception)
+            {
+                return;
+            }
+            double l1 = MeterLevel(device.InputVolumePeak[0]), l2 = MeterLevel(device.InputVolumePeak[1]);
+            if (IsDGT())
+            {
+                PreampMic.Level1 = l1;
+                PreampMic.Level2 = l2;
+                if (device.InputClipping1) PreampMic.IsClipping1 = true;
+                if (device.InputClipping2) PreampMic.IsClipping2 = true;
+            }
+            else
+            {
+                Preamp.Level1 = l1;
+                Preamp.Level2 = l2;
+                if (device.InputClipping1) Preamp.IsClipping1 = true;
+                if (device.InputClipping2) Preamp.IsClipping2 = true;
+            }
+        }
+
+        /// <summary>
+        /// A failed read leaves pcount, which the reader counts as a stale value.
+        /// </summary>
+        public void GetValue(MeterData meterSpec)
+        {
+            try
+            {
+                device.UpdateMeter(meterSpec);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private double Meter(Pin pin)
+        {
+            MeterData m = mixer.GetMeterData(pin);
+            GetValue(m);
+            return m.val;
+        }
+        #endregion
+
+        #region IGetDeviceInfo, IUpdate
+        public Devices GetDevices()
+        {
+            return devices;
+        }
+
+        public Device GetDevice()
+        {
+            return device;
+        }
+
+        public PresetData GetPreset()
+        {
+            return presetData;
+        }
+
+        public bool IsDGT()
+        {
+            return device != null && device.DeviceType != EnumDeviceType.STREAM4x5;
+        }
+
+        public Updater GetUpdater()
+        {
+            return updater;
+        }
+
+        public int BeginFirmwareUpdate()
+        {
+            meterTimer.Stop();
+            SaveSettings();
+            return 0;
+        }
+
+        /// <summary>
+        /// The device was opened again: the settings go to it again.
+        /// </summary>
+        public int EndFirmwareUpdate()
+        {
+            SetupDevice();
+            if (IsVisible) meterTimer.Start();
+            return 0;
+        }
+
+        public void UpdateCompleted(Updater.State state, bool success)
+        {
+            SettingsCtrl ctrl = Docked.Content as SettingsCtrl;
+            if (ctrl != null) ctrl.Completed(state, success);
+        }
+        #endregion
+
+        #region ISetMixer
+        public void SetMixerWeightSafe(MeterData.ChannelType inType, int inIdx, MeterData.ChannelType outType, int outIdx, double weight)
+        {
+            Safe("SetMixerWeight", () => device.SetMixerWeight(inType, inIdx, outType, outIdx, weight));
+        }
+
+        public void SetOutAttenuationSafe(MeterData.ChannelType type, int idx, double linear)
+        {
+            Safe("SetOutAttenuation", () => device.SetOutAttenuation(type, idx, linear));
+        }
+
+        /// <summary>
+        /// Stages applied one after the other give their product.
+        /// </summary>
+        public void SetOutAttenuationSafe(MeterData.ChannelType type, int idx, double[] stages)
+        {
+            double linear = 1.0;
+            foreach (double s in stages)
+            {
+                linear *= s;
+            }
+            SetOutAttenuationSafe(type, idx, linear);
+        }
+
+        public bool IsSolo()
+        {
+            foreach (string id in inIds)
+            {
+                if (Flag("input" + id + "Solo")) return true;
+            }
+            return presetData.monitorSolo || presetData.outputSolo;
+        }
+        #endregion
+
+        #region ISetFx, IFxParent, IApplyPreset
+        public PresetFxData GetFxPreset(int instance)
+        {
+            return fxData[instance];
+        }
+
+        private static bool IsDirty(IPreset preset)
+        {
+            System.Collections.Generic.List<PresetDataBase> factoryList, userList;
+            int current;
+            bool isFactory, isDirty;
+            preset.GetInfo(out factoryList, out userList, out current, out isFactory, out isDirty);
+            return isDirty;
+        }
+
+        public PresetFxDirty GetFxDirty(int instance)
+        {
+            PresetFxData d = fxData[instance];
+            PresetFxDirty dirty = new PresetFxDirty();
+            dirty.fxDirty = IsDirty(d);
+            dirty.fxCompressorDirty = IsDirty(d.compressor);
+            dirty.fxEqualizerDirty = IsDirty(d.equalizer);
+            dirty.fxReverbDirty = IsDirty(d.reverb);
+            return dirty;
+        }
+
+        private static readonly Pin[] fxPins = { Pin.inFx1In0, Pin.inFx1In1, Pin.inFx2In0, Pin.inFx2In1, Pin.inFx3In0, Pin.inFx3In1 };
+
+        /// <summary>
+        /// The meters FX1 to FX3 sit before the compressor, the equalizer and the reverb: an
+        /// effect's input is its meter, its output the next one.
+        /// </summary>
+        public void GetFxMeteringSource(FxType fxtype, int instance, out MeteringSource src, out MeterData inspec, out MeterData outspec)
+        {
+            int i = 2 * (int)fxtype + instance;
+            src = this;
+            inspec = mixer.GetMeterData(fxPins[i]);
+            outspec = i + 2 < fxPins.Length ? mixer.GetMeterData(fxPins[i + 2]) : null;
+        }
+
+        public double GetFxCompressorMeter(int instance)
+        {
+            return Get(() => device.GetFxDouble(instance, FxProp.CompressorMeter), 0.0);
+        }
+
+        public bool GetFxLinked()
+        {
+            return presetData.preampLink;
+        }
+
+        /// <summary>
+        /// The value also goes into the live effect chain, which the dirty marks compare.
+        /// </summary>
+        public void SetFxSafe(int instance, FxProp prop, bool value)
+        {
+            Safe("SetFx", () => device.SetFx(instance, prop, value));
+            PresetFxData d = fxData[instance];
+            switch (prop)
+            {
+                case FxProp.Enabled: d.enabled = value; break;
+                case FxProp.CompressorEnabled: d.compressor.enabled = value; break;
+                case FxProp.CompressorBypass: d.compressor.bypass = value; break;
+                case FxProp.CompressorAutoMakeUp: d.compressor.autoMakeUp = value; break;
+                case FxProp.CompressorCharacter: d.compressor.character = value; break;
+                case FxProp.EqualizerEnabled: d.equalizer.enabled = value; break;
+                case FxProp.ReverbEnabled: d.reverb.enabled = value; break;
+            }
+        }
+
+        public void SetFxSafe(int instance, FxProp prop, double value)
+        {
+            Safe("SetFx", () => value = device.SetFx(instance, prop, value));
+            PresetFxCompressorData c = fxData[instance].compressor;
+            switch (prop)
+            {
+                case FxProp.CompressorAttack: c.attack = value; break;
+                case FxProp.CompressorRelease: c.release = value; break;
+                case FxProp.CompressorThreshold: c.threshold = value; break;
+                case FxProp.CompressorCompression: c.compression = value; break;
+                case FxProp.CompressorMakeUpGain: c.makeUpGain = value; break;
+            }
+        }
+
+        /// <summary>
+        /// Sends the live effect chain of the instance to the device.
+        /// </summary>
+        public void SetFxData(int instance)
+        {
+            PresetFxData d = fxData[instance];
+            PresetFxCompressorData c = d.compressor;
+            SetFxSafe(instance, FxProp.Enabled, d.enabled);
+            SetFxSafe(instance, FxProp.CompressorEnabled, c.enabled);
+            SetFxSafe(instance, FxProp.CompressorBypass, c.bypass);
+            SetFxSafe(instance, FxProp.CompressorAutoMakeUp, c.autoMakeUp);
+            SetFxSafe(instance, FxProp.CompressorCharacter, c.character);
+            SetFxSafe(instance, FxProp.CompressorAttack, c.attack);
+            SetFxSafe(instance, FxProp.CompressorRelease, c.release);
+            SetFxSafe(instance, FxProp.CompressorThreshold, c.threshold);
+            SetFxSafe(instance, FxProp.CompressorCompression, c.compression);
+            SetFxSafe(instance, FxProp.CompressorMakeUpGain, c.makeUpGain);
+            SetFxSafe(instance, FxProp.EqualizerEnabled, d.equalizer.enabled);
+            SetFxSafe(instance, FxProp.EqualizerBypass, !d.equalizer.enabled);
+            SetFxSafe(instance, FxProp.ReverbEnabled, d.reverb.enabled);
+            SetFxSafe(instance, FxProp.ReverbBypass, !d.reverb.enabled);
+        }
+
+        public void ApplyFxSettings(IPreset preset)
+        {
+            for (int i = 0; i < FxCount; i++)
+            {
+                PresetFxData d = fxData[i];
+                if (preset == d || preset == d.compressor || preset == d.equalizer || preset == d.reverb)
+                {
+                    // FxCtrl.SetData has the chain sent by SetFxData.
+                    FxCtrl ctrl = DockedFxCtrl(i);
+                    if (ctrl != null) ctrl.SetData();
+                    else SetFxData(i);
+                    if (compressorWnd[i] != null) compressorWnd[i].SetData(i);
+                }
+            }
+        }
+
+        private FxCtrl DockedFxCtrl(int instance)
+        {
+            FxCtrl ctrl = Docked.Content as FxCtrl;
+            return ctrl != null && ctrl.GetInstance() == instance ? ctrl : null;
+        }
+
+        public void FxGlobalEnabled(bool enabled)
+        {
+            FxCtrl ctrl = Docked.Content as FxCtrl;
+            if (ctrl != null && compressorWnd[ctrl.GetInstance()] != null) compressorWnd[ctrl.GetInstance()].SetGlobalEnabled(enabled);
+        }
+
+        public void FxBypass(FxType fxType, int instance, bool enabled)
+        {
+            if (fxType == FxType.FX_COMPRESSOR && compressorWnd[instance] != null) compressorWnd[instance].SetData(instance);
+        }
+
+        public void FxEnabled(FxType fxType, int instance, bool enabled)
+        {
+            FxCtrl ctrl = DockedFxCtrl(instance);
+            if (ctrl != null) ctrl.Enabled(fxType, enabled);
+        }
+
+        /// <summary>
+        /// Only the compressor has a window.
+        /// </summary>
+        public void FxOpen(FxType fxType, int instance)
+        {
+            if (fxType != FxType.FX_COMPRESSOR)
+            {
+                return;
+            }
+            if (compressorWnd[instance] == null)
+            {
+                compressorWnd[instance] = new CompressorWnd(instance, this, this);
+                compressorWnd[instance].Owner = this;
+                compressorWnd[instance].Show();
+            }
+            compressorWnd[instance].Activate();
+        }
+
+        public void FxCloseChild(CompressorWnd child)
+        {
+            int i = Array.IndexOf(compressorWnd, child);
+            if (i >= 0) compressorWnd[i] = null;
+            child.Close();
+        }
+        #endregion
+
+        #region ISetLeds, IApplyPreset
+        public int SetLedsSafe(LedSettings settings, PresetLedSettingsData data, SetLedsAction action)
+        {
+            int ret = 0;
+            if (action != SetLedsAction.LED)
+            {
+                LedData.Copy(data);
+                LedData.name = LedSettingsCtrl.Presets[data.index].name;
+            }
+            if (action != SetLedsAction.PRESET)
+            {
+                ret = -1;
+                Safe("SetLedSettings", () => ret = device.SetLedSettings(settings));
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// A preset picked in the preset control: its defaults go to the LEDs.
+        /// </summary>
+        public void ApplyLedSettings(string name)
+        {
+            int index = Array.FindIndex(LedSettingsCtrl.Presets, p => p.name == name);
+            if (index < 0)
+            {
+                return;
+            }
+            LedData.index = index;
+            LedData.name = name;
+            LedSettingsCtrl ctrl = Docked.Content as LedSettingsCtrl;
+            if (ctrl != null) ctrl.SetData(LedData, true);
+            else LedSettingsCtrl.SetLeds(LedData, this, this);
+        }
+        #endregion
+
+        #region ISetDucker
+        public void SetDuckerSafe(int instance, DuckerProp prop, bool value)
+        {
+            Safe("SetDucker", () => device.SetDucker(instance, prop, value));
+        }
+
+        public void SetDuckerSafe(int instance, DuckerProp prop, double value)
+        {
+            Safe("SetDucker", () => device.SetDucker(instance, prop, value));
+        }
+
+        /// <summary>
+        /// value is the depth in dB; the response file gives delay, attack and release for it.
+        /// </summary>
+        public void SetDuckerResponseSafe(int instance, double value)
+        {
+            DuckerResponse.Tick tick = duckerResponse.GetTick(value);
+            SetDuckerSafe(instance, DuckerProp.DelayInterval, tick.delayMs);
+            SetDuckerSafe(instance, DuckerProp.AttackInterval, tick.attackMs);
+            SetDuckerSafe(instance, DuckerProp.ReleaseInterval, tick.releaseMs);
+        }
+
+        /// <summary>
+        /// The key level (linear) from the input meters; INPUT12 takes the louder.
+        /// </summary>
+        public double GetDuckerKey(int instance, DuckerKeyChannel ch)
+        {
+            double key = 0.0;
+            if (mixer == null) return key;
+            if (ch != DuckerKeyChannel.INPUT2) key = Meter(Pin.inMeterIn0);
+            if (ch != DuckerKeyChannel.INPUT1) key = Math.Max(key, Meter(Pin.inMeterIn1));
+            return key;
+        }
+
+        public double GetDuckerGain(int instance)
+        {
+            return Get(() => device.GetDuckerDouble(instance, DuckerProp.CurrentGain), 1.0);
+        }
+
+        public double GetDuckerDepth(int instance)
+        {
+            return Get(() => device.GetDuckerDouble(instance, DuckerProp.Depth), 1.0);
+        }
+
+        /// <summary>
+        /// INPUT12 spans the channels from input 1's to input 2's.
+        /// </summary>
+        public void SetDuckerKeyChannel(int instance, DuckerKeyChannel ch)
+        {
+            Safe("SetDuckerKeyChannel", () =>
+            {
+                Pin pin = ch == DuckerKeyChannel.INPUT2 ? Pin.inIn1Left : Pin.inIn0Left;
+                int cnt = ch == DuckerKeyChannel.INPUT12 ? mixer.getChannelIndex(Pin.inIn1Left) - mixer.getChannelIndex(Pin.inIn0Left) + 1 : 1;
+                device.SetDucker(instance, DuckerProp.KeyChannel, mixer.GetChannelType(pin), mixer.getChannelIndex(pin), cnt);
+            });
+        }
+        #endregion
+
+        #region ILinkSettings, IPreampCtrlButtonPressed
+        public void LinkMuteChanged(int idx, bool linked)
+        {
+            SetFlag("input" + inIds[idx] + "MuteLink", linked);
+        }
+
+        public void LinkSliderChanged(int idx, bool linked)
+        {
+            SetFlag("input" + inIds[idx] + "FaderLink", linked);
+        }
+
+        public void ClipHoldChanged(double clipHold)
+        {
+            presetData.preampClipHold = clipHold;
+            Preamp.ClipHold = clipHold;
+            PreampMic.ClipHold = clipHold;
+        }
+
+        public void MonitoringChanged(double monitoring)
+        {
+            presetData.monitoringLevel = monitoring;
+        }
+
+        /// <summary>
+        /// The device has the new mode already; the preamp takes that mode's gains.
+        /// </summary>
+        public void RecordingModeChanged(int mode)
+        {
+            presetData.deviceMode = (EnumMixerMode)mode;
+            if (IsDGT())
+            {
+                PreampMic.SetMixerMode(this);
+            }
+            SyncLink();
+        }
+
+        public void onPreampCtrlButtonPressed()
+        {
+            Preamp.SavePreset(this);
+            PreampMic.SavePreset(this);
+            SyncLink();
+        }
+
+        public void onPreampCtrlLedsButtonPressed()
+        {
+            if (device != null && device.HasLeds())
+            {
+                Dock(new LedSettingsCtrl(LedData, this, this));
+            }
+        }
+
+        private void OnSoloGain(object sender, RoutedEventArgs e)
+        {
+            presetData.soloLevel = (double)e.OriginalSource;
+            RouteAll();
+        }
+
+        private void OnSoloTarget(object sender, RoutedEventArgs e)
+        {
+            SoloTarget target = (SoloTarget)e.OriginalSource;
+            presetData.soloSpeaker = target == SoloTarget.SPEAKER || target == SoloTarget.BOTH;
+            presetData.soloHeadphone = target == SoloTarget.HEADPHONE || target == SoloTarget.BOTH;
+            RouteAll();
+        }
+        #endregion
+    }
+}

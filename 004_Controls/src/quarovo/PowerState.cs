@@ -1,0 +1,9 @@
+namespace quarovo
+{
+	public enum PowerState
+	{
+		SESSION_ENDING,
+		RESUME,
+		SUSPEND
+	}
+}
