@@ -24,6 +24,7 @@ namespace quarovo.Tests
             p.attenuation[5] = 0.5;
             p.input02Solo = true;
             p.preampGainCardioidLine1 = 12.5;
+            p.duckerKeyChannel = Controls.DuckerKeyChannel.INPUT2;
             XmlHelper.Save(t, "PresetData.xml", p);
             PresetData q = XmlHelper.Load<PresetData>(t, "PresetData.xml");
             Assert.Equal(EnumMixerMode.XY, q.deviceMode);
@@ -33,6 +34,7 @@ namespace quarovo.Tests
             Assert.Equal(new[] { 1.0, 1.0, 1.0, 1.0, 1.0, 0.5 }, q.attenuation);
             Assert.True(q.input02Solo && !q.input01Solo && q.soloHeadphone);
             Assert.Equal(12.5, q.preampGainCardioidLine1);
+            Assert.Equal(Controls.DuckerKeyChannel.INPUT2, q.duckerKeyChannel);
 
             File.WriteAllText(Path.Combine(home, "Pelnenix", "quarovo", "STREAM4x5", "PresetData.xml"), "<PresetData>");
             Assert.Null(XmlHelper.Load<PresetData>(t, "PresetData.xml"));

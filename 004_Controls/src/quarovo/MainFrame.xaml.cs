@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
@@ -71,7 +72,8 @@ namespace quarovo
             meterTimer.Interval = TimeSpan.FromMilliseconds(50);
 
             updater = new Updater(this);
-            updater.AutoUpdate();
+            // From the message loop, so the update's completion comes back to this thread.
+            Dispatcher.BeginInvoke(new Action(updater.AutoUpdate));
         }
 
         public static MainFrame GetInstance()
@@ -86,6 +88,7 @@ namespace quarovo
         private void SelectDevice()
         {
             SaveSettings();
+            CloseDockedFxCtrl(true, true);
             device = devices.Count > 0 ? devices[0] : null;
             if (device != null)
             {
@@ -117,8 +120,6 @@ namespace quarovo
         /// </summary>
         private void SetupDevice()
         {
-            Docked.Content = null;
-            DockedPreset.Content = null;
             mixer = null;
             if (device != null)
             {
@@ -127,13 +128,9 @@ namespace quarovo
                 presetData.deviceMode = device.MixerModeUi;
                 for (int i = 0; i < FxCount; i++)
                 {
-                    PresetFxData d = XmlHelper.Load<PresetFxData>(type, FxFile(i));
-                    fxData[i] = new PresetFxData(this);
-                    if (d != null)
-                    {
-                        fxData[i].Copy(d);
-                        fxData[i].name = d.name;
-                    }
+                    PresetFxData d = XmlHelper.Load<PresetFxData>(type, FxFile(i)) ?? new PresetFxData();
+                    fxData[i].Copy(d);
+                    fxData[i].name = d.name;
                 }
                 duckerResponse = new DuckerResponse(type);
             }
@@ -153,6 +150,8 @@ namespace quarovo
                     SetFxData(i);
                 }
             }
+            BuildMixer();
+            SetupDucker();
             SettingsButton.IsEnabled = Fx1Button.IsEnabled = Fx2Button.IsEnabled = device != null;
             LedsButton.Visibility = device != null && device.HasLeds() ? Visibility.Visible : Visibility.Collapsed;
         }
@@ -412,7 +411,8 @@ namespace quarovo
         }
 
         /// <summary>
-        /// closePresetCtrl: the preset control goes too; closeFxWindows: the effect windows too.
+        /// Closes the docked panel; closePresetCtrl: the preset control too; closeFxWindows: the
+        /// effect windows too.
         /// </summary>
         public void CloseDockedFxCtrl(bool closePresetCtrl, bool closeFxWindows)
         {
@@ -911,6 +911,8 @@ namespace quarovo
                 PreampMic.SetMixerMode(this);
             }
             SyncLink();
+            // The hardware selectors' names follow the mode.
+            BuildMixer();
         }
 
         public void onPreampCtrlButtonPressed()
@@ -940,6 +942,222 @@ namespace quarovo
             presetData.soloSpeaker = target == SoloTarget.SPEAKER || target == SoloTarget.BOTH;
             presetData.soloHeadphone = target == SoloTarget.HEADPHONE || target == SoloTarget.BOTH;
             RouteAll();
+        }
+        #endregion
+
+        #region mixer and ducker sections
+        private static readonly string[] inNames = { "TextIn1", "TextIn2", "TextIn34", "TextOut12", "TextOut34", "TextOut56" };
+        private static readonly string[] hwNames = { "Speaker", "Headphone", "Phone", "In 5/6" };
+        private static readonly string[] busMutes = { "MuteMon", "MuteOut" };
+
+        private SliderCtrl[,] weightSliders;
+        private ToggleButton[,] muteButtons;
+        private bool linking;
+
+        private StackPanel Strip(string name)
+        {
+            StackPanel strip = new StackPanel();
+            strip.Margin = new Thickness(2);
+            TwoLineLabel label = new TwoLineLabel();
+            label.TextHeading = name;
+            label.IsCtrlEnabled = false;
+            strip.Children.Add(label);
+            MixerPanel.Children.Add(strip);
+            return strip;
+        }
+
+        /// <summary>
+        /// A fader for a linear level (SliderCtrl's scale, as the mixers use it).
+        /// </summary>
+        private SliderCtrl Fader(Panel strip, double linear, Action<double> changed)
+        {
+            SliderCtrl slider = new SliderCtrl();
+            slider.Width = 40;
+            slider.Height = 160;
+            slider.SliderValueDb = SliderCtrl.linToDb(linear);
+            slider.SliderValueChanged += (o, e) => changed(SliderCtrl.dbToLin((double)e.OriginalSource));
+            strip.Children.Add(slider);
+            return slider;
+        }
+
+        /// <summary>
+        /// A click sets the PresetData flag of that name, then calls changed.
+        /// </summary>
+        private ToggleButton Toggle(Panel strip, string text, string flag, Action changed)
+        {
+            ToggleButton button = new ToggleButton();
+            button.Content = text;
+            button.IsChecked = Flag(flag);
+            button.Click += (o, e) => { SetFlag(flag, button.IsChecked == true); changed(); };
+            strip.Children.Add(button);
+            return button;
+        }
+
+        private void UpdateMatrix()
+        {
+            mixer.UpdateMatrix(presetData, presetData.input0Link);
+        }
+
+        private void UpdateAttenuation()
+        {
+            mixer.UpdateAttenuation(presetData);
+        }
+
+        /// <summary>
+        /// A strip per input (its weight and mute on the monitor and the output bus, solo), the two
+        /// buses, a selector per hardware output pair.
+        /// </summary>
+        private void BuildMixer()
+        {
+            MixerPanel.Children.Clear();
+            weightSliders = new SliderCtrl[inIds.Length, 2];
+            muteButtons = new ToggleButton[inIds.Length, 2];
+            if (mixer == null)
+            {
+                return;
+            }
+            for (int k = 0; k < inIds.Length; k++)
+            {
+                // Mixer6x2 has no phone input.
+                if (k == OutIn.In02 && !(mixer is Mixer8x6)) continue;
+                int kk = k;
+                StackPanel strip = Strip(ResourceStrings.Dict[inNames[k]]);
+                for (int b = 0; b < 2; b++)
+                {
+                    int bb = b;
+                    weightSliders[k, b] = Fader(strip, presetData.weight[(OutSelection)b][k], w => WeightChanged(kk, bb, w));
+                    muteButtons[k, b] = Toggle(strip, busMutes[b], "input" + inIds[k] + busMutes[b], () => MuteChanged(kk, bb));
+                }
+                Toggle(strip, "Solo", "input" + inIds[k] + "Solo", RouteAll);
+            }
+            for (int b = 0; b < 2; b++)
+            {
+                int bb = b;
+                string bus = b == 0 ? "monitor" : "output";
+                StackPanel strip = Strip(ResourceStrings.Dict[b == 0 ? "TextMixA" : "TextMixB"]);
+                Fader(strip, presetData.attenuation[b], a => { presetData.attenuation[bb] = a; UpdateAttenuation(); });
+                Toggle(strip, "Mute", bus + "Mute", UpdateAttenuation);
+                Toggle(strip, "Solo", bus + "Solo", RouteAll);
+                if (b == 0) Toggle(strip, "Mono", "monitorMono", UpdateMatrix);
+            }
+            string[] names = mixer.GetHWNames(device.DeviceType, device.MixerModeUi);
+            foreach (int h in HwPairs())
+            {
+                int hh = h;
+                StackPanel strip = Strip(hwNames[h]);
+                ComboBox selector = new ComboBox();
+                selector.ItemsSource = names;
+                selector.SelectedIndex = (int)HwSel(h);
+                selector.SelectionChanged += (o, e) => { if (selector.SelectedIndex >= 0) HwSelChanged(hh, (OutSelectionHW)selector.SelectedIndex); };
+                strip.Children.Add(selector);
+                Toggle(strip, "Mute", "out" + (h + 2) + "Mute", UpdateAttenuation);
+                Toggle(strip, "Pad", "outPad" + (h + 2), UpdateAttenuation);
+                // In56 has a level of its own.
+                if (h == 3) Fader(strip, presetData.attenuation[5], a => { presetData.attenuation[5] = a; UpdateAttenuation(); });
+            }
+        }
+
+        /// <summary>
+        /// Strips linked by SettingsCtrl's fader links move with the one moved.
+        /// </summary>
+        private void WeightChanged(int k, int b, double weight)
+        {
+            presetData.weight[(OutSelection)b][k] = weight;
+            if (!linking && Flag("input" + inIds[k] + "FaderLink"))
+            {
+                linking = true;
+                for (int j = 0; j < inIds.Length; j++)
+                {
+                    if (j != k && weightSliders[j, b] != null && Flag("input" + inIds[j] + "FaderLink"))
+                    {
+                        weightSliders[j, b].SliderValueDb = weightSliders[k, b].SliderValueDb;
+                    }
+                }
+                linking = false;
+            }
+            UpdateMatrix();
+        }
+
+        private void MuteChanged(int k, int b)
+        {
+            bool mute = muteButtons[k, b].IsChecked == true;
+            for (int j = 0; Flag("input" + inIds[k] + "MuteLink") && j < inIds.Length; j++)
+            {
+                if (j != k && muteButtons[j, b] != null && Flag("input" + inIds[j] + "MuteLink"))
+                {
+                    muteButtons[j, b].IsChecked = mute;
+                    SetFlag("input" + inIds[j] + busMutes[b], mute);
+                }
+            }
+            UpdateMatrix();
+        }
+
+        private void HwSelChanged(int idxHw, OutSelectionHW sel)
+        {
+            Field("hwSel" + idxHw).SetValue(presetData, sel);
+            mixer.RouteHw(presetData, presetData.input0Link, idxHw, sel);
+            UpdateAttenuation();
+        }
+
+        private static double DbToGain(double db)
+        {
+            return Math.Pow(10.0, db / 20.0);
+        }
+
+        /// <summary>
+        /// Ducker 0 gets the saved settings; the threshold fader shows the key level, the depth
+        /// fader the gain.
+        /// </summary>
+        private void SetupDucker()
+        {
+            DuckerThreshold.SetLevelMode(SliderCtrl.LevelMode.MODE_OFF, 0, null);
+            DuckerDepth.SetLevelMode(SliderCtrl.LevelMode.MODE_OFF, 0, null);
+            DuckerPanel.IsEnabled = device != null;
+            if (device == null)
+            {
+                return;
+            }
+            DuckerEnabled.IsChecked = presetData.duckerEnabled;
+            DuckerKey.SelectedIndex = (int)presetData.duckerKeyChannel;
+            DuckerThreshold.SliderValueDb = presetData.duckerThreshold;
+            DuckerDepth.SliderValueDb = presetData.duckerDepth;
+            SetDuckerSafe(0, DuckerProp.Enabled, presetData.duckerEnabled);
+            SetDuckerKeyChannel(0, presetData.duckerKeyChannel);
+            SetDuckerSafe(0, DuckerProp.Threshold, DbToGain(presetData.duckerThreshold));
+            SetDuckerSafe(0, DuckerProp.Depth, DbToGain(presetData.duckerDepth));
+            SetDuckerResponseSafe(0, presetData.duckerDepth);
+            DuckerThreshold.KeyChannel = presetData.duckerKeyChannel;
+            DuckerThreshold.SetLevelMode(SliderCtrl.LevelMode.MODE_LEVEL, 0, this);
+            DuckerDepth.SetLevelMode(SliderCtrl.LevelMode.MODE_GAIN, 0, this);
+        }
+
+        private void Click_DuckerEnabled(object sender, RoutedEventArgs e)
+        {
+            presetData.duckerEnabled = DuckerEnabled.IsChecked == true;
+            SetDuckerSafe(0, DuckerProp.Enabled, presetData.duckerEnabled);
+        }
+
+        private void SelectionChanged_DuckerKey(object sender, SelectionChangedEventArgs e)
+        {
+            presetData.duckerKeyChannel = (DuckerKeyChannel)DuckerKey.SelectedIndex;
+            DuckerThreshold.KeyChannel = presetData.duckerKeyChannel;
+            SetDuckerKeyChannel(0, presetData.duckerKeyChannel);
+        }
+
+        private void SliderValueChanged_DuckerThreshold(object sender, RoutedEventArgs e)
+        {
+            presetData.duckerThreshold = (double)e.OriginalSource;
+            SetDuckerSafe(0, DuckerProp.Threshold, DbToGain(presetData.duckerThreshold));
+        }
+
+        /// <summary>
+        /// The depth brings its delay, attack and release.
+        /// </summary>
+        private void SliderValueChanged_DuckerDepth(object sender, RoutedEventArgs e)
+        {
+            presetData.duckerDepth = (double)e.OriginalSource;
+            SetDuckerSafe(0, DuckerProp.Depth, DbToGain(presetData.duckerDepth));
+            SetDuckerResponseSafe(0, presetData.duckerDepth);
         }
         #endregion
     }

@@ -109,8 +109,16 @@ namespace quarovo
 		public bool outPad5;
 
 		/// <summary>
+		/// Ducker 0: threshold and depth in dB.
+		/// </summary>
+		public bool duckerEnabled;
+		public double duckerThreshold;
+		public double duckerDepth;
+		public Controls.DuckerKeyChannel duckerKeyChannel;
+
+		/// <summary>
 		/// A new device: every input at unity on both buses, monitor mix on speaker and headphone,
-		/// output mix on phone and In56, nothing muted, soloed or linked.
+		/// output mix on phone and In56, nothing muted, soloed or linked, the ducker off.
 		/// </summary>
 		public PresetData()
 		{
@@ -127,6 +135,9 @@ namespace quarovo
 			weight = new Weights();
 			weight.monitor = new double[] { 1.0, 1.0, 1.0, 1.0, 1.0, 1.0 };
 			weight.output = new double[] { 1.0, 1.0, 1.0, 1.0, 1.0, 1.0 };
+			duckerThreshold = -20.0;
+			duckerDepth = -20.0;
+			duckerKeyChannel = Controls.DuckerKeyChannel.INPUT12;
 		}
 	}
 }
