@@ -24,9 +24,7 @@ namespace quarovo
         private const string PresetFile = "PresetData.xml";
         private const int FxCount = 2;
 
-        /// <summary>
-        /// PresetData's names of the mixer inputs, in the link order of SettingsCtrl.
-        /// </summary>
+        // PresetData's names of the mixer inputs, in the link order of SettingsCtrl.
         private static readonly string[] inIds = { "00", "01", "02", "1", "2", "3" };
 
         private static MainFrame instance;
@@ -57,10 +55,7 @@ namespace quarovo
             RestorePos("Main_", this, true);
             Preamp.setIPreampCtrlButtonPressed(this);
             PreampMic.setIPreampCtrlButtonPressed(this);
-            for (int i = 0; i < FxCount; i++)
-            {
-                fxData[i] = new PresetFxData(this);
-            }
+            for (int i = 0; i < FxCount; i++) fxData[i] = new PresetFxData(this);
 
             devices = new Devices(ResourceStrings.Dict, restart, new ExceptionHandler());
             devices.Refresh();
@@ -76,10 +71,7 @@ namespace quarovo
             Dispatcher.BeginInvoke(new Action(updater.AutoUpdate));
         }
 
-        public static MainFrame GetInstance()
-        {
-            return instance;
-        }
+        public static MainFrame GetInstance() { return instance; }
 
         /// <summary>
         /// The first device becomes the active one; Open has already brought its last settings
@@ -90,34 +82,20 @@ namespace quarovo
             SaveSettings();
             CloseDockedFxCtrl(true, true);
             device = devices.Count > 0 ? devices[0] : null;
-            if (device != null)
-            {
-                device.IsActive = true;
-            }
+            if (device != null) device.IsActive = true;
             SetupDevice();
         }
 
         private void OnDevicesChanged(object sender, ListChangedEventArgs e)
         {
-            if (device == null ? devices.Count > 0 : !devices.Contains(device))
-            {
-                SelectDevice();
-            }
+            if (device == null ? devices.Count > 0 : !devices.Contains(device)) SelectDevice();
         }
 
-        private XmlHelper.EnumDeviceType FileType()
-        {
-            return (XmlHelper.EnumDeviceType)(int)device.DeviceType;
-        }
+        private XmlHelper.EnumDeviceType FileType() { return (XmlHelper.EnumDeviceType)(int)device.DeviceType; }
 
-        private static string FxFile(int i)
-        {
-            return "PresetFx" + i + ".xml";
-        }
+        private static string FxFile(int i) { return "PresetFx" + i + ".xml"; }
 
-        /// <summary>
-        /// Loads the device's saved presets and sends them, with the mixer of its model, to it.
-        /// </summary>
+        // Loads the device's saved presets and sends them, with the mixer of its model, to it.
         private void SetupDevice()
         {
             mixer = null;
@@ -145,10 +123,7 @@ namespace quarovo
                 mixer = device.DeviceType == EnumDeviceType.STREAM4x5 ? (Mixer)new Mixer8x6(this) : new Mixer6x2(this);
                 presetData.input0Link = presetData.preampLink;
                 mixer.SetupDevice(presetData, presetData.input0Link);
-                for (int i = 0; i < FxCount; i++)
-                {
-                    SetFxData(i);
-                }
+                for (int i = 0; i < FxCount; i++) SetFxData(i);
             }
             BuildMixer();
             SetupDucker();
@@ -158,20 +133,14 @@ namespace quarovo
 
         public void SaveSettings()
         {
-            if (device == null)
-            {
-                return;
-            }
+            if (device == null) return;
             try
             {
                 Preamp.SavePreset(this);
                 PreampMic.SavePreset(this);
                 XmlHelper.EnumDeviceType type = FileType();
                 XmlHelper.Save(type, PresetFile, presetData);
-                for (int i = 0; i < FxCount; i++)
-                {
-                    XmlHelper.Save(type, FxFile(i), fxData[i]);
-                }
+                for (int i = 0; i < FxCount; i++) XmlHelper.Save(type, FxFile(i), fxData[i]);
                 device.SaveSettingsToStorage(false);
             }
             catch (Exception ex)
@@ -184,15 +153,10 @@ namespace quarovo
         {
             Show();
             meterTimer.Start();
-            foreach (CompressorWnd w in compressorWnd)
-            {
-                if (w != null) w.Resume();
-            }
+            foreach (CompressorWnd w in compressorWnd) if (w != null) w.Resume();
         }
 
-        /// <summary>
-        /// exit: the program ends, the effect windows are closed; otherwise all is hidden.
-        /// </summary>
+        // exit: the program ends, the effect windows are closed; otherwise all is hidden.
         public void Suspend(bool exit)
         {
             SavePos();
@@ -204,10 +168,7 @@ namespace quarovo
                 if (exit) FxCloseChild(compressorWnd[i]);
                 else compressorWnd[i].Suspend();
             }
-            if (!exit)
-            {
-                Hide();
-            }
+            if (!exit) Hide();
         }
 
         public void OnPowerState(PowerState state)
@@ -229,19 +190,14 @@ namespace quarovo
             }
         }
 
-        /// <summary>
-        /// Closing the window hides it; the tray's Exit ends the program.
-        /// </summary>
+        // Closing the window hides it; the tray's Exit ends the program.
         private void OnClosing(object sender, CancelEventArgs e)
         {
             e.Cancel = true;
             Suspend(false);
         }
 
-        public void SavePos()
-        {
-            SavePos("Main_", this);
-        }
+        public void SavePos() { SavePos("Main_", this); }
 
         public static void SavePos(string keyPrefix, Window w)
         {
@@ -252,19 +208,14 @@ namespace quarovo
             }
         }
 
-        /// <summary>
-        /// keepOnScreen: a stored position outside the screens is not used.
-        /// </summary>
+        // keepOnScreen: a stored position outside the screens is not used.
         public static void RestorePos(string keyPrefix, Window w, bool keepOnScreen)
         {
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegPath))
             {
                 object left = key == null ? null : key.GetValue(keyPrefix + "Left");
                 object top = key == null ? null : key.GetValue(keyPrefix + "Top");
-                if (left == null || top == null)
-                {
-                    return;
-                }
+                if (left == null || top == null) return;
                 double x = Convert.ToDouble(left), y = Convert.ToDouble(top);
                 if (keepOnScreen && (x < SystemParameters.VirtualScreenLeft || x >= SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth
                     || y < SystemParameters.VirtualScreenTop || y >= SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight))
@@ -291,9 +242,7 @@ namespace quarovo
             }
         }
 
-        /// <summary>
-        /// For values polled by timers: a failed read gives the fallback, unlogged.
-        /// </summary>
+        // For values polled by timers: a failed read gives the fallback, unlogged.
         private static double Get(Func<double> read, double fallback)
         {
             try
@@ -306,54 +255,29 @@ namespace quarovo
             }
         }
 
-        private static FieldInfo Field(string name)
-        {
-            return typeof(PresetData).GetField(name);
-        }
+        private static FieldInfo Field(string name) { return typeof(PresetData).GetField(name); }
 
-        private bool Flag(string name)
-        {
-            return (bool)Field(name).GetValue(presetData);
-        }
+        private bool Flag(string name) { return (bool)Field(name).GetValue(presetData); }
 
-        private void SetFlag(string name, bool value)
-        {
-            Field(name).SetValue(presetData, value);
-        }
+        private void SetFlag(string name, bool value) { Field(name).SetValue(presetData, value); }
 
         /// <summary>
         /// The hardware output pairs the mixer routes: speaker, headphone, phone, In56 for 8x6;
         /// headphone and In56 for 6x2.
         /// </summary>
-        private int[] HwPairs()
-        {
-            return mixer is Mixer8x6 ? new int[] { 0, 1, 2, 3 } : new int[] { 1, 3 };
-        }
+        private int[] HwPairs() { return mixer is Mixer8x6 ? new int[] { 0, 1, 2, 3 } : new int[] { 1, 3 }; }
 
-        private OutSelectionHW HwSel(int idxHw)
-        {
-            return (OutSelectionHW)Field("hwSel" + idxHw).GetValue(presetData);
-        }
+        private OutSelectionHW HwSel(int idxHw) { return (OutSelectionHW)Field("hwSel" + idxHw).GetValue(presetData); }
 
-        /// <summary>
-        /// After a solo change every pair is routed again, as solo replaces its selection.
-        /// </summary>
+        // After a solo change every pair is routed again, as solo replaces its selection.
         private void RouteAll()
         {
-            if (mixer == null)
-            {
-                return;
-            }
-            foreach (int h in HwPairs())
-            {
-                mixer.RouteHw(presetData, presetData.input0Link, h, HwSel(h));
-            }
+            if (mixer == null) return;
+            foreach (int h in HwPairs()) mixer.RouteHw(presetData, presetData.input0Link, h, HwSel(h));
             mixer.UpdateAttenuation(presetData);
         }
 
-        /// <summary>
-        /// The preamp's link is the link of the first input pair in the mixer.
-        /// </summary>
+        // The preamp's link is the link of the first input pair in the mixer.
         private void SyncLink()
         {
             if (presetData.input0Link != presetData.preampLink)
@@ -386,10 +310,7 @@ namespace quarovo
             Dock(ctrl);
         }
 
-        private void Click_Leds(object sender, RoutedEventArgs e)
-        {
-            onPreampCtrlLedsButtonPressed();
-        }
+        private void Click_Leds(object sender, RoutedEventArgs e) { onPreampCtrlLedsButtonPressed(); }
 
         private PresetLedSettingsData LedData
         {
@@ -400,15 +321,9 @@ namespace quarovo
             }
         }
 
-        public void CloseDockedSettingsCtrl()
-        {
-            Dock(null);
-        }
+        public void CloseDockedSettingsCtrl() { Dock(null); }
 
-        public void CloseDockedLedSettingsCtrl()
-        {
-            Dock(null);
-        }
+        public void CloseDockedLedSettingsCtrl() { Dock(null); }
 
         /// <summary>
         /// Closes the docked panel; closePresetCtrl: the preset control too; closeFxWindows: the
@@ -417,14 +332,8 @@ namespace quarovo
         public void CloseDockedFxCtrl(bool closePresetCtrl, bool closeFxWindows)
         {
             Docked.Content = null;
-            if (closePresetCtrl)
-            {
-                DockedPreset.Content = null;
-            }
-            for (int i = 0; closeFxWindows && i < FxCount; i++)
-            {
-                if (compressorWnd[i] != null) FxCloseChild(compressorWnd[i]);
-            }
+            if (closePresetCtrl) DockedPreset.Content = null;
+            for (int i = 0; closeFxWindows && i < FxCount; i++) if (compressorWnd[i] != null) FxCloseChild(compressorWnd[i]);
         }
 
         public void OpenDockedPresetCtrl(string title, IPreset preset, bool dirty)
@@ -451,37 +360,20 @@ namespace quarovo
         /// </summary>
         public void TryClosePresetCtrl()
         {
-            if (DockedPreset.Content != null && !DockedPreset.IsMouseOver)
-            {
-                DockedPreset.Content = null;
-            }
-            foreach (CompressorWnd w in compressorWnd)
-            {
-                if (w != null) w.TryClosePresetCtrl();
-            }
+            if (DockedPreset.Content != null && !DockedPreset.IsMouseOver) DockedPreset.Content = null;
+            foreach (CompressorWnd w in compressorWnd) if (w != null) w.TryClosePresetCtrl();
         }
 
-        private void OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
-        {
-            TryClosePresetCtrl();
-        }
+        private void OnPreviewMouseDown(object sender, MouseButtonEventArgs e) { TryClosePresetCtrl(); }
         #endregion
 
         #region meters
-        private static double MeterLevel(short peak)
-        {
-            return SliderCtrl.dbToLin(20.0 * Math.Log10(Math.Abs((double)peak) / 32767.0));
-        }
+        private static double MeterLevel(short peak) { return SliderCtrl.dbToLin(20.0 * Math.Log10(Math.Abs((double)peak) / 32767.0)); }
 
-        /// <summary>
-        /// Input levels and clip lights of the preamp panel; a failed read leaves them as they are.
-        /// </summary>
+        // Input levels and clip lights of the preamp panel; a failed read leaves them as they are.
         private void OnMeterTimer(object sender, EventArgs e)
         {
-            if (device == null)
-            {
-                return;
-            }
+            if (device == null) return;
             try
             {
                 device.ReadVolumes();
@@ -507,9 +399,7 @@ namespace quarovo
             }
         }
 
-        /// <summary>
-        /// A failed read leaves pcount, which the reader counts as a stale value.
-        /// </summary>
+        // A failed read leaves pcount, which the reader counts as a stale value.
         public void GetValue(MeterData meterSpec)
         {
             try
@@ -530,30 +420,15 @@ namespace quarovo
         #endregion
 
         #region IGetDeviceInfo, IUpdate
-        public Devices GetDevices()
-        {
-            return devices;
-        }
+        public Devices GetDevices() { return devices; }
 
-        public Device GetDevice()
-        {
-            return device;
-        }
+        public Device GetDevice() { return device; }
 
-        public PresetData GetPreset()
-        {
-            return presetData;
-        }
+        public PresetData GetPreset() { return presetData; }
 
-        public bool IsDGT()
-        {
-            return device != null && device.DeviceType != EnumDeviceType.STREAM4x5;
-        }
+        public bool IsDGT() { return device != null && device.DeviceType != EnumDeviceType.STREAM4x5; }
 
-        public Updater GetUpdater()
-        {
-            return updater;
-        }
+        public Updater GetUpdater() { return updater; }
 
         public int BeginFirmwareUpdate()
         {
@@ -562,9 +437,7 @@ namespace quarovo
             return 0;
         }
 
-        /// <summary>
-        /// The device was opened again: the settings go to it again.
-        /// </summary>
+        // The device was opened again: the settings go to it again.
         public int EndFirmwareUpdate()
         {
             SetupDevice();
@@ -590,34 +463,23 @@ namespace quarovo
             Safe("SetOutAttenuation", () => device.SetOutAttenuation(type, idx, linear));
         }
 
-        /// <summary>
-        /// Stages applied one after the other give their product.
-        /// </summary>
+        // Stages applied one after the other give their product.
         public void SetOutAttenuationSafe(MeterData.ChannelType type, int idx, double[] stages)
         {
             double linear = 1.0;
-            foreach (double s in stages)
-            {
-                linear *= s;
-            }
+            foreach (double s in stages) linear *= s;
             SetOutAttenuationSafe(type, idx, linear);
         }
 
         public bool IsSolo()
         {
-            foreach (string id in inIds)
-            {
-                if (Flag("input" + id + "Solo")) return true;
-            }
+            foreach (string id in inIds) if (Flag("input" + id + "Solo")) return true;
             return presetData.monitorSolo || presetData.outputSolo;
         }
         #endregion
 
         #region ISetFx, IFxParent, IApplyPreset
-        public PresetFxData GetFxPreset(int instance)
-        {
-            return fxData[instance];
-        }
+        public PresetFxData GetFxPreset(int instance) { return fxData[instance]; }
 
         private static bool IsDirty(IPreset preset)
         {
@@ -653,19 +515,11 @@ namespace quarovo
             outspec = i + 2 < fxPins.Length ? mixer.GetMeterData(fxPins[i + 2]) : null;
         }
 
-        public double GetFxCompressorMeter(int instance)
-        {
-            return Get(() => device.GetFxDouble(instance, FxProp.CompressorMeter), 0.0);
-        }
+        public double GetFxCompressorMeter(int instance) { return Get(() => device.GetFxDouble(instance, FxProp.CompressorMeter), 0.0); }
 
-        public bool GetFxLinked()
-        {
-            return presetData.preampLink;
-        }
+        public bool GetFxLinked() { return presetData.preampLink; }
 
-        /// <summary>
-        /// The value also goes into the live effect chain, which the dirty marks compare.
-        /// </summary>
+        // The value also goes into the live effect chain, which the dirty marks compare.
         public void SetFxSafe(int instance, FxProp prop, bool value)
         {
             Safe("SetFx", () => device.SetFx(instance, prop, value));
@@ -696,9 +550,7 @@ namespace quarovo
             }
         }
 
-        /// <summary>
-        /// Sends the live effect chain of the instance to the device.
-        /// </summary>
+        // Sends the live effect chain of the instance to the device.
         public void SetFxData(int instance)
         {
             PresetFxData d = fxData[instance];
@@ -758,15 +610,10 @@ namespace quarovo
             if (ctrl != null) ctrl.Enabled(fxType, enabled);
         }
 
-        /// <summary>
-        /// Only the compressor has a window.
-        /// </summary>
+        // Only the compressor has a window.
         public void FxOpen(FxType fxType, int instance)
         {
-            if (fxType != FxType.FX_COMPRESSOR)
-            {
-                return;
-            }
+            if (fxType != FxType.FX_COMPRESSOR) return;
             if (compressorWnd[instance] == null)
             {
                 compressorWnd[instance] = new CompressorWnd(instance, this, this);
@@ -801,16 +648,11 @@ namespace quarovo
             return ret;
         }
 
-        /// <summary>
-        /// A preset picked in the preset control: its defaults go to the LEDs.
-        /// </summary>
+        // A preset picked in the preset control: its defaults go to the LEDs.
         public void ApplyLedSettings(string name)
         {
             int index = Array.FindIndex(LedSettingsCtrl.Presets, p => p.name == name);
-            if (index < 0)
-            {
-                return;
-            }
+            if (index < 0) return;
             LedData.index = index;
             LedData.name = name;
             LedSettingsCtrl ctrl = Docked.Content as LedSettingsCtrl;
@@ -820,19 +662,11 @@ namespace quarovo
         #endregion
 
         #region ISetDucker
-        public void SetDuckerSafe(int instance, DuckerProp prop, bool value)
-        {
-            Safe("SetDucker", () => device.SetDucker(instance, prop, value));
-        }
+        public void SetDuckerSafe(int instance, DuckerProp prop, bool value) { Safe("SetDucker", () => device.SetDucker(instance, prop, value)); }
 
-        public void SetDuckerSafe(int instance, DuckerProp prop, double value)
-        {
-            Safe("SetDucker", () => device.SetDucker(instance, prop, value));
-        }
+        public void SetDuckerSafe(int instance, DuckerProp prop, double value) { Safe("SetDucker", () => device.SetDucker(instance, prop, value)); }
 
-        /// <summary>
-        /// value is the depth in dB; the response file gives delay, attack and release for it.
-        /// </summary>
+        // value is the depth in dB; the response file gives delay, attack and release for it.
         public void SetDuckerResponseSafe(int instance, double value)
         {
             DuckerResponse.Tick tick = duckerResponse.GetTick(value);
@@ -841,9 +675,7 @@ namespace quarovo
             SetDuckerSafe(instance, DuckerProp.ReleaseInterval, tick.releaseMs);
         }
 
-        /// <summary>
-        /// The key level (linear) from the input meters; INPUT12 takes the louder.
-        /// </summary>
+        // The key level (linear) from the input meters; INPUT12 takes the louder.
         public double GetDuckerKey(int instance, DuckerKeyChannel ch)
         {
             double key = 0.0;
@@ -853,19 +685,11 @@ namespace quarovo
             return key;
         }
 
-        public double GetDuckerGain(int instance)
-        {
-            return Get(() => device.GetDuckerDouble(instance, DuckerProp.CurrentGain), 1.0);
-        }
+        public double GetDuckerGain(int instance) { return Get(() => device.GetDuckerDouble(instance, DuckerProp.CurrentGain), 1.0); }
 
-        public double GetDuckerDepth(int instance)
-        {
-            return Get(() => device.GetDuckerDouble(instance, DuckerProp.Depth), 1.0);
-        }
+        public double GetDuckerDepth(int instance) { return Get(() => device.GetDuckerDouble(instance, DuckerProp.Depth), 1.0); }
 
-        /// <summary>
-        /// INPUT12 spans the channels from input 1's to input 2's.
-        /// </summary>
+        // INPUT12 spans the channels from input 1's to input 2's.
         public void SetDuckerKeyChannel(int instance, DuckerKeyChannel ch)
         {
             Safe("SetDuckerKeyChannel", () =>
@@ -878,15 +702,9 @@ namespace quarovo
         #endregion
 
         #region ILinkSettings, IPreampCtrlButtonPressed
-        public void LinkMuteChanged(int idx, bool linked)
-        {
-            SetFlag("input" + inIds[idx] + "MuteLink", linked);
-        }
+        public void LinkMuteChanged(int idx, bool linked) { SetFlag("input" + inIds[idx] + "MuteLink", linked); }
 
-        public void LinkSliderChanged(int idx, bool linked)
-        {
-            SetFlag("input" + inIds[idx] + "FaderLink", linked);
-        }
+        public void LinkSliderChanged(int idx, bool linked) { SetFlag("input" + inIds[idx] + "FaderLink", linked); }
 
         public void ClipHoldChanged(double clipHold)
         {
@@ -895,21 +713,13 @@ namespace quarovo
             PreampMic.ClipHold = clipHold;
         }
 
-        public void MonitoringChanged(double monitoring)
-        {
-            presetData.monitoringLevel = monitoring;
-        }
+        public void MonitoringChanged(double monitoring) { presetData.monitoringLevel = monitoring; }
 
-        /// <summary>
-        /// The device has the new mode already; the preamp takes that mode's gains.
-        /// </summary>
+        // The device has the new mode already; the preamp takes that mode's gains.
         public void RecordingModeChanged(int mode)
         {
             presetData.deviceMode = (EnumMixerMode)mode;
-            if (IsDGT())
-            {
-                PreampMic.SetMixerMode(this);
-            }
+            if (IsDGT()) PreampMic.SetMixerMode(this);
             SyncLink();
             // The hardware selectors' names follow the mode.
             BuildMixer();
@@ -924,10 +734,7 @@ namespace quarovo
 
         public void onPreampCtrlLedsButtonPressed()
         {
-            if (device != null && device.HasLeds())
-            {
-                Dock(new LedSettingsCtrl(LedData, this, this));
-            }
+            if (device != null && device.HasLeds()) Dock(new LedSettingsCtrl(LedData, this, this));
         }
 
         private void OnSoloGain(object sender, RoutedEventArgs e)
@@ -966,9 +773,7 @@ namespace quarovo
             return strip;
         }
 
-        /// <summary>
-        /// A fader for a linear level (SliderCtrl's scale, as the mixers use it).
-        /// </summary>
+        // A fader for a linear level (SliderCtrl's scale, as the mixers use it).
         private SliderCtrl Fader(Panel strip, double linear, Action<double> changed)
         {
             SliderCtrl slider = new SliderCtrl();
@@ -980,9 +785,7 @@ namespace quarovo
             return slider;
         }
 
-        /// <summary>
-        /// A click sets the PresetData flag of that name, then calls changed.
-        /// </summary>
+        // A click sets the PresetData flag of that name, then calls changed.
         private ToggleButton Toggle(Panel strip, string text, string flag, Action changed)
         {
             ToggleButton button = new ToggleButton();
@@ -993,15 +796,9 @@ namespace quarovo
             return button;
         }
 
-        private void UpdateMatrix()
-        {
-            mixer.UpdateMatrix(presetData, presetData.input0Link);
-        }
+        private void UpdateMatrix() { mixer.UpdateMatrix(presetData, presetData.input0Link); }
 
-        private void UpdateAttenuation()
-        {
-            mixer.UpdateAttenuation(presetData);
-        }
+        private void UpdateAttenuation() { mixer.UpdateAttenuation(presetData); }
 
         /// <summary>
         /// A strip per input (its weight and mute on the monitor and the output bus, solo), the two
@@ -1012,10 +809,7 @@ namespace quarovo
             MixerPanel.Children.Clear();
             weightSliders = new SliderCtrl[inIds.Length, 2];
             muteButtons = new ToggleButton[inIds.Length, 2];
-            if (mixer == null)
-            {
-                return;
-            }
+            if (mixer == null) return;
             for (int k = 0; k < inIds.Length; k++)
             {
                 // Mixer6x2 has no phone input.
@@ -1057,9 +851,7 @@ namespace quarovo
             }
         }
 
-        /// <summary>
-        /// Strips linked by SettingsCtrl's fader links move with the one moved.
-        /// </summary>
+        // Strips linked by SettingsCtrl's fader links move with the one moved.
         private void WeightChanged(int k, int b, double weight)
         {
             presetData.weight[(OutSelection)b][k] = weight;
@@ -1099,10 +891,7 @@ namespace quarovo
             UpdateAttenuation();
         }
 
-        private static double DbToGain(double db)
-        {
-            return Math.Pow(10.0, db / 20.0);
-        }
+        private static double DbToGain(double db) { return Math.Pow(10.0, db / 20.0); }
 
         /// <summary>
         /// Ducker 0 gets the saved settings; the threshold fader shows the key level, the depth
@@ -1113,10 +902,7 @@ namespace quarovo
             DuckerThreshold.SetLevelMode(SliderCtrl.LevelMode.MODE_OFF, 0, null);
             DuckerDepth.SetLevelMode(SliderCtrl.LevelMode.MODE_OFF, 0, null);
             DuckerPanel.IsEnabled = device != null;
-            if (device == null)
-            {
-                return;
-            }
+            if (device == null) return;
             DuckerEnabled.IsChecked = presetData.duckerEnabled;
             DuckerKey.SelectedIndex = (int)presetData.duckerKeyChannel;
             DuckerThreshold.SliderValueDb = presetData.duckerThreshold;
@@ -1150,9 +936,7 @@ namespace quarovo
             SetDuckerSafe(0, DuckerProp.Threshold, DbToGain(presetData.duckerThreshold));
         }
 
-        /// <summary>
-        /// The depth brings its delay, attack and release.
-        /// </summary>
+        // The depth brings its delay, attack and release.
         private void SliderValueChanged_DuckerDepth(object sender, RoutedEventArgs e)
         {
             presetData.duckerDepth = (double)e.OriginalSource;
