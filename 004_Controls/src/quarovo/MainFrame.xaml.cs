@@ -73,10 +73,7 @@ namespace quarovo
 
         public static MainFrame GetInstance() { return instance; }
 
-        /// <summary>
-        /// The first device becomes the active one; Open has already brought its last settings
-        /// into it.
-        /// </summary>
+        // The first device becomes the active one; Open has already brought its last settings into it.
         private void SelectDevice()
         {
             SaveSettings();
@@ -261,10 +258,8 @@ namespace quarovo
 
         private void SetFlag(string name, bool value) { Field(name).SetValue(presetData, value); }
 
-        /// <summary>
-        /// The hardware output pairs the mixer routes: speaker, headphone, phone, In56 for 8x6;
-        /// headphone and In56 for 6x2.
-        /// </summary>
+        // The hardware output pairs the mixer routes: speaker, headphone, phone, In56 for 8x6;
+        // headphone and In56 for 6x2.
         private int[] HwPairs() { return mixer is Mixer8x6 ? new int[] { 0, 1, 2, 3 } : new int[] { 1, 3 }; }
 
         private OutSelectionHW HwSel(int idxHw) { return (OutSelectionHW)Field("hwSel" + idxHw).GetValue(presetData); }
@@ -325,10 +320,7 @@ namespace quarovo
 
         public void CloseDockedLedSettingsCtrl() { Dock(null); }
 
-        /// <summary>
-        /// Closes the docked panel; closePresetCtrl: the preset control too; closeFxWindows: the
-        /// effect windows too.
-        /// </summary>
+        // Closes the docked panel; closePresetCtrl: the preset control too; closeFxWindows: the effect windows too.
         public void CloseDockedFxCtrl(bool closePresetCtrl, bool closeFxWindows)
         {
             Docked.Content = null;
@@ -344,20 +336,14 @@ namespace quarovo
             DockedPreset.Content = ctrl;
         }
 
-        /// <summary>
-        /// data is the panel's copy; the preset control works on the live settings, which
-        /// SetLedsSafe keeps equal to it.
-        /// </summary>
+        // data is the panel's copy; the preset control works on the live settings, which SetLedsSafe keeps equal to it.
         public void OpenDockedLedsPresetCtrl(PresetLedSettingsData data)
         {
             LedData.Copy(data);
             OpenDockedPresetCtrl(ResourceStrings.Dict["Led_Settings"], LedData, false);
         }
 
-        /// <summary>
-        /// A press outside the docked preset control closes it, and the effect windows' preset
-        /// popups.
-        /// </summary>
+        // A press outside the docked preset control closes it, and the effect windows' preset popups.
         public void TryClosePresetCtrl()
         {
             if (DockedPreset.Content != null && !DockedPreset.IsMouseOver) DockedPreset.Content = null;
@@ -503,10 +489,8 @@ namespace quarovo
 
         private static readonly Pin[] fxPins = { Pin.inFx1In0, Pin.inFx1In1, Pin.inFx2In0, Pin.inFx2In1, Pin.inFx3In0, Pin.inFx3In1 };
 
-        /// <summary>
-        /// The meters FX1 to FX3 sit before the compressor, the equalizer and the reverb: an
-        /// effect's input is its meter, its output the next one.
-        /// </summary>
+        // The meters FX1 to FX3 sit before the compressor, the equalizer and the reverb: an
+        // effect's input is its meter, its output the next one.
         public void GetFxMeteringSource(FxType fxtype, int instance, out MeteringSource src, out MeterData inspec, out MeterData outspec)
         {
             int i = 2 * (int)fxtype + instance;
@@ -800,10 +784,8 @@ namespace quarovo
 
         private void UpdateAttenuation() { mixer.UpdateAttenuation(presetData); }
 
-        /// <summary>
-        /// A strip per input (its weight and mute on the monitor and the output bus, solo), the two
-        /// buses, a selector per hardware output pair.
-        /// </summary>
+        // A strip per input (its weight and mute on the monitor and the output bus, solo), the two
+        // buses, a selector per hardware output pair.
         private void BuildMixer()
         {
             MixerPanel.Children.Clear();
@@ -893,10 +875,7 @@ namespace quarovo
 
         private static double DbToGain(double db) { return Math.Pow(10.0, db / 20.0); }
 
-        /// <summary>
-        /// Ducker 0 gets the saved settings; the threshold fader shows the key level, the depth
-        /// fader the gain.
-        /// </summary>
+        // Ducker 0 gets the saved settings; the threshold fader shows the key level, the depth fader the gain.
         private void SetupDucker()
         {
             DuckerThreshold.SetLevelMode(SliderCtrl.LevelMode.MODE_OFF, 0, null);
