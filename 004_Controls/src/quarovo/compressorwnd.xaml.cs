@@ -653,8 +653,8 @@ namespace quarovo
 
             if (iSetFx != null)
             {
-                iSetFx.SetFxSafe(instance, PELNENIX.DGT.Interfaces.FxProp.FX_PROP_COMPRESSOR_BYPASS, enabled);
-                iSetFx.SetFxSafe(instance, PELNENIX.DGT.Interfaces.FxProp.FX_PROP_COMPRESSOR_ENABLE, !enabled);
+                iSetFx.SetFxSafe(instance, PELNENIX.DGT.Interfaces.FxProp.FX_PROP_COMPRESSOR_BYPASS, !enabled);
+                iSetFx.SetFxSafe(instance, PELNENIX.DGT.Interfaces.FxProp.FX_PROP_COMPRESSOR_ENABLE, enabled);
             }
 
             if (iFxParent != null)
