@@ -463,6 +463,11 @@ namespace Controls
             b.Mode = BindingMode.TwoWay;
             this.SetBinding(MixerModeUiValueProperty, b);
 
+            b = new Binding("InternalClock");
+            b.Source = iupdate.GetDevice();
+            b.Converter = new InternalClockConverter();
+            Clock.SetBinding(TextBlock.TextProperty, b);
+
             b = new Binding("MonitorNormal");
             b.Source = iupdate.GetDevice();
             b.Mode = BindingMode.TwoWay;
