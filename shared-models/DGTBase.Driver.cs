@@ -114,6 +114,35 @@ namespace PELNENIX.DGT.Interfaces
             return keyval;
         }
 
+        /// <summary>
+        /// The last step of every model's Open: the last stored settings go into the device, or
+        /// with deviceToStorage the device's settings go into storage.
+        /// </summary>
+        protected void SyncSettings()
+        {
+            if (deviceToStorage)
+            {
+                LoadSettingsFromDevice();
+                SaveSettingsToStorage(false);
+            }
+            else
+            {
+                LoadSettingsFromStorage(false);
+                SaveSettingsToDevice();
+            }
+        }
+
+        /// <summary>
+        /// The meter values name0 to name{count-1} of the device.
+        /// </summary>
+        protected Int16[] ReadMeters(String name, int count)
+        {
+            Int16[] values = new Int16[count];
+            for (int i = 0; i < count; i++)
+                values[i] = Convert.ToInt16(GetDeviceValue(name + i));
+            return values;
+        }
+
         internal unsafe double GetDeviceValue(String name)
         {
             double value;

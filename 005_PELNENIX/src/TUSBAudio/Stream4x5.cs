@@ -410,16 +410,7 @@ namespace PELNENIX.DGT.Interfaces
             }
             proxy = new TUSBAudio.Stream4x5Proxy(StringDict, GetKeyValues(), version < 0x185);
 
-            if (deviceToStorage)
-            {
-                LoadSettingsFromDevice();
-                SaveSettingsToStorage(false);
-            }
-            else
-            {
-                LoadSettingsFromStorage(false);
-                SaveSettingsToDevice();
-            }
+            SyncSettings();
         }
 
         public override void LoadSettingsFromDevice()
@@ -486,21 +477,14 @@ namespace PELNENIX.DGT.Interfaces
         {
             try
             {
-                InputVolumePeak = new Int16[4];
-                InputVolumeRMS = new Int16[4];
-                OutputVolumePeak = new Int16[6];
-                OutputVolumeRMS = new Int16[6];
+                InputVolumePeak = ReadMeters("inputVolumePeak", 4);
+                InputVolumeRMS = ReadMeters("inputVolumeRMS", 4);
+                OutputVolumePeak = ReadMeters("outputVolumePeak", 6);
+                OutputVolumeRMS = ReadMeters("outputVolumeRMS", 6);
                 input_overflow = new UInt32[4];
                 for (int i = 0; i < 4; i++)
                 {
-                    InputVolumePeak[i] = Convert.ToInt16(GetDeviceValue("inputVolumePeak" + i));
-                    InputVolumeRMS[i] = Convert.ToInt16(GetDeviceValue("inputVolumeRMS" + i));
                     input_overflow[i] = (UInt32)GetDeviceValue("inputOverflow" + i);
-                }
-                for (int i = 0; i < 6; i++)
-                {
-                    OutputVolumePeak[i] = Convert.ToInt16(GetDeviceValue("outputVolumePeak" + i));
-                    OutputVolumeRMS[i] = Convert.ToInt16(GetDeviceValue("outputVolumeRMS" + i));
                 }
                 InputClipping1 = input_overflow[0] != 0;
                 InputClipping2 = input_overflow[1] != 0;

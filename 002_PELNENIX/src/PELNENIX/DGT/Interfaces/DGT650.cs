@@ -174,16 +174,7 @@ namespace PELNENIX.DGT.Interfaces
             }
             proxy = new TUSBAudio.DGT650Proxy(StringDict, GetKeyValues(), UInt32.Parse(version.ToString("X")));
 
-            if (deviceToStorage)
-            {
-                LoadSettingsFromDevice();
-                SaveSettingsToStorage(false);
-            }
-            else
-            {
-                LoadSettingsFromStorage(false);
-                SaveSettingsToDevice();
-            }
+            SyncSettings();
         }
 
         public override void LoadSettingsFromDevice()
@@ -246,17 +237,10 @@ namespace PELNENIX.DGT.Interfaces
         {
             try
             {
-                InputVolumePeak  = new Int16[2];
-                InputVolumeRMS   = new Int16[2];
-                OutputVolumePeak = new Int16[2];
-                OutputVolumeRMS  = new Int16[2];
-                for (int i = 0; i < 2; i++)
-                {
-                    InputVolumePeak[i]  = Convert.ToInt16(GetDeviceValue("inputVolumePeak" + i));
-                    InputVolumeRMS[i]   = Convert.ToInt16(GetDeviceValue("inputVolumeRMS" + i));
-                    OutputVolumePeak[i] = Convert.ToInt16(GetDeviceValue("outputVolumePeak" + i));
-                    OutputVolumeRMS[i]  = Convert.ToInt16(GetDeviceValue("outputVolumeRMS" + i));
-                }
+                InputVolumePeak  = ReadMeters("inputVolumePeak", 2);
+                InputVolumeRMS   = ReadMeters("inputVolumeRMS", 2);
+                OutputVolumePeak = ReadMeters("outputVolumePeak", 2);
+                OutputVolumeRMS  = ReadMeters("outputVolumeRMS", 2);
                 input_overflow = (UInt32)GetDeviceValue("inputOverflow");
                 InputClipping1 = (input_overflow & 1) != 0;
                 InputClipping2 = (input_overflow & 2) != 0;
