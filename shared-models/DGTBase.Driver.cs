@@ -133,6 +133,24 @@ namespace PELNENIX.DGT.Interfaces
         }
 
         /// <summary>
+        /// Sample rate and buffer size restart the stream, so they are sent only when they differ
+        /// from what the device has.
+        /// </summary>
+        protected void SendStreamFormat(UInt32 sampleRate, ref UInt32 samplerateOnDev, UInt32 bufferSize, ref UInt32 buffersizeOnDev)
+        {
+            if (sampleRate != samplerateOnDev)
+            {
+                SetDeviceValue("sampleRate", sampleRate);
+                samplerateOnDev = sampleRate;
+            }
+            if (bufferSize != buffersizeOnDev)
+            {
+                SetDeviceValue("bufferSize", bufferSize);
+                buffersizeOnDev = bufferSize;
+            }
+        }
+
+        /// <summary>
         /// The meter values name0 to name{count-1} of the device.
         /// </summary>
         protected Int16[] ReadMeters(String name, int count)

@@ -455,18 +455,7 @@ namespace PELNENIX.DGT.Interfaces
             SetDeviceValue("phaseInvert1", _PhaseInvert1);
             SetDeviceValue("phaseInvert2", _PhaseInvert2);
             SetDeviceValue("internalClock", _InternalClock ? 1 : 0);
-
-            // Sample rate and buffer size restart the stream, so they are sent only when changed.
-            if (_SampleRate != samplerateOnDev)
-            {
-                SetDeviceValue("sampleRate", _SampleRate);
-                samplerateOnDev = _SampleRate;
-            }
-            if (_BufferSize != buffersizeOnDev)
-            {
-                SetDeviceValue("bufferSize", _BufferSize);
-                buffersizeOnDev = _BufferSize;
-            }
+            SendStreamFormat(_SampleRate, ref samplerateOnDev, _BufferSize, ref buffersizeOnDev);
         }
 
         /// <summary>

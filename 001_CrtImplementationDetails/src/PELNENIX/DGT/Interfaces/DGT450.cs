@@ -223,18 +223,7 @@ namespace PELNENIX.DGT.Interfaces
             SetDeviceValue("monitor", _Monitor);
             SetDeviceValue("highpass", (int)_Highpass);
             SetDeviceValue("attenuation", (int)_Attenuation);
-
-            // Sample rate and buffer size restart the stream, so they are sent only when changed.
-            if (_SampleRate != samplerateOnDev)
-            {
-                SetDeviceValue("sampleRate", _SampleRate);
-                samplerateOnDev = _SampleRate;
-            }
-            if (_BufferSize != buffersizeOnDev)
-            {
-                SetDeviceValue("bufferSize", _BufferSize);
-                buffersizeOnDev = _BufferSize;
-            }
+            SendStreamFormat(_SampleRate, ref samplerateOnDev, _BufferSize, ref buffersizeOnDev);
         }
 
         /// <summary>
