@@ -11,6 +11,7 @@ namespace PELNENIX.DGT.Interfaces
     public abstract partial class DGTBase
     {
         internal bool deviceToStorage = false;
+        private bool settingsLoaded = false;
 
         #region constructors
         public DGTBase(EnumDeviceType type, String instanceID, Dictionary<String, String> strDict, IExceptionHandler handler) : base(instanceID, strDict, handler)
@@ -56,7 +57,6 @@ namespace PELNENIX.DGT.Interfaces
             Description = GetType().Name;
             SerialNumber = serial;
             FirmwareVersion = String.Format("{0:X4}", version);
-            deviceError = false;
             this.deviceToStorage = deviceToStorage;
             Open(version, reload);
         }
@@ -116,7 +116,8 @@ namespace PELNENIX.DGT.Interfaces
 
         /// <summary>
         /// The last step of every model's Open: the last stored settings go into the device, or
-        /// with deviceToStorage the device's settings go into storage.
+        /// with deviceToStorage the device's settings go into storage. A device opened again (after
+        /// an enumeration or a firmware update) gets the settings it had.
         /// </summary>
         protected void SyncSettings()
         {
@@ -127,9 +128,11 @@ namespace PELNENIX.DGT.Interfaces
             }
             else
             {
-                LoadSettingsFromStorage(false);
+                if (!settingsLoaded)
+                    LoadSettingsFromStorage(false);
                 SaveSettingsToDevice();
             }
+            settingsLoaded = true;
         }
 
         /// <summary>

@@ -61,16 +61,7 @@ namespace System.Management
 
         public object GetPropertyValue(string propertyName)
         {
-            if (string.Equals(propertyName, "DeviceID", StringComparison.OrdinalIgnoreCase))
-                return deviceID;
-            throw new ManagementException("Not found: " + propertyName);
-        }
-    }
-
-    public class ManagementException : Exception
-    {
-        public ManagementException(string message) : base(message)
-        {
+            return propertyName == "DeviceID" ? deviceID : null;
         }
     }
 }

@@ -15,8 +15,7 @@ public static class StubDevices
         foreach (string entry in (Environment.GetEnvironmentVariable(Setting) ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
         {
             int eq = entry.LastIndexOf('=');
-            list.Add(eq < 0 ? new KeyValuePair<string, string>(entry.Trim(), "")
-                            : new KeyValuePair<string, string>(entry.Substring(0, eq).Trim(), entry.Substring(eq + 1).Trim()));
+            list.Add(new KeyValuePair<string, string>(entry.Substring(0, eq), entry.Substring(eq + 1)));
         }
         return list;
     }

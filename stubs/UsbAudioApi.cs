@@ -89,7 +89,7 @@ public unsafe struct TUsbAudioApiDll
             UsbAudioDevice d;
             if (!known.TryGetValue(entry.Key, out d))
                 known[entry.Key] = d = new UsbAudioDevice { InstanceID = entry.Key };
-            d.Firmware = entry.Value.Length == 0 ? 0 : Convert.ToUInt32(entry.Value, 16);
+            d.Firmware = Convert.ToUInt32(entry.Value, 16);
             attached.Add(d);
         }
         return StatusOk;

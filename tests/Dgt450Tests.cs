@@ -127,6 +127,23 @@ namespace quarovo.Tests
         }
 
         [Fact]
+        public void ADeviceArrivingLeavesTheOpenOneOpenActiveAndAsSet()
+        {
+            var devices = Refresh(Dgt450 + "=0541", new RecordingHandler());
+            var d = (DGT450)devices.Single();
+            d.IsActive = true;
+            short volume = (short)(d.OutputVolume == -7 ? -8 : -7);
+            d.OutputVolume = volume;
+
+            Environment.SetEnvironmentVariable("USBAUDIO_STUB_DEVICES", Dgt450 + "=0541;" + @"USB\VID_29C2&PID_0011\B4X5T09=0201");
+            devices.Refresh();
+
+            Assert.Equal(2, devices.Count);
+            Assert.True(d.IsOpened() && d.IsActive);
+            Assert.Equal(volume, d.OutputVolume);
+        }
+
+        [Fact]
         public void ADeviceThatLeavesTheSettingIsRemovedOnTheNextRefresh()
         {
             var devices = Refresh(Dgt450 + "=0541;" + Others, new RecordingHandler());

@@ -73,11 +73,12 @@ namespace quarovo.Tests
         [Fact]
         public void FirmwareBefore541HasTheSmallerMicRange()
         {
-            var devices = Refresh(Older + "=0540;" + Dgt650 + "=0541").Cast<DGT650>().ToList();
+            var devices = Refresh(Older + "=0540;" + Dgt650 + "=0541;" + Dgt650 + "X=054A").Cast<DGT650>().ToList();
             devices.ForEach(d => { d.IsActive = true; d.MixerMode = DGT650.MixerModeKind.CARDIOID; });
 
             Assert.Equal(new[] { "33", "33", "", "40" }, Limits(devices.Single(d => d.SerialNumber == "A650T02")));
             Assert.Equal(new[] { "45", "45", "", "54" }, Limits(devices.Single(d => d.SerialNumber == "A650T01")));
+            Assert.Equal(new[] { "45", "45", "", "54" }, Limits(devices.Single(d => d.SerialNumber == "A650T01X")));
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace TUSBAudio
         private uint version;
 
         /// <summary>
-        /// version is the firmware version's four hex digits read as a decimal number ("0541" is 541).
+        /// version is the firmware version as major * 100 + minor * 10 + revision ("0541", 5.4.1, is 541).
         /// </summary>
         public DGT650Proxy(Dictionary<string, string> stringDict, Dictionary<string, string> keyval, uint version)
         {

@@ -162,7 +162,7 @@ namespace PELNENIX.DGT.Interfaces
         /// <summary>
         /// Brings settings and device together: the last stored settings go into the device, or
         /// with deviceToStorage the device's settings go into storage. The proxy compares the
-        /// firmware's hex digits read as a decimal number (0x0541 gives 541).
+        /// firmware version as major * 100 + minor * 10 + revision (0x0541, 5.4.1, gives 541).
         /// </summary>
         protected override void Open(UInt32 version, [MarshalAs(UnmanagedType.U1)] bool reload)
         {
@@ -172,7 +172,7 @@ namespace PELNENIX.DGT.Interfaces
                 samplerateOnDev = 0;
                 buffersizeOnDev = 0;
             }
-            proxy = new TUSBAudio.DGT650Proxy(StringDict, GetKeyValues(), UInt32.Parse(version.ToString("X")));
+            proxy = new TUSBAudio.DGT650Proxy(StringDict, GetKeyValues(), (version >> 8) * 100 + (version >> 4 & 0xF) * 10 + (version & 0xF));
 
             SyncSettings();
         }
