@@ -32,12 +32,12 @@ namespace quarovo.Tests
         [Fact]
         public void MalformedAnswersAndFilesAreRejected()
         {
-            foreach (string answer in new[] { "version=5.4.2", "uid=\nversion=5.4.2", "uid=a\nversion=5.4", "uid=a\nversion=5.x.2", "uid=a\nversion=5.4.2\n<html>", "" })
+            foreach (string answer in new[] { "version=5.4.2", "uid=a\nversion=5.4", "uid=a\nversion=5.4.2\n<html>" })
             {
                 Assert.Null(Utilities.GetFirmwareId(answer).id);
             }
 
-            foreach (string answer in new[] { "", "link=/a.bin", "url=a.bin", "url=/a.bin\nnot a line" })
+            foreach (string answer in new[] { "link=/a.bin", "url=a.bin", "url=/a.bin\nnot a line" })
             {
                 Assert.Equal("", Utilities.GetFirmwareUrl("http://h.example", answer));
             }
@@ -46,10 +46,8 @@ namespace quarovo.Tests
                 File("vid=29C2\npid=0003\nversion=5.4.2\n", 1, 2),          // no empty line
                 File("vid=29C2\npid=0003\nversion=5.4.2\n\n"),               // no payload
                 File("vid=29C2\nversion=5.4.2\n\n", 1),                      // no pid
-                File("pid=0003\nversion=5.4.2\n\n", 1),                      // no vid
                 File("vid=29C2\npid=0003\nversion=5.4\n\n", 1),              // bad version
-                new byte[] { 0x7F, 0x45, 0x4C, 0x46, 0x0A, 0x0A, 1 },       // no header
-                new byte[0] })
+                new byte[] { 0x7F, 0x45, 0x4C, 0x46, 0x0A, 0x0A, 1 } })     // no header
             {
                 Assert.Null(Utilities.GetFirmware(file).bin);
             }

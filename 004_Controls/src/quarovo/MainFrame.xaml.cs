@@ -350,7 +350,16 @@ namespace quarovo
             foreach (CompressorWnd w in compressorWnd) if (w != null) w.TryClosePresetCtrl();
         }
 
-        private void OnPreviewMouseDown(object sender, MouseButtonEventArgs e) { TryClosePresetCtrl(); }
+        // A press outside a fader's or the effect panel's text box also commits the value typed there.
+        private void OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            TryClosePresetCtrl();
+            foreach (SliderCtrl s in faders) s.CheckKeyboardInputFocus(e);
+            DuckerThreshold.CheckKeyboardInputFocus(e);
+            DuckerDepth.CheckKeyboardInputFocus(e);
+            FxCtrl fx = Docked.Content as FxCtrl;
+            if (fx != null) fx.CheckKeyboardInputFocus(e);
+        }
         #endregion
 
         #region meters
@@ -741,6 +750,7 @@ namespace quarovo
         private static readonly string[] hwNames = { "Speaker", "Headphone", "Phone", "In 5/6" };
         private static readonly string[] busMutes = { "MuteMon", "MuteOut" };
 
+        private System.Collections.Generic.List<SliderCtrl> faders = new System.Collections.Generic.List<SliderCtrl>();
         private SliderCtrl[,] weightSliders;
         private ToggleButton[,] muteButtons;
         private bool linking;
@@ -761,6 +771,7 @@ namespace quarovo
         private SliderCtrl Fader(Panel strip, double linear, Action<double> changed)
         {
             SliderCtrl slider = new SliderCtrl();
+            faders.Add(slider);
             slider.Width = 40;
             slider.Height = 160;
             slider.SliderValueDb = SliderCtrl.linToDb(linear);
@@ -789,6 +800,7 @@ namespace quarovo
         private void BuildMixer()
         {
             MixerPanel.Children.Clear();
+            faders.Clear();
             weightSliders = new SliderCtrl[inIds.Length, 2];
             muteButtons = new ToggleButton[inIds.Length, 2];
             if (mixer == null) return;
