@@ -53,6 +53,8 @@ namespace quarovo.Tests
             Assert.Equal("5.4.1", d.GetFirmwareVersion());
             Assert.Equal(EnumDeviceType.DGT450, d.DeviceType);
             Assert.NotNull(d.LibraryVersion);
+            // The instance Devices enumerates with has its gain tables too.
+            Assert.Equal(0, new DGT450(Strings, new RecordingHandler()).InputVolume1);
         }
 
         [Fact]
@@ -97,7 +99,9 @@ namespace quarovo.Tests
             var d = Open();
             d.MixerMode = DGT450.MixerModeKind.CARDIOID_LINE;
 
-            Assert.Equal("12", d.GetSettingsProperty("inputGain2.trackmax"));
+            // The line input 1 reaches 12, the mic input 2 reaches 44, as their labels say.
+            Assert.Equal("12", d.GetSettingsProperty("inputGain1.trackmax"));
+            Assert.Equal("44", d.GetSettingsProperty("inputGain2.trackmax"));
             Assert.Equal("80 Hz", d.GetSettingsProperty("highpass.item1"));
             Assert.Equal("", d.GetSettingsProperty("mixingMode.mode1"));
             Assert.Contains(d.BufferSize.ToString(), List(d, "bufferSize"));

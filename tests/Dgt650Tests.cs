@@ -50,6 +50,7 @@ namespace quarovo.Tests
             Assert.Equal(EnumDeviceType.DGT650, d.DeviceType);
             Assert.Equal("A650T01", d.SerialNumber);
             Assert.Equal("5.4.1", d.GetFirmwareVersion());
+            Assert.Equal(0, new DGT650(Strings, new RecordingHandler()).InputVolume1);
         }
 
         [Fact]
@@ -59,6 +60,10 @@ namespace quarovo.Tests
             d.MixerMode = DGT650.MixerModeKind.XY;
             d.InputVolume1 = 30;
             Assert.Equal(new[] { "45", "45", "54", "54" }, Limits(d));
+
+            // Singer/song: input 1 is the line input, input 2 the mic.
+            d.MixerMode = DGT650.MixerModeKind.CARDIOID_LINE;
+            Assert.Equal(new[] { "17", "45", "20", "54" }, Limits(d));
 
             d.MixerModeUi = EnumMixerMode.STEREO_LINE;
             d.InputVolume1 = 6;

@@ -18,6 +18,13 @@ namespace quarovo.Tests
             string[] lines = File.ReadAllLines(file);
             Assert.EndsWith("] ERR " + message, lines[lines.Length - 2]);
             Assert.EndsWith("] INF " + message, lines[lines.Length - 1]);
+
+            // A write that fails, here on a file another holder has locked, leaves logging open to other threads.
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Throws<IOException>(() => logger.Err(message + "\n"));
+            var other = new System.Threading.Thread(() => logger.Info(message + "\n")) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(5000));
         }
     }
 }

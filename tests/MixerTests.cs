@@ -131,7 +131,13 @@ namespace quarovo.Tests
             p.input0Link = true;
             m6.RouteHw(p, true, 1, OutSelectionHW.Mute);
             Assert.Equal(0.5, r.W(CT.Inputs, 2, CT.Inputs, 0));
-            Assert.Equal(0.5, r.W(CT.Inputs, 5, CT.Inputs, 1));
+            Assert.Equal(0.5, r.W(CT.Inputs, 4, CT.Inputs, 1));
+            Assert.Equal(0.0, r.W(CT.Inputs, 5, CT.Inputs, 1));
+
+            // Linked, In12 on the phone pair takes In2's left channel on the right, as the mixes do.
+            m8.RouteHw(p, true, 2, OutSelectionHW.In12);
+            Assert.Equal(1.0, r.W(CT.Inputs, 4, CT.Inputs, 5));
+            Assert.Equal(0.0, r.W(CT.Inputs, 5, CT.Inputs, 5));
         }
 
         [Fact]

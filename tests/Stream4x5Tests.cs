@@ -45,6 +45,16 @@ namespace quarovo.Tests
         }
 
         [Fact]
+        public void AFirstRunStartsAtTheBottomOfTheGainAndVolumeRanges()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Pelnenix GmbH\quarovo\Devices\Stream4x5#B4X5T03", false);
+            var d = (Stream4x5)Refresh(@"USB\VID_29C2&PID_0011\B4X5T03=0201").Single();
+
+            Assert.Equal(d.GetSettingsProperty("inputVolume.trackmin"), d.InputVolume2.ToString());
+            Assert.Equal(0.0, d.OutputVolumeNormal56);
+        }
+
+        [Fact]
         public void PhantomPowerAndGainReachTheDeviceAndReadBack()
         {
             var d = Open();

@@ -69,7 +69,7 @@ namespace TUSBAudio
                 if (mode == DGT450.MixerModeKind.CARDIOID)
                     ret = String.Format("{0}", 44);
                 else if (mode == DGT450.MixerModeKind.CARDIOID_LINE)
-                    ret = String.Format("{0}", 44);
+                    ret = String.Format("{0}", 12);
             }
             else if (name == "inputGain2.trackmax")
             {
@@ -77,7 +77,7 @@ namespace TUSBAudio
                 if (mode == DGT450.MixerModeKind.CARDIOID)
                     ret = String.Format("{0}", 44);
                 else if (mode == DGT450.MixerModeKind.CARDIOID_LINE)
-                    ret = String.Format("{0}", 12);
+                    ret = String.Format("{0}", 44);
             }
             else if (name == "inputGain2.labelmax")
             {

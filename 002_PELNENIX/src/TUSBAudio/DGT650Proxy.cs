@@ -172,8 +172,8 @@ namespace TUSBAudio
             }
             else if (name == "inputGain2.trackmax") // Pseudo property
             {
-                // In this device-based overload input 2 uses the mic range in XY and CARDIOID, and
-                // the fixed 17 steps in the line modes.
+                // As in the integer-mode overload, input 2 uses the mic range in every mode except
+                // LINE.
                 switch (device.MixerMode)
                 {
                     case DGT650.MixerModeKind.XY:
@@ -183,7 +183,7 @@ namespace TUSBAudio
                         s = string.Format("{0}", (GetMaxVolumeInMic() / 310));
                         break;
                     case DGT650.MixerModeKind.CARDIOID_LINE:
-                        s = string.Format("{0}", (12 + 5));
+                        s = string.Format("{0}", (GetMaxVolumeInMic() / 310));
                         break;
                     case DGT650.MixerModeKind.LINE:
                         s = string.Format("{0}", (12 + 5));
@@ -192,7 +192,8 @@ namespace TUSBAudio
             }
             else if (name == "inputGain1.trackmax") // Pseudo property
             {
-                // Input 1 keeps the mic range in every mode except LINE.
+                // Input 1 keeps the mic range in XY and CARDIOID, and is a line input with the
+                // fixed 17 steps in CARDIOID_LINE and LINE.
                 switch (device.MixerMode)
                 {
                     case DGT650.MixerModeKind.XY:
@@ -202,7 +203,7 @@ namespace TUSBAudio
                         s = string.Format("{0}", (GetMaxVolumeInMic() / 310));
                         break;
                     case DGT650.MixerModeKind.CARDIOID_LINE:
-                        s = string.Format("{0}", (GetMaxVolumeInMic() / 310));
+                        s = string.Format("{0}", (12 + 5));
                         break;
                     case DGT650.MixerModeKind.LINE:
                         s = string.Format("{0}", (12 + 5));

@@ -117,6 +117,8 @@ namespace PELNENIX.DGT.Control {
 			devBroadcastDeviceInterfaceBuffer = Marshal.AllocHGlobal(bufferSize);
 			Marshal.StructureToPtr(dbi, devBroadcastDeviceInterfaceBuffer, true);
 			deviceNotification.Register(devBroadcastDeviceInterfaceBuffer);
+			// RegisterDeviceNotification copies the filter, so the buffer is freed at once.
+			Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
 
 			deviceNotification.DeviceChanged += new DeviceNotification.DeviceChangedEventHandler(deviceNotification_DeviceChanged);
 

@@ -86,6 +86,7 @@ namespace Controls
                     this.NotifyPropertyChanged("VisibilityYellow");
                     this.NotifyPropertyChanged("VisibilityPlain");
                     this.NotifyPropertyChanged("LevelValueRect");
+                    this.NotifyPropertyChanged("BackgroundBrush");
                     // Ticks depend on the style, so they are rebuilt as well.
                     this.AddTicks();
                 }
@@ -99,6 +100,7 @@ namespace Controls
                 {
                     this.enable = value;
                     this.NotifyPropertyChanged("LightBorderStroke");
+                    this.NotifyPropertyChanged("LightBorderBrush");
                     this.NotifyPropertyChanged("ThumbVisibility");
                     this.NotifyPropertyChanged("LevelValueRect");
                 }

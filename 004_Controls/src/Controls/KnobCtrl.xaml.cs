@@ -305,6 +305,7 @@ namespace Controls
 						if (knobValue > knobValueMax)
 						{
 							knobValue = knobValueMax;
+							SetValue(KnobValueProperty, knobValue);
 							RaiseEvent(new RoutedEventArgs(KnobValueChangedEvent, knobValue));
 						}
 
@@ -339,6 +340,7 @@ namespace Controls
 						if (knobValue < knobValueMin)
 						{
 							knobValue = knobValueMin;
+							SetValue(KnobValueProperty, knobValue);
 							RaiseEvent(new RoutedEventArgs(KnobValueChangedEvent, knobValue));
 						}
 
@@ -884,6 +886,7 @@ namespace Controls
 			}
 			catch
 			{
+				isTextInput = false;
 				t.Text = KnobValueStr;
 			}
 		}

@@ -617,6 +617,7 @@ namespace Controls
 			{
 				return;
 			}
+			gain = data.gain;
 			SetLeds(data, isetleds, isetducker);
 		}
 		
@@ -654,6 +655,8 @@ namespace Controls
 			red   = r;
 			green = g;
 			blue  = b;
+			white = w;
+			yellow = y;
 			SetLeds(data, isetleds, isetducker);
 		}
     }

@@ -321,11 +321,12 @@ namespace Controls
 
         public SettingsCtrl(IUpdate iupdate, ILinkSettings ilinksettings)
         {
-            // ilinksettings must be assigned before SetupDecice runs. Attaching the mode binding
-            // there can trigger OnPropertyChanged, which calls into ilinksettings.
-            Construct();
+            // Both are assigned before Construct, whose DataContext makes the bindings read the
+            // device-based getters, and before SetupDecice, where attaching the mode binding can
+            // trigger OnPropertyChanged, which calls into ilinksettings.
             this.iupdate = iupdate;
             this.ilinksettings = ilinksettings;
+            Construct();
 
             Device device = iupdate.GetDevice();
             if (device != null)

@@ -754,6 +754,10 @@ namespace Controls
                 {
                     isetducker.GetDuckerGain(instance);
                 }
+				if (this.timerLevel != null)
+				{
+					this.timerLevel.Stop();
+				}
 				this.timerLevel = new System.Windows.Threading.DispatcherTimer();
 				this.timerLevel.Tick += new EventHandler(this.OnTimedEvent_timerLevel);                
 				// TimeSpan ticks are 100 ns, so this is 50 ms.

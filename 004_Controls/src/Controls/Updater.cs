@@ -412,7 +412,7 @@ namespace Controls
                         }
                         catch
                         {
-
+                            MessageBoxEx.Show(Dict["FirmwareUpdate_Invalid"], Dict["Dialog_Error"], MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                     }
                 }
@@ -521,7 +521,10 @@ namespace Controls
             iupdate.UpdateCompleted(State.FIRMWARE, args.success);
 
             if (args.ex != null)
-                throw args.ex;
+            {
+                Logger.GetInstance().Err(string.Format("Firmware update failed: {0}\n", args.ex));
+                Logger.GetInstance().ErrorMessageBox();
+            }
             else if (args.success)
             {
                 if (args.device != null)

@@ -102,6 +102,7 @@ namespace Controls
                     this.textSize = value;
                     // Keeps the caller's size as the upper limit for CheckFontSize.
                     this.textSizeOrig = value;
+                    CheckFontSize();
                     NotifyPropertyChanged("TextSize");
                 }
             }
@@ -243,6 +244,7 @@ namespace Controls
             if (text != textBak)
             {
                 CheckFontSize();
+                NotifyPropertyChanged("Text");
                 this.RaiseEvent(new RoutedEventArgs(TwoLineLabel.TextChangedEvent, text));
             }
         }

@@ -112,6 +112,7 @@ namespace quarovo
                 if (regKey != null)
                 {
                     cultureNameToSet = (string)(regKey.GetValue(valName, ""));
+                    regKey.Close();
                 }
                 if (cultureNameToSet == "")
                 {
@@ -119,6 +120,7 @@ namespace quarovo
                     if (regKey != null)
                     {
                         cultureNameToSet = (string)(regKey.GetValue(valName, ""));
+                        regKey.Close();
                     }
                 }
 
@@ -285,8 +287,8 @@ namespace quarovo
             this.trayIcon.Icon = Icon.ExtractAssociatedIcon(Assembly.GetEntryAssembly().Location);
             this.trayIcon.ContextMenu = popupMenu;
             this.trayIcon.DoubleClick += TrayIconSettingsClick;
-            // Single and double click both open the window.
-            this.trayIcon.Click += TrayIconSettingsClick;
+            // Single and double click both open the window; a right click only opens the menu.
+            this.trayIcon.MouseClick += (sender, e) => { if (e.Button == MouseButtons.Left) TrayIconSettingsClick(sender, e); };
             this.trayIcon.Visible = true;
         }
 

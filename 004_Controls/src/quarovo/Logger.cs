@@ -216,8 +216,14 @@ namespace quarovo
 
             // The mutex also guards the size check in TryRotate.
             mtx.WaitOne();
-            File.AppendAllText(Logfile, header);
-            mtx.ReleaseMutex();
+            try
+            {
+                File.AppendAllText(Logfile, header);
+            }
+            finally
+            {
+                mtx.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -325,22 +331,24 @@ namespace quarovo
                 // Only one archive is kept; each rotation overwrites the previous one.
                 string zipfile = logger.Logfile + ".0.zip";
                 File.Delete(zipfile);
-                ZipArchive archive = new ZipArchive(new FileStream(zipfile, FileMode.Create), ZipArchiveMode.Update);
-                StreamWriter sw = new StreamWriter(archive.CreateEntry(fileName).Open());
-                StreamReader sr = new StreamReader(logger.Tmpfile);
-                int count;
-                char[] buf = new char[1024 * 64];
-                do
+                using (ZipArchive archive = new ZipArchive(new FileStream(zipfile, FileMode.Create), ZipArchiveMode.Update))
+                using (StreamWriter sw = new StreamWriter(archive.CreateEntry(fileName).Open()))
+                using (StreamReader sr = new StreamReader(logger.Tmpfile))
                 {
-                    count = sr.Read(buf, 0, buf.Length);
-                    if (count > 0)
+                    int count;
+                    char[] buf = new char[1024 * 64];
+                    do
                     {
-                        sw.Write(buf, 0, count);
-                    }
-                } while(count > 0);
-                sw.Close();
-                sr.Close();
-                archive.Dispose();
+                        count = sr.Read(buf, 0, buf.Length);
+                        if (count > 0)
+                        {
+                            sw.Write(buf, 0, count);
+                        }
+                    } while(count > 0);
+                    sw.Close();
+                    sr.Close();
+                    archive.Dispose();
+                }
             }
             catch (Exception exception)
             {

@@ -282,7 +282,7 @@ namespace quarovo
 					}
 				case OutSelectionHW.In12:
 					{
-						// With the device linked, source 2 feeds the left output and source 5 the
+						// With the device linked, source 2 feeds the left output and source 4 the
 						// right, each at full level, giving a stereo pair from both inputs.
 						if (deviceLinked)
 						{
@@ -293,7 +293,7 @@ namespace quarovo
 									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
 									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 								}
-								else if (j == 5)
+								else if (j == 4)
 								{
 									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
@@ -729,7 +729,7 @@ namespace quarovo
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
 			row = 3;
-			// Linked mode uses one weight slot for the whole pair, sources 2 and 5, so source 3 is
+			// Linked mode uses one weight slot for the whole pair, sources 2 and 4, so source 3 is
 			// silent; unlinked, source 3 is the right half of pair 0.
 			if (solo)
 			{

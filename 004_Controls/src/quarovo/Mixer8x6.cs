@@ -402,7 +402,7 @@ namespace quarovo
 					}
 				}
 				break;
-			// When linked, In1's left channel goes left and In2's right channel goes right. When
+			// When linked, In1's left channel goes left and In2's left channel goes right. When
 			// unlinked, both inputs' left channels sum on outl and both right channels sum on
 			// outr, each at 0.7071.
 			case OutSelectionHW.In12:
@@ -415,7 +415,7 @@ namespace quarovo
 							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, soloLevel);
 							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, 0);
 						}
-						else if (x == MixerIO.inIn1Right)
+						else if (x == MixerIO.inIn1Left)
 						{
 							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, 0);
 							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, soloLevel);

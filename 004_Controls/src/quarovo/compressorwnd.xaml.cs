@@ -539,7 +539,7 @@ namespace quarovo
             {
                 if (meteringIn != null)
                 {
-                    double db = 0;
+                    double db = minThreshold;
                     if (!globalEnabled)
                     {
                         value = 0;
@@ -1180,11 +1180,11 @@ namespace quarovo
                 double height;
                 if (levelGr < 0)
                 {
-                    height = barHeight;
+                    height = 0.0;
                 }
                 else if (levelGr > 1)
                 {
-                    height = 0.0;
+                    height = barHeight;
                 }
                 else
                 {

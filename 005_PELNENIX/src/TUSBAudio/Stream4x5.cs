@@ -291,8 +291,8 @@ namespace PELNENIX.DGT.Interfaces
             // are handled together at the end rather than one by one.
             BeginUpdate();
 
-            this.InputVolume1 = Convert.ToInt16(regPath.GetValue("InputVolume1", 0xF9));
-            this.InputVolume2 = Convert.ToInt16(regPath.GetValue("InputVolume2", 0xF9));
+            this.InputVolume1 = Convert.ToInt16(regPath.GetValue("InputVolume1", -7));
+            this.InputVolume2 = Convert.ToInt16(regPath.GetValue("InputVolume2", -7));
             this.InputVolume34 = Convert.ToInt16(regPath.GetValue("InputVolume34", 3));
             // Only values up to 3 are accepted for channels 3/4. A larger stored value is reduced
             // to 3, while smaller or negative values pass unchanged.
@@ -304,9 +304,9 @@ namespace PELNENIX.DGT.Interfaces
             NotifyPropertyChanged("InputVolume2");
             NotifyPropertyChanged("InputVolume34");
 
-            this.OutputVolume12 = Convert.ToInt16(regPath.GetValue("OutputVolume12", 0xc4));
-            this.OutputVolume34 = Convert.ToInt16(regPath.GetValue("OutputVolume34", 0xc4));
-            this.OutputVolume56 = Convert.ToInt16(regPath.GetValue("OutputVolume56", 0xc4));
+            this.OutputVolume12 = Convert.ToInt16(regPath.GetValue("OutputVolume12", -60));
+            this.OutputVolume34 = Convert.ToInt16(regPath.GetValue("OutputVolume34", -60));
+            this.OutputVolume56 = Convert.ToInt16(regPath.GetValue("OutputVolume56", -60));
 
             this.PhantomPower1 = Convert.ToBoolean(regPath.GetValue("PhantomPower1", 0));
             this.PhantomPower2 = Convert.ToBoolean(regPath.GetValue("PhantomPower2", 0));

@@ -81,12 +81,14 @@ namespace PELNENIX.DGT.Interfaces
 
        
         /// <summary>
-        /// This constructor leaves InputVolumes1 and InputVolumes2 null, so the gain properties and
-        /// storage methods throw until they are assigned.
+        /// The per-mode gain tables are filled here too, so the gain properties and storage
+        /// methods work on this instance as well.
         /// </summary>
         public DGT450(Dictionary<String, String> strDict, IExceptionHandler handler) : base(EnumDeviceType.DGT400,strDict,handler)
         {
             _val = 0.0;
+            InputVolumes1 = new Dictionary<MixerModeKind, Int16> { { MixerModeKind.CARDIOID, 0 }, { MixerModeKind.CARDIOID_LINE, 0 } };
+            InputVolumes2 = new Dictionary<MixerModeKind, Int16> { { MixerModeKind.CARDIOID, 0 }, { MixerModeKind.CARDIOID_LINE, 0 } };
         }
         #endregion constructors
 

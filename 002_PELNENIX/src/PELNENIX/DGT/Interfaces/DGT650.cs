@@ -77,11 +77,19 @@ namespace PELNENIX.DGT.Interfaces
         }
 
         /// <summary>
-        /// For enumeration only: InputVolumes1 and InputVolumes2 stay null.
+        /// For enumeration; the per-mode gain tables are filled as in the other constructor.
         /// </summary>
         public DGT650(Dictionary<String, String> strDict, IExceptionHandler handler) : base(EnumDeviceType.DGT650, strDict, handler)
         {
             _val = 0.0;
+
+            InputVolumes1 = new Dictionary<MixerModeKind, Int16>();
+            InputVolumes2 = new Dictionary<MixerModeKind, Int16>();
+            foreach (MixerModeKind mode in Enum.GetValues(typeof(MixerModeKind)))
+            {
+                InputVolumes1[mode] = 0;
+                InputVolumes2[mode] = 0;
+            }
         }
         #endregion constructors
 
