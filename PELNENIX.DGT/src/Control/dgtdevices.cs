@@ -65,7 +65,7 @@ namespace PELNENIX.DGT.Control {
 		public DeviceNotification() {
 			deviceNotificationWindow = new DeviceNotificationWindow(this);
 			// The handle must exist before Register, which passes it as the recipient.
-			deviceNotificationWindow. CreateHandle(new CreateParams() { Caption = "" });
+			deviceNotificationWindow.CreateHandle(new CreateParams() { Caption = "" });
 		}
 		
 		/// <summary>
@@ -113,8 +113,7 @@ namespace PELNENIX.DGT.Control {
 			dbi.dbcc_reserved = 0;
 			// The class GUID limits which device interface notifications arrive.
 			dbi.dbcc_classguid = new Guid("{A5DCBF10-6530-11D2-901F-00C04FB951ED}").ToByteArray();
-			IntPtr devBroadcastDeviceInterfaceBuffer = IntPtr.Zero;
-			devBroadcastDeviceInterfaceBuffer = Marshal.AllocHGlobal(bufferSize);
+			IntPtr devBroadcastDeviceInterfaceBuffer = Marshal.AllocHGlobal(bufferSize);
 			Marshal.StructureToPtr(dbi, devBroadcastDeviceInterfaceBuffer, true);
 			deviceNotification.Register(devBroadcastDeviceInterfaceBuffer);
 			// RegisterDeviceNotification copies the filter, so the buffer is freed at once.
@@ -190,16 +189,15 @@ namespace PELNENIX.DGT.Control {
 		/// </summary>
 		public void Refresh(bool deviceToStorage = false) {
 			refreshErrorCount = 0;
-			List<Device> tmpA = new List<Device>();
-			List<Device> tmpC = new List<Device>();
+			List<Device> added = new List<Device>();
+			List<Device> confirmed = new List<Device>();
 			
 			List<string> usbDevices  = new List<string>();
 
 // USB devices
 			ManagementObjectSearcher mos = new ManagementObjectSearcher("Select deviceID From Win32_PnPEntity");
 			ManagementObjectCollection moc = mos.Get();
-			foreach (var o in moc) {
-				var mo = (ManagementObject)o;
+			foreach (ManagementObject mo in moc) {
 				string deviceID = (string)mo.GetPropertyValue("DeviceID");
 				if (deviceID.StartsWith(@"USB\")) {
 					usbDevices.Add(deviceID);
@@ -209,10 +207,9 @@ namespace PELNENIX.DGT.Control {
 			foreach (var usbID in usbDevices) {
 				// Matching is by exact instance ID, so the same model on another port counts as a
 				// new device.
-				bool known = ContainsInstanceID(usbID);
-				if (known) {
+				if (ContainsInstanceID(usbID)) {
 // (1) Already known devices (audio is opened)
-					tmpC.Add(GetDevice(usbID));
+					confirmed.Add(GetDevice(usbID));
 				} else {
 // (2) Startup/Reload process
 					uint vid = GetVendorID(usbID);
@@ -235,17 +232,16 @@ namespace PELNENIX.DGT.Control {
 								// Added only after Open and CheckLibraryVersion succeed. A failure
 								// leaves the device out, so the next Refresh tries it again.
 								this.Add(d);
-								tmpA.Add(d);
+								added.Add(d);
 							} catch (Exception ex) {
 								if (ExceptionHandler != null) {
 									ExceptionHandler.Log("Refresh(): " + ex.ToString() + "\n");
 
-									if (ex is System.TypeLoadException) {
-										var tled = (System.TypeLoadException)ex;
-										ExceptionHandler.Log("Msg: " + tled.Message + "\n");
-										ExceptionHandler.Log("Link: " + tled.HelpLink + "\n");
-										ExceptionHandler.Log("Source： " + tled.Source + "\n");
-										ExceptionHandler.Log("Trace: " + tled.StackTrace + "\n");
+									if (ex is System.TypeLoadException typeLoadException) {
+										ExceptionHandler.Log("Msg: " + typeLoadException.Message + "\n");
+										ExceptionHandler.Log("Link: " + typeLoadException.HelpLink + "\n");
+										ExceptionHandler.Log("Source： " + typeLoadException.Source + "\n");
+										ExceptionHandler.Log("Trace: " + typeLoadException.StackTrace + "\n");
 									}
 								}
 								refreshErrorCount++;
@@ -258,18 +254,18 @@ namespace PELNENIX.DGT.Control {
 			moc.Dispose();
 
 			// Devices neither added nor confirmed in this pass have been unplugged.
-			List<Device> tmpD = new List<Device>();
+			List<Device> removed = new List<Device>();
 			foreach (Device d in this) {
-				if (!tmpA.Contains(d) && !tmpC.Contains(d)) {
-					tmpD.Add(d);
+				if (!added.Contains(d) && !confirmed.Contains(d)) {
+					removed.Add(d);
 				}
 			}
 			// Enumerate runs once however many devices were removed, and before their Cleanup.
-			if (tmpD.Count != 0) {
+			if (removed.Count != 0) {
 //Windows Audio
 				Enumerate(deviceToStorage);
 			}
-			foreach (Device d in tmpD) {
+			foreach (Device d in removed) {
 				d.Cleanup();
 				this.Remove(d);
 			}
@@ -307,17 +303,17 @@ namespace PELNENIX.DGT.Control {
 		/// IsActive. A device whose Open throws stays closed and in update mode.
 		/// </summary>
 		private void Enumerate(bool deviceToStorage) {
-			List<Device> EnumAll = new List<Device>();
-			Device EnumSelected = null;
+			List<Device> closedDevices = new List<Device>();
+			Device activeDevice = null;
 
 			foreach (Device d in this) {
 				if (d.IsOpened()) {
 					if (d.IsActive) {
-						EnumSelected = d;
+						activeDevice = d;
 					}
 					d.BeginUpdate();
 					d.Close();
-					EnumAll.Add(d);
+					closedDevices.Add(d);
 				}
 			}
 
@@ -331,12 +327,12 @@ namespace PELNENIX.DGT.Control {
 				}
 			}
 
-			foreach (Device d in EnumAll) {
+			foreach (Device d in closedDevices) {
 				try {
 					d.Open(Reload, deviceToStorage);
 					d.EndUpdate();
 
-					if (d == EnumSelected) {
+					if (d == activeDevice) {
 						d.IsActive = true;
 					}
 				}

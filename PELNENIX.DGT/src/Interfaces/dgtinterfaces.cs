@@ -577,7 +577,7 @@ namespace PELNENIX.DGT.Interfaces {
 				string s = string.Format(Linked, idx);
 				int value = Convert.ToInt32(key.GetValue(s, -1));
 				if (value >= 0) {
-					settings.isLinkedDict[idx] = value > 0 ? true : false;
+					settings.isLinkedDict[idx] = value > 0;
 				}
 			}
 
@@ -625,17 +625,17 @@ namespace PELNENIX.DGT.Interfaces {
 		/// </summary>
 		public bool IsFirmwareNewer(uint major, uint minor, uint revision) {
 			if (FirmwareVersion.Length == 4) {
-				uint v0 = UInt32.Parse(FirmwareVersion.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
-				uint v1 = UInt32.Parse(FirmwareVersion.Substring(2, 1), System.Globalization.NumberStyles.HexNumber);
-				uint v2 = UInt32.Parse(FirmwareVersion.Substring(3, 1), System.Globalization.NumberStyles.HexNumber);
+				uint deviceMajor = UInt32.Parse(FirmwareVersion.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+				uint deviceMinor = UInt32.Parse(FirmwareVersion.Substring(2, 1), System.Globalization.NumberStyles.HexNumber);
+				uint deviceRevision = UInt32.Parse(FirmwareVersion.Substring(3, 1), System.Globalization.NumberStyles.HexNumber);
 
-				if (major > v0)
+				if (major > deviceMajor)
 					return true;
-				if (major == v0) {
-					if (minor > v1)
+				if (major == deviceMajor) {
+					if (minor > deviceMinor)
 						return true;
-					if (minor == v1) {
-						if (revision > v2)
+					if (minor == deviceMinor) {
+						if (revision > deviceRevision)
 							return true;
 					}
 				}
