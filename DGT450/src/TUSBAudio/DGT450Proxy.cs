@@ -34,9 +34,9 @@ namespace TUSBAudio
         {
             string   value = null;
             String   ret = "";
-            String   temp;
-            String   stemp = null;
-            int      itemp;
+            String   prefix;
+            String   bufferSizeMode;
+            int      index;
 
             
             if (name == "mixingMode.mode0")
@@ -83,9 +83,9 @@ namespace TUSBAudio
             {
                 DGT450.MixerModeKind mode = device.MixerMode;
                 if (mode == DGT450.MixerModeKind.CARDIOID)
-                    ret = String.Format("{0}", Math.Round((double)(44)));
+                    ret = String.Format("{0}", 44);
                 else if (mode == DGT450.MixerModeKind.CARDIOID_LINE)
-                    ret = String.Format("{0}", Math.Round((double)(44)));
+                    ret = String.Format("{0}", 44);
             }
             else if (name == "inputGain1.labelmax")
             {
@@ -93,7 +93,7 @@ namespace TUSBAudio
                 if (mode == DGT450.MixerModeKind.CARDIOID)
                     ret = "";
                 else if (mode == DGT450.MixerModeKind.CARDIOID_LINE)
-                    ret =String.Format("{0}", Math.Round((double)(6))*2);
+                    ret = String.Format("{0}", 6 * 2);
             }
             else if (name == "inputGain2.enabled")
             {
@@ -191,12 +191,11 @@ namespace TUSBAudio
                 ret = "0";
             else if ( (name.IndexOf("bufferSize.visible") == 0) )
             {
-                temp = "bufferSize.visible";
-                stemp = null;
-                itemp = int.Parse(name.Substring(temp.Length));
+                prefix = "bufferSize.visible";
+                index = int.Parse(name.Substring(prefix.Length));
                 ret = "0";
                 // Visible exactly when keyval has a matching bufferSize.modeN entry.
-                if (keyval.TryGetValue(String.Format("bufferSize.mode{0}",itemp), out stemp) == true)
+                if (keyval.TryGetValue(String.Format("bufferSize.mode{0}",index), out bufferSizeMode) == true)
                     ret = "1";
             }
             else if (name == "mixingMode.ktvlink0")
@@ -205,11 +204,8 @@ namespace TUSBAudio
                 ret = "0";
             else
             {
-                {
-                    value = null;
-                    if (keyval.TryGetValue(name, out value) == true)
-                        ret = value;
-                }
+                if (keyval.TryGetValue(name, out value) == true)
+                    ret = value;
             }
             return ret;
         }
