@@ -80,31 +80,30 @@ namespace CrtImplementationDetails
         // Methods
         public override string ToString()
         {
-            string text1;
-            string text2;
+            string nestedText;
+            string innerText;
             // Missing inner or nested exceptions print as empty text instead of throwing.
             if (this.InnerException != null)
             {
-                text2 = this.InnerException.ToString();
+                innerText = this.InnerException.ToString();
             }
             else
             {
-                text2 = string.Empty;
+                innerText = string.Empty;
             }
             if (this.NestedException != null)
             {
-                text1 = this.NestedException.ToString();
+                nestedText = this.NestedException.ToString();
             }
             else
             {
-                text1 = string.Empty;
+                nestedText = string.Empty;
             }
-            object[] objArray1 = new object[4];
-            objArray1[0] = this.GetType();
-            objArray1[1] = (this.Message == null) ? string.Empty : this.Message;
-            objArray1[2] = (text2 == null) ? string.Empty : text2;
-            objArray1[3] = (text1 == null) ? string.Empty : text1;
-            return string.Format(formatString, objArray1);
+            return string.Format(formatString,
+                this.GetType(),
+                (this.Message == null) ? string.Empty : this.Message,
+                (innerText == null) ? string.Empty : innerText,
+                (nestedText == null) ? string.Empty : nestedText);
         }
 
         /// <summary>

@@ -129,7 +129,7 @@ namespace PELNENIX.DGT.Interfaces
         {
             if (0 != status)
             {
-                throw new DeviceInterfaceException(errorMessage, GetStatusCodeString(api, (UInt32)status));
+                throw new DeviceInterfaceException(errorMessage, GetStatusCodeString(api, status));
             }
         }
 
@@ -142,7 +142,7 @@ namespace PELNENIX.DGT.Interfaces
             if (0 != status)
             {
                 deviceError = true;
-                throw new DeviceInterfaceException(errorMessage, GetStatusCodeString(api, (UInt32)status));
+                throw new DeviceInterfaceException(errorMessage, GetStatusCodeString(api, status));
             }
         }
         #endregion
