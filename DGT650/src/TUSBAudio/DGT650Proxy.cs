@@ -477,12 +477,12 @@ namespace TUSBAudio
                                                                 var suffix = name.Substring(prefix.Length);
                                                                 var i = Int32.Parse(suffix);
 
-                                                                string v = null;
+                                                                string bufferSizeMode = null;
                                                                 s = "0";
                                                                 // A buffer size entry is visible only when keyval
                                                                 // holds a matching bufferSize.mode entry. The value
                                                                 // itself is not used here.
-                                                                if (keyval.TryGetValue(string.Format("bufferSize.mode{0}", i), out v))
+                                                                if (keyval.TryGetValue(string.Format("bufferSize.mode{0}", i), out bufferSizeMode))
                                                                 {
                                                                     s = "1";
                                                                 }

@@ -65,7 +65,7 @@ namespace PELNENIX.DGT.Interfaces
         /// </summary>
         public DGT650(String instanceID, Dictionary<String, String> strDict, IExceptionHandler handler) : base(EnumDeviceType.DGT650, instanceID, strDict, handler)
         {
-            _val = 0.0;
+            _OutputVolumeNormal = 0.0;
 
             InputVolumes1 = new Dictionary<MixerModeKind, Int16>();
             InputVolumes2 = new Dictionary<MixerModeKind, Int16>();
@@ -81,7 +81,7 @@ namespace PELNENIX.DGT.Interfaces
         /// </summary>
         public DGT650(Dictionary<String, String> strDict, IExceptionHandler handler) : base(EnumDeviceType.DGT650, strDict, handler)
         {
-            _val = 0.0;
+            _OutputVolumeNormal = 0.0;
 
             InputVolumes1 = new Dictionary<MixerModeKind, Int16>();
             InputVolumes2 = new Dictionary<MixerModeKind, Int16>();
@@ -348,20 +348,17 @@ namespace PELNENIX.DGT.Interfaces
         {
             get
             {
-                // convert to internal value
-                short ival = _OutputVolume;
-
                 // check if the value had been changed from the outside
-                short v = (short)(((_val)*15360.0 - 15360.0 - 128.0) * (1.0 / 256.0)); // to internal value
-                if (v != ival)
+                short v = (short)((_OutputVolumeNormal * 15360.0 - 15360.0 - 128.0) * (1.0 / 256.0)); // to internal value
+                if (v != _OutputVolume)
                 {
-                    _val = (double)(((double)ival * 256.0 + (double)(15360.0)) / 15360.0); // to outside
+                    _OutputVolumeNormal = (_OutputVolume * 256.0 + 15360.0) / 15360.0; // to outside
                 }
-                return _val;
+                return _OutputVolumeNormal;
             }
             set
             {
-                _val = value;
+                _OutputVolumeNormal = value;
                 // convert to internal value
                 short v = (short)(((value * 15360.0 - 15360.0 - 128.0) * (1.0 / 256.0)));
                 if (v != _OutputVolume)
@@ -376,12 +373,12 @@ namespace PELNENIX.DGT.Interfaces
         {
             get
             {
-                return (double)((_Monitor * 1280 - 0)/25600.0);
+                return _Monitor * 1280 / 25600.0;
             }
             set
             {
                 // convert to dB
-                short v = (short)((value * 25600.0 + 0 + 640) / 1280);
+                short v = (short)((value * 25600.0 + 640) / 1280);
                 if (v != _Monitor)
                 {
                     _Monitor = v;
@@ -408,7 +405,7 @@ namespace PELNENIX.DGT.Interfaces
         {
             get {
             return MixerMode == MixerModeKind.CARDIOID ? "" :
-                string.Format("{0}: {1} dB", proxy.GetSettingsProperty("inputGain1.text",this), Math.Round(InputVolume1 * 256 * (1.0 / 256)*0.5) * 2.0); }
+                string.Format("{0}: {1} dB", proxy.GetSettingsProperty("inputGain1.text",this), Math.Round(InputVolume1 * 0.5) * 2.0); }
         }
 
 
@@ -427,7 +424,7 @@ namespace PELNENIX.DGT.Interfaces
         }
         public String InputVolume2DB
         {
-            get { return string.Format("{0}: {1} dB", proxy.GetSettingsProperty("inputGain2.text",this), Math.Round(InputVolume2 * 256 * (1.0 / 256)*0.5)*2.0 ); }
+            get { return string.Format("{0}: {1} dB", proxy.GetSettingsProperty("inputGain2.text",this), Math.Round(InputVolume2 * 0.5) * 2.0 ); }
         }
 
         public Int16 OutputVolume
@@ -539,13 +536,13 @@ namespace PELNENIX.DGT.Interfaces
 
 
 
-        #region members FX values
+        #region backing fields
 
         public MixerModeKind           _MixerMode;
 
 
 
-        public double                  _val;
+        public double                  _OutputVolumeNormal;
 
         public System.Collections.Generic.Dictionary<MixerModeKind,Int16> InputVolumes1;
         public System.Collections.Generic.Dictionary<MixerModeKind,Int16> InputVolumes2;

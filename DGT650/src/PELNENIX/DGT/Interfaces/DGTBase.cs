@@ -27,7 +27,7 @@ namespace PELNENIX.DGT.Interfaces
         public override bool IsOpened()
         {
             // A zero handle means not opened. Any nonzero handle counts as open.
-            return (int)this.handle != 0;
+            return this.handle != 0;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
