@@ -32,9 +32,8 @@ namespace TUSBAudio
         public string GetSettingsProperty(string name, PELNENIX.DGT.Interfaces.Stream4x5 device) {
             string retVal;
             string val;
-            int id;
+            int index;
             retVal = "";
-            val = null;
             // The names are matched as exact, case-sensitive strings, so renaming a key on the UI
             // side silently falls to the default branch.
             if(name == "mixingMode.mode0") {
@@ -56,7 +55,7 @@ namespace TUSBAudio
                 retVal = String.Format( "{0}", 48);
             }
             else if(name == "inputGain2.labelmax") {
-                retVal = String.Format( "{0}", Math.Round(48.0));
+                retVal = String.Format( "{0}", 48);
             }
             else if(name == "inputGain1.labelmax") {
                 retVal = "";
@@ -151,11 +150,10 @@ namespace TUSBAudio
                 retVal = "0";
             }
             else if(name.IndexOf("bufferSize.visible") == 0) {
-                var key = "bufferSize.visible";
-                val = null;
-                id = Int32.Parse(name.Substring(key.Length)); 
+                var prefix = "bufferSize.visible";
+                index = Int32.Parse(name.Substring(prefix.Length));
                 retVal = "0";
-                if(keyval.TryGetValue( String.Format( "bufferSize.mode{0}", id), out val)) {
+                if(keyval.TryGetValue( String.Format( "bufferSize.mode{0}", index), out val)) {
                     retVal = "1";
                 }
             }
@@ -166,7 +164,6 @@ namespace TUSBAudio
                 retVal = (isPre185 ? "1" : "0");
             }
             else { // default
-                val = null;
                 if(keyval.TryGetValue( name, out val)) {
                     retVal = val;
                 }

@@ -204,7 +204,7 @@ namespace PELNENIX.DGT.Interfaces
             {
                 // The flag is set before throwing, so the device stays marked as failed even if
                 // the caller catches the exception.
-                this.deviceError = true; // so we don't steam 
+                this.deviceError = true; // so we don't stream
                 throw new DeviceInterfaceException(errorMessage, GetStatusCodeString(api, status));
             }
         }

@@ -19,9 +19,9 @@ namespace PELNENIX.DGT.Interfaces
         /// This is the private 'backing store' for the volume setting of the first and second channel. In the very old firmware versions, the values are 8bit normalized integers
         /// Use me for fast access without the necessity to get the normalized value every time
         /// </summary>
-        public double _val12;
-        public double _val34;
-        public double _val56;
+        public double _OutputVolumeNormal12;
+        public double _OutputVolumeNormal34;
+        public double _OutputVolumeNormal56;
 
         public Int16 _InputVolume1;
         public Int16 _InputVolume2;
@@ -82,9 +82,9 @@ namespace PELNENIX.DGT.Interfaces
         // Constructors
         public Stream4x5(string instanceID, Dictionary<string, string> strDict, IExceptionHandler handler) : base(EnumDeviceType.Stream4x5, instanceID, strDict, handler)
         {
-            this._val12 = 0;
-            this._val34 = 0;
-            this._val56 = 0;
+            this._OutputVolumeNormal12 = 0;
+            this._OutputVolumeNormal34 = 0;
+            this._OutputVolumeNormal56 = 0;
 			
         }
 
@@ -92,9 +92,9 @@ namespace PELNENIX.DGT.Interfaces
 
         public Stream4x5(Dictionary<string, string> strDict, IExceptionHandler handler) : base(EnumDeviceType.Stream4x5, strDict, handler)
         {
-            this._val12 = 0;
-            this._val34 = 0;
-            this._val56 = 0;
+            this._OutputVolumeNormal12 = 0;
+            this._OutputVolumeNormal34 = 0;
+            this._OutputVolumeNormal56 = 0;
 			
         }
 
@@ -105,23 +105,23 @@ namespace PELNENIX.DGT.Interfaces
         /// <param name="store">true/false; true→ load from PELNENIX/DGT/Store, false→ load from PELNENIX/DGT/LastValues</param>
         public override void LoadSettingsFromStorage([MarshalAs(UnmanagedType.U1)] bool store)
         {
-            RegistryKey regPath;
+            RegistryKey key;
             if (store)
             {
-                regPath = SettingsStorageStore;
+                key = SettingsStorageStore;
             }
             else
             {
-                regPath = SettingsStorageLast;
+                key = SettingsStorageLast;
             }
 
             // BeginUpdate and EndUpdate bracket the whole batch of property sets, so the changes
             // are handled together at the end rather than one by one.
             BeginUpdate();
 
-            this.InputVolume1 = Convert.ToInt16(regPath.GetValue("InputVolume1", -7));
-            this.InputVolume2 = Convert.ToInt16(regPath.GetValue("InputVolume2", -7));
-            this.InputVolume34 = Convert.ToInt16(regPath.GetValue("InputVolume34", 3));
+            this.InputVolume1 = Convert.ToInt16(key.GetValue("InputVolume1", -7));
+            this.InputVolume2 = Convert.ToInt16(key.GetValue("InputVolume2", -7));
+            this.InputVolume34 = Convert.ToInt16(key.GetValue("InputVolume34", 3));
             // Only values up to 3 are accepted for channels 3/4. A larger stored value is reduced
             // to 3, while smaller or negative values pass unchanged.
             if (this.InputVolume34 > 3)
@@ -132,21 +132,21 @@ namespace PELNENIX.DGT.Interfaces
             NotifyPropertyChanged("InputVolume2");
             NotifyPropertyChanged("InputVolume34");
 
-            this.OutputVolume12 = Convert.ToInt16(regPath.GetValue("OutputVolume12", -60));
-            this.OutputVolume34 = Convert.ToInt16(regPath.GetValue("OutputVolume34", -60));
-            this.OutputVolume56 = Convert.ToInt16(regPath.GetValue("OutputVolume56", -60));
+            this.OutputVolume12 = Convert.ToInt16(key.GetValue("OutputVolume12", -60));
+            this.OutputVolume34 = Convert.ToInt16(key.GetValue("OutputVolume34", -60));
+            this.OutputVolume56 = Convert.ToInt16(key.GetValue("OutputVolume56", -60));
 
-            this.PhantomPower1 = Convert.ToBoolean(regPath.GetValue("PhantomPower1", 0));
-            this.PhantomPower2 = Convert.ToBoolean(regPath.GetValue("PhantomPower2", 0));
+            this.PhantomPower1 = Convert.ToBoolean(key.GetValue("PhantomPower1", 0));
+            this.PhantomPower2 = Convert.ToBoolean(key.GetValue("PhantomPower2", 0));
             // These direct casts throw InvalidCastException if a value is stored with a type other
             // than DWORD. The volume and phantom entries above go through Convert instead.
-            this.Highpass1 = (int)regPath.GetValue("Highpass1", 0);
-            this.Highpass2 = (int)regPath.GetValue("Highpass2", 0);
-            this.PhaseInvert1 = (int)regPath.GetValue("PhaseInvert1", 0);
-            this.PhaseInvert2 = (int)regPath.GetValue("PhaseInvert2", 0);
+            this.Highpass1 = (int)key.GetValue("Highpass1", 0);
+            this.Highpass2 = (int)key.GetValue("Highpass2", 0);
+            this.PhaseInvert1 = (int)key.GetValue("PhaseInvert1", 0);
+            this.PhaseInvert2 = (int)key.GetValue("PhaseInvert2", 0);
             
 			// sample rate
-            this.SampleRate = Convert.ToUInt32(regPath.GetValue("SampleRate", 44100));
+            this.SampleRate = Convert.ToUInt32(key.GetValue("SampleRate", 44100));
             // A stored 0 is treated as unset and replaced by 44100.
             if (this.SampleRate == 0) this.SampleRate = 44100;
 
@@ -172,37 +172,35 @@ namespace PELNENIX.DGT.Interfaces
         /// <param name="store">true/false; true → save in PELNENIX/DGT/Store, false → in PELNENIX/DGT/LastValues</param>
         public override void SaveSettingsToStorage([MarshalAs(UnmanagedType.U1)] bool store)
         {
-            RegistryKey regPath;
+            RegistryKey key;
             if (store)
             {
-                regPath = SettingsStorageStore;
+                key = SettingsStorageStore;
             }
             else
             {
-                regPath = SettingsStorageLast;
+                key = SettingsStorageLast;
             }
 
-            regPath.SetValue("InputVolume1", InputVolume1, RegistryValueKind.DWord);
-            regPath.SetValue("InputVolume2", InputVolume2, RegistryValueKind.DWord);
-            regPath.SetValue("InputVolume34", InputVolume34, RegistryValueKind.DWord);
+            key.SetValue("InputVolume1", InputVolume1, RegistryValueKind.DWord);
+            key.SetValue("InputVolume2", InputVolume2, RegistryValueKind.DWord);
+            key.SetValue("InputVolume34", InputVolume34, RegistryValueKind.DWord);
 
-            regPath.SetValue("OutputVolume12", OutputVolume12, RegistryValueKind.DWord);
-            regPath.SetValue("OutputVolume34", OutputVolume34, RegistryValueKind.DWord);
-            regPath.SetValue("OutputVolume56", OutputVolume56, RegistryValueKind.DWord);
+            key.SetValue("OutputVolume12", OutputVolume12, RegistryValueKind.DWord);
+            key.SetValue("OutputVolume34", OutputVolume34, RegistryValueKind.DWord);
+            key.SetValue("OutputVolume56", OutputVolume56, RegistryValueKind.DWord);
 
             // Booleans are written as DWORD 0 or 1, which is what Convert.ToBoolean expects when
             // loading.
-            var pp1 = (!PhantomPower1) ? 0 : 1;
-            var pp2 = (!PhantomPower2) ? 0 : 1;
-            regPath.SetValue("PhantomPower1", pp1, RegistryValueKind.DWord);
-            regPath.SetValue("PhantomPower2", pp2, RegistryValueKind.DWord);
-            regPath.SetValue("Highpass1", Highpass1, RegistryValueKind.DWord);
-            regPath.SetValue("Highpass2", Highpass2, RegistryValueKind.DWord);
-            regPath.SetValue("PhaseInvert1", PhaseInvert1, RegistryValueKind.DWord);
-            regPath.SetValue("PhaseInvert2", PhaseInvert2, RegistryValueKind.DWord);
+            key.SetValue("PhantomPower1", PhantomPower1 ? 1 : 0, RegistryValueKind.DWord);
+            key.SetValue("PhantomPower2", PhantomPower2 ? 1 : 0, RegistryValueKind.DWord);
+            key.SetValue("Highpass1", Highpass1, RegistryValueKind.DWord);
+            key.SetValue("Highpass2", Highpass2, RegistryValueKind.DWord);
+            key.SetValue("PhaseInvert1", PhaseInvert1, RegistryValueKind.DWord);
+            key.SetValue("PhaseInvert2", PhaseInvert2, RegistryValueKind.DWord);
 
             // A zero rate is never written, so an earlier stored rate survives.
-            if (this.SampleRate > 0) regPath.SetValue("SampleRate", SampleRate, RegistryValueKind.DWord);
+            if (this.SampleRate > 0) key.SetValue("SampleRate", SampleRate, RegistryValueKind.DWord);
 
             // Mirrors loading: the buffer size goes only to the global key, and only for last
             // values.
@@ -342,22 +340,21 @@ namespace PELNENIX.DGT.Interfaces
             // example, -60 gives 0.0, -30 gives 0.5 and 0 gives 1.0.
             get
             {
-                var internalVolume = _OutputVolume12;
                 // The cached slider value is kept as long as it still maps to the same device
                 // integer, so a slider position between two dB steps is not snapped back on every
                 // read.
-                int compareVal = (int)((_val12 * 15360 - 15360 - 128) * 0.00390625);
-                if (compareVal != internalVolume)
+                int compareVal = (int)((_OutputVolumeNormal12 * 15360 - 15360 - 128) * 0.00390625);
+                if (compareVal != _OutputVolume12)
                 {
-                    this._val12 = (((double)internalVolume) * 256 - (-15360)) / 15360;
+                    this._OutputVolumeNormal12 = (_OutputVolume12 * 256.0 + 15360) / 15360;
                 }
-                return _val12;
+                return _OutputVolumeNormal12;
             }
             set
             {
                 // The slider value is stored even when the dB step does not change, so small
                 // slider moves are remembered.
-                this._val12 = value;
+                this._OutputVolumeNormal12 = value;
                 // The conversion truncates toward zero. For example, 1.0 gives (-128)/256 = -0.5,
                 // which becomes 0; 0.0 gives -60.5, which becomes -60; 0.5 gives -30.5, which
                 // becomes -30.
@@ -378,19 +375,18 @@ namespace PELNENIX.DGT.Interfaces
         {
             get
             {
-                var internalVolume = _OutputVolume34;
                 // Same mapping and caching as channel 1/2: a device value of -60 gives 0.0 and 0
                 // gives 1.0.
-                int compareVal = (int)((_val34 * 15360 - 15360 - 128) * 0.00390625);
-                if (compareVal != internalVolume)
+                int compareVal = (int)((_OutputVolumeNormal34 * 15360 - 15360 - 128) * 0.00390625);
+                if (compareVal != _OutputVolume34)
                 {
-                    this._val34 = (((double)internalVolume) * 256 - (-15360)) / 15360;
+                    this._OutputVolumeNormal34 = (_OutputVolume34 * 256.0 + 15360) / 15360;
                 }
-                return _val34;
+                return _OutputVolumeNormal34;
             }
             set
             {
-                this._val34 = value;
+                this._OutputVolumeNormal34 = value;
                 // Truncates toward zero as for channel 1/2. The device is written only when the dB
                 // step changes.
                 short iValue = (short)((value * 15360 - 15360 - 128) * 0.00390625);
@@ -407,18 +403,17 @@ namespace PELNENIX.DGT.Interfaces
         {
             get
             {
-                var internalVolume = _OutputVolume56;
                 // Same mapping and caching as channel 1/2.
-                int compareVal = (int)((_val56 * 15360 - 15360 - 128) * 0.00390625);
-                if (compareVal != internalVolume)
+                int compareVal = (int)((_OutputVolumeNormal56 * 15360 - 15360 - 128) * 0.00390625);
+                if (compareVal != _OutputVolume56)
                 {
-                    this._val56 = (((double)internalVolume) * 256 - (-15360)) / 15360;
+                    this._OutputVolumeNormal56 = (_OutputVolume56 * 256.0 + 15360) / 15360;
                 }
-                return _val56;
+                return _OutputVolumeNormal56;
             }
             set
             {
-                this._val56 = value;
+                this._OutputVolumeNormal56 = value;
                 // Truncates toward zero as for channel 1/2; the slider value is stored even
                 // without a step change.
                 short iValue = (short)((value * 15360 - 15360 - 128) * 0.00390625);
@@ -462,9 +457,8 @@ namespace PELNENIX.DGT.Interfaces
             get
             {
                 var name = proxy.GetSettingsProperty("inputGain1.text", this);
-                // v*256*0.00390625 equals v, so this halves v, rounds to even with Math.Round's
-                // default and doubles. For example, 7 gives 8, 5 gives 4, and -3 gives -4.
-                string result = (Math.Round(InputVolume1 * 256 * 0.00390625 * 0.5) * 2).ToString();
+                // This halves v, rounds to even with Math.Round's default and doubles. For example, 7 gives 8, 5 gives 4, and -3 gives -4.
+                string result = (Math.Round(InputVolume1 * 0.5) * 2).ToString();
                 return name + ": " + result + " dB";
             }
         }
@@ -498,7 +492,7 @@ namespace PELNENIX.DGT.Interfaces
             get
             {
                 var name = proxy.GetSettingsProperty("inputGain2.text", this);
-                string result = (Math.Round(InputVolume2 * 256 * 0.00390625 * 0.5) * 2).ToString();
+                string result = (Math.Round(InputVolume2 * 0.5) * 2).ToString();
 
                 return name + ": " + result + " dB";
             }
@@ -534,7 +528,7 @@ namespace PELNENIX.DGT.Interfaces
                 // The label comes from the inputGain2 text, and it uses the same even-dB rounding
                 // as the other inputs.
                 var name = proxy.GetSettingsProperty("inputGain2.text", this);
-                string result = (Math.Round(_InputVolume34 * 256 * 0.00390625 * 0.5) * 2).ToString();
+                string result = (Math.Round(_InputVolume34 * 0.5) * 2).ToString();
 
                 return name + ": " + result + " dB";
             }
