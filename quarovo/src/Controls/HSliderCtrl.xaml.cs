@@ -354,14 +354,13 @@ namespace Controls
             double left = 4.5;
             // A tick lands at 4.5 + (LevelBarWidth - 7) * val. With LevelBarWidth 104 and val 0.5
             // that is 53.
-            double right = LevelBarWidth - 4 - 3;
+            double span = LevelBarWidth - 4 - 3;
 
-            double x = left + right * val;
+            double x = left + span * val;
 
             // Each tick is drawn on both canvases so it stays visible on the yellow part and on
             // the part covered by the clipped background.
             Line l = new Line();
-            l = new Line();
             l.Stroke = (Brush)this.FindResource("WhiteBrush2");
             l.X1 = x;
             l.Y1 = 3;
@@ -421,7 +420,7 @@ namespace Controls
 
             this.sliderMouseDown = true;
             // Only Alt alone counts as slow. Alt combined with another modifier does not.
-            this.sliderMouseSlow = ((Keyboard.Modifiers == ModifierKeys.Alt) && 1 == 1);
+            this.sliderMouseSlow = (Keyboard.Modifiers == ModifierKeys.Alt);
 
             // Capture keeps MouseMove and MouseLeftButtonUp arriving when the pointer leaves the
             // thumb during a drag.
@@ -441,7 +440,7 @@ namespace Controls
             {
                 Point p = e.GetPosition(this.slider);
 
-                bool slow = ((Keyboard.Modifiers == ModifierKeys.Alt) && 1 == 1);
+                bool slow = (Keyboard.Modifiers == ModifierKeys.Alt);
 
                 // one change to hold/release key: reset base point
                 if (((slow == true) && (this.sliderMouseSlow == false)) || 
