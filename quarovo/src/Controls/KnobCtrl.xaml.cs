@@ -199,7 +199,7 @@ namespace Controls
 					// Ring radii, measured outwards from the centre. STROKE_GREEN must be chosen
 					// first because they depend on it. With knobWidth 100: r1=43, r2=45, r3=50,
 					// r4=55, r5=57, r6=58, r7=62.
-					r3 = 0.5 * (double)knobWidth;
+					r3 = 0.5 * knobWidth;
 					r0 =RADIUS_TEXT;
 					r1 = r3 - 0.5*STROKE_GREEN - STROKE_BLACK - LIGHTBORDER_OFFSET;
 					r2 = r3 - 0.5*STROKE_GREEN;
@@ -383,16 +383,16 @@ namespace Controls
 		{
 			get
 			{
-				string unit;
+				string format;
 				if (knobValueUnit.StartsWith("\\n"))
 				{
-					unit = string.Format("{{0:F{0}}}\n{1}", knobValueResolution, knobValueUnit.Substring(2));
+					format = string.Format("{{0:F{0}}}\n{1}", knobValueResolution, knobValueUnit.Substring(2));
 				}
 				else
 				{
-					unit = string.Format("{{0:F{0}}}{1}", knobValueResolution, knobValueUnit);
+					format = string.Format("{{0:F{0}}}{1}", knobValueResolution, knobValueUnit);
 				}
-				return string.Format(unit, knobValue * knobValueScale);
+				return string.Format(format, knobValue * knobValueScale);
 			}
 		}
 
@@ -779,18 +779,18 @@ namespace Controls
 			if (mouseDown)
 			{
 				Point p = e.GetPosition(root);
-				double da, angle, da1;
+				double da, angle, step;
 
 				double incLimit = 40.0;
-				bool mouseSlow1 = Keyboard.Modifiers == ModifierKeys.Alt;
+				bool slow = Keyboard.Modifiers == ModifierKeys.Alt;
 
 				// When Alt is toggled mid-drag, the origin is rebased so the accumulated turn is
 				// not rescaled, which would make the knob jump.
-				if ((mouseSlow1 && !mouseSlow) || (!mouseSlow1 && mouseSlow))
+				if ((slow && !mouseSlow) || (!slow && mouseSlow))
 				{
 					angle0 = Math.Atan2(p.Y - my, p.X - mx);
 					knobAngle0 = knobAngle;
-					mouseSlow = mouseSlow1;
+					mouseSlow = slow;
 				}
 
 				// Wrapped into (-π, π], so the rotation relative to the origin flips sign once it
@@ -805,7 +805,7 @@ namespace Controls
 					da += 2 * Math.PI;
 				}
 
-				if (mouseSlow1)
+				if (slow)
 				{
 					da /= mouseSlowdown;
 					incLimit /= mouseSlowdown;
@@ -816,18 +816,18 @@ namespace Controls
 				// Step since the last accepted angle. Steps of 40° or more (8° in fine mode) are
 				// dropped. This includes the sign flip from the wrap and a stale knobAngleLast
 				// after text entry.
-				da1 = angle - knobAngleLast;
-				if (da1 > 180)
+				step = angle - knobAngleLast;
+				if (step > 180)
 				{
-					da1 -= 360;
+					step -= 360;
 				}
-				else if (da1 <= -180)
+				else if (step <= -180)
 				{
-					da1 += 360;
+					step += 360;
 				}
 
 				//This avoids a 'jump' if the last action was via the text entry
-				if (Math.Abs(da1) < incLimit)
+				if (Math.Abs(step) < incLimit)
 				{
 					KnobAngle = angle;
 					knobAngleLast = knobAngle;
@@ -866,13 +866,13 @@ namespace Controls
 				if (knobValueUnit.Length > 0)
 				{
 					//if big '\n' -> small '\n'
-					string u = knobValueUnit;
-					if (u.StartsWith("\\n"))
+					string unit = knobValueUnit;
+					if (unit.StartsWith("\\n"))
 					{
-						u = "\n" + u.Substring(2);
+						unit = "\n" + unit.Substring(2);
 					}
 
-					int index = str.LastIndexOf(u);
+					int index = str.LastIndexOf(unit);
 					if (index >= 0)
 					{
 						str = str.Substring(0, index);
