@@ -262,19 +262,19 @@ namespace Controls
             if (sender == CompressorPresetButton)
             {
                 // The instance is shown one-based in the title, so instance 0 appears as 1.
-                string preset = String.Format(ResourceStrings.Dict["Title_Fx_Compressor"], this.instance + 1);
-                quarovo.MainFrame.GetInstance().OpenDockedPresetCtrl(preset, this.setFx.GetFxPreset(this.instance).compressor, this.setFx.GetFxDirty(this.instance).fxCompressorDirty);
+                string title = String.Format(ResourceStrings.Dict["Title_Fx_Compressor"], this.instance + 1);
+                quarovo.MainFrame.GetInstance().OpenDockedPresetCtrl(title, this.setFx.GetFxPreset(this.instance).compressor, this.setFx.GetFxDirty(this.instance).fxCompressorDirty);
             }
             else
             if (sender == EqualizerPresetButton)
             {
-                string preset = String.Format(ResourceStrings.Dict["Title_Fx_Equalizer"], this.instance + 1);
-                quarovo.MainFrame.GetInstance().OpenDockedPresetCtrl(preset, this.setFx.GetFxPreset(this.instance).equalizer, this.setFx.GetFxDirty(this.instance).fxEqualizerDirty);
+                string title = String.Format(ResourceStrings.Dict["Title_Fx_Equalizer"], this.instance + 1);
+                quarovo.MainFrame.GetInstance().OpenDockedPresetCtrl(title, this.setFx.GetFxPreset(this.instance).equalizer, this.setFx.GetFxDirty(this.instance).fxEqualizerDirty);
             }
             if (sender == ReverbPresetButton)
             {
-                string preset = String.Format(ResourceStrings.Dict["Title_Fx_Reverb"], this.instance + 1);
-                quarovo.MainFrame.GetInstance().OpenDockedPresetCtrl(preset, this.setFx.GetFxPreset(this.instance).reverb, this.setFx.GetFxDirty(this.instance).fxReverbDirty);
+                string title = String.Format(ResourceStrings.Dict["Title_Fx_Reverb"], this.instance + 1);
+                quarovo.MainFrame.GetInstance().OpenDockedPresetCtrl(title, this.setFx.GetFxPreset(this.instance).reverb, this.setFx.GetFxDirty(this.instance).fxReverbDirty);
             }
         }
 
