@@ -420,20 +420,20 @@ namespace Controls
             get 
             { 
                 // Clip outline that rounds the top-right and bottom-right corners with radius 12.
-                // 188 is ctrlWidth minus ctrlRadius, and ctrlHeight-12 is 785, giving "M 0 0 L 188
+                // ctrlWidth-ctrlRadius is 188, and ctrlHeight-ctrlRadius is 785, giving "M 0 0 L 188
                 // 0 A 12 12 0 0 1 200 12 L 200 785A 12 12 0 0 1 188 797 L 0 797 Z".
                 return String.Format(formatInfo, "M 0 0 L {0} 0 A {1} {2} 0 0 1 {3} {4} L {5} {6}" +
                                          "A {7} {8} 0 0 1 {9} {10} L 0 {11} Z",
-                188,
+                ctrlWidth-ctrlRadius,
                 ctrlRadius,
                 ctrlRadius,
                 ctrlWidth,
                 ctrlRadius,
                 ctrlWidth,
-                ctrlHeight-12,
+                ctrlHeight-ctrlRadius,
                 ctrlRadius,
                 ctrlRadius,
-                188,
+                ctrlWidth-ctrlRadius,
                 ctrlHeight,
                 ctrlHeight);
             }
@@ -444,15 +444,15 @@ namespace Controls
 
 		private void SetControls()
 		{
-            List<quarovo.PresetDataBase> p1, p2;
-            Int32 p;
-            Boolean b1, b2;
-            data.GetInfo(out p1, out p2, out p, out b1, out b2);
+            List<quarovo.PresetDataBase> factoryList, userList;
+            Int32 current;
+            Boolean isFactory, isDirty;
+            data.GetInfo(out factoryList, out userList, out current, out isFactory, out isDirty);
 			// The name is only shown when the index is within the list returned by GetInfo.
 			// Otherwise the button keeps its previous text.
-			if (data.index < p1.Count)
+			if (data.index < factoryList.Count)
 			{
-				PresetButton.Content = p1[data.index].name;
+				PresetButton.Content = factoryList[data.index].name;
 			}
 			// Gain maps to the four brightness steps: at most 0 gives step 1, 1 to 5 gives step 2,
 			// 6 to 10 gives step 3, and anything higher gives step 4. These bands match the values
@@ -485,7 +485,7 @@ namespace Controls
 			} 
 			else
 			{
-				Speed.SliderValue = (0.01 * (double)data.speed);
+				Speed.SliderValue = (0.01 * data.speed);
 			}
 			// The threshold is already in the slider's 0 to 1 range and is only clamped.
 			if (data.threshold < 0.0)
