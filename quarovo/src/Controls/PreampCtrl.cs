@@ -161,7 +161,7 @@ namespace Controls
 		}
 
 		public double ClipHold {
-			get { return (double) clipHoldMs * 0.001; }
+			get { return clipHoldMs * 0.001; }
 			// The hold is given in seconds and stored in ms, so 1.5 gives 1500.
 			set { clipHoldMs = (int) Math.Round(1000.0 * value); }
 		}
@@ -182,8 +182,8 @@ namespace Controls
 		
 		public string ValueText0 {
 			get { 
-				double num = leftMin + (leftMax - leftMin) * val0;
-				return String.Format(PELNENIX.DGT.Control.ResourceStrings.Dict["NumberDb"], Math.Round(num));
+				double db = leftMin + (leftMax - leftMin) * val0;
+				return String.Format(PELNENIX.DGT.Control.ResourceStrings.Dict["NumberDb"], Math.Round(db));
 			}
 		}
 		
@@ -201,8 +201,8 @@ namespace Controls
 		
 		public string ValueText1 {
 			get { 
-				double num = rightMin + (rightMax - rightMin) * val1;
-				return String.Format(PELNENIX.DGT.Control.ResourceStrings.Dict["NumberDb"], Math.Round(num));
+				double db = rightMin + (rightMax - rightMin) * val1;
+				return String.Format(PELNENIX.DGT.Control.ResourceStrings.Dict["NumberDb"], Math.Round(db));
 			}
 		}
 		
@@ -222,9 +222,9 @@ namespace Controls
 			get { 
 				// The solo range is -60..0 dB, so 0.5 shows -30. Exactly 0 shows minus infinity
 				// instead of -60.
-				double num = soloGain2min + 60 * val2;
+				double db = soloGain2min + 60 * val2;
 				if (val2 == 0) return String.Format(PELNENIX.DGT.Control.ResourceStrings.Dict["NumberDb"], minusInf);
-				return String.Format(PELNENIX.DGT.Control.ResourceStrings.Dict["NumberDb"], Math.Round(num));
+				return String.Format(PELNENIX.DGT.Control.ResourceStrings.Dict["NumberDb"], Math.Round(db));
 			}
 		}
 		
@@ -303,14 +303,14 @@ namespace Controls
 		public double LeftValue {
 			get { return leftMin + (leftMax - leftMin) * val0; }
 			set {
-				double tmpVal;
+				double normalized;
 				// Input outside the device range is clamped for the knob position, but the
 				// DependencyProperty still gets the unclamped value. This assumes leftMax >
 				// leftMin, as read in SetupDevice.
-				if (value < leftMin) tmpVal = 0;
-				else if (value > leftMax) tmpVal = 1;
-				else tmpVal = (value - leftMin) / (leftMax - leftMin);
-				val0 = tmpVal;
+				if (value < leftMin) normalized = 0;
+				else if (value > leftMax) normalized = 1;
+				else normalized = (value - leftMin) / (leftMax - leftMin);
+				val0 = normalized;
 				
 				// DependencyPropertyも変更
 				this.SetValue(LeftValueProperty, value);
@@ -323,11 +323,11 @@ namespace Controls
 		public double RightValue {
 			get { return rightMin + (rightMax - rightMin) * val1; }
 			set {
-				double tmpVal;
-				if (value < rightMin) tmpVal = 0;
-				else if (value > rightMax) tmpVal = 1;
-				else tmpVal = (value - rightMin) / (rightMax - rightMin);
-				val1 = tmpVal;
+				double normalized;
+				if (value < rightMin) normalized = 0;
+				else if (value > rightMax) normalized = 1;
+				else normalized = (value - rightMin) / (rightMax - rightMin);
+				val1 = normalized;
 				
 				// DependencyPropertyも変更
 				this.SetValue(RightValueProperty, value);
@@ -377,15 +377,15 @@ namespace Controls
 		public double SoloGain {
 			get { return val2; }
 			set { 
-				double tmpVal = value;
+				double clamped = value;
 				if (value > 1) {
-					tmpVal = 1;
+					clamped = 1;
 				} else if (value < 0) {
-					tmpVal = 0;
+					clamped = 0;
 				}
 
-				if (tmpVal != val2) {
-					val2 = tmpVal;
+				if (clamped != val2) {
+					val2 = clamped;
 					NotifyPropertyChanged("Angle2");
 					NotifyPropertyChanged("ValueText2");
 				}
@@ -417,26 +417,26 @@ namespace Controls
 		{
 			PreampCtrl control = sender as PreampCtrl;
 			if (e.Property == LeftValueProperty) {
-				int tk = Environment.TickCount;
+				int now = Environment.TickCount;
 				// Ignore this change if it arrives within 200 ms of a linked change that started
 				// from channel 2, or while setup or a preset is running. Without this, the linked
 				// update would echo back and forth between the channels. The uint cast keeps the
 				// elapsed time right when TickCount wraps.
-				if ((uint)(tk - control.ch2Ticks) < 200 || control.isSetupDevice) return;
+				if ((uint)(now - control.ch2Ticks) < 200 || control.isSetupDevice) return;
 				// While dragging, OnMouseMove already sets both channels, so linked propagation is
 				// skipped here.
 				if (control.LinkButton.IsChecked == true && control.mouseDown == false) {
-					double dVal = control.val0;
+					double previous = control.val0;
 
 					// The timestamp must be stored before RightValue is assigned below. That
 					// assignment re-enters this callback, and the 200 ms check on ch1Ticks is what
 					// stops it.
-					control.ch1Ticks = tk;
+					control.ch1Ticks = now;
 					control.LeftValue = (double) e.NewValue;
 					// Linking from the device side keeps the offset between channels. Channel 2
 					// moves by the same normalized step as channel 1. For example, val0 0.4→0.5
 					// with val1 0.7 gives val1 0.8, clamped to 0..1.
-					control.val1 = control.val0 + control.val1 - dVal;
+					control.val1 = control.val0 + control.val1 - previous;
 					if (control.val1 < 0) {
 						control.val1 = 0;
 					} else if (control.val1 > 1) {
@@ -448,16 +448,16 @@ namespace Controls
 					control.LeftValue = (double) e.NewValue;
 				}
 			} else if (e.Property == RightValueProperty) {
-				int tk = Environment.TickCount;
+				int now = Environment.TickCount;
 				// Mirror of the left branch. ch2Ticks is stored before LeftValue is assigned so
 				// the re-entered left branch returns early.
-				if ((uint)(tk - control.ch1Ticks) < 200 || control.isSetupDevice) return;
+				if ((uint)(now - control.ch1Ticks) < 200 || control.isSetupDevice) return;
 				if (control.LinkButton.IsChecked == true && control.mouseDown == false) {
-					double dVal = control.val1;
+					double previous = control.val1;
 
-					control.ch2Ticks = tk;
+					control.ch2Ticks = now;
 					control.RightValue = (double) e.NewValue;
-					control.val0 = control.val0 + control.val1 - dVal;
+					control.val0 = control.val0 + control.val1 - previous;
 					if (control.val0 < 0) {
 						control.val0 = 0;
 					} else if(control.val0 > 1) {
@@ -675,7 +675,7 @@ namespace Controls
 
 		private void OnMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
 			mouseDown = false;
-			Mouse.Capture((IInputElement) null);
+			Mouse.Capture(null);
 		}
 		
 		private void OnMouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
