@@ -316,7 +316,7 @@ namespace Controls
 				else
 					height = (1 - level0)*LevelBarHeight;
 				
-				return new Rect(barX0, barY0 + clipHeight + clipGap, 3, height);
+				return new Rect(barX0, barY0 + clipHeight + clipGap, barWidth, height);
 			}
 		}
 
@@ -334,7 +334,7 @@ namespace Controls
 				else
 					height = level0 * LevelBarHeight;
 
-				return new Rect(barX0, barY0 + barHeight - height, 3, height);
+				return new Rect(barX0, barY0 + barHeight - height, barWidth, height);
 			}
 		}
 		
@@ -350,7 +350,7 @@ namespace Controls
 				else
 					height = (1 - level1) * LevelBarHeight;
 				
-				return new Rect(barX0, barY0 + clipHeight + clipGap, 3, height);
+				return new Rect(barX0, barY0 + clipHeight + clipGap, barWidth, height);
 			}
 		}
 
@@ -366,7 +366,7 @@ namespace Controls
 				else
 					height = level1 * LevelBarHeight;
 
-				return new Rect(barX0, barY0 + barHeight - height, 3, height);
+				return new Rect(barX0, barY0 + barHeight - height, barWidth, height);
 			}
 		}
 		
@@ -931,7 +931,7 @@ namespace Controls
 			// returns early.
 			bool link = preset.preampLink;
 
-			int lowcutActive = 0;
+			int lowcutActive = HP0HZ;
 
 			if (!iinfo.IsDGT())
 				return; // nix Device
@@ -1280,7 +1280,7 @@ namespace Controls
 				// set the internal float val. 
 				Device device = pmc.iGetDeviceInfo.GetDevice();
 				PresetData preset = pmc.iGetDeviceInfo.GetPreset();
-				if ((int)device.MixerModeUi != (int)preset.deviceMode)
+				if (device.MixerModeUi != preset.deviceMode)
 					return;
 
 
@@ -1335,7 +1335,7 @@ namespace Controls
 				// set the internal float val. 
 				Device device = pmc.iGetDeviceInfo.GetDevice();
 				PresetData preset = pmc.iGetDeviceInfo.GetPreset();
-				if ((int)device.MixerModeUi != (int)preset.deviceMode)
+				if (device.MixerModeUi != preset.deviceMode)
 					return;
 
 
