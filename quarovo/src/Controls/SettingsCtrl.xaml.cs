@@ -88,14 +88,14 @@ namespace Controls
         /// </summary>
         public double In2Height
         {
-            get { return (double)(VisibilityDGT260 != Visibility.Visible ? 16 : 0); }
+            get { return VisibilityDGT260 != Visibility.Visible ? 16 : 0; }
         }
 
         public double In34Height
         {
             // The row is shown only for devices outside DGT1–DGT3, which includes the case of no
             // device.
-            get { return (double)(VisibilityDGT260DGT450DGT650 != Visibility.Visible ? 16 : 0); }
+            get { return VisibilityDGT260DGT450DGT650 != Visibility.Visible ? 16 : 0; }
         }
 
         /// <summary>
@@ -322,7 +322,7 @@ namespace Controls
         public SettingsCtrl(IUpdate iupdate, ILinkSettings ilinksettings)
         {
             // Both are assigned before Construct, whose DataContext makes the bindings read the
-            // device-based getters, and before SetupDecice, where attaching the mode binding can
+            // device-based getters, and before SetupDevice, where attaching the mode binding can
             // trigger OnPropertyChanged, which calls into ilinksettings.
             this.iupdate = iupdate;
             this.ilinksettings = ilinksettings;
@@ -347,7 +347,7 @@ namespace Controls
                 // fires for the default, so the buttons are set explicitly.
                 SetModeButton(mixerModeUiDefault);
 
-                SetupDecice(device);
+                SetupDevice(device);
             }
 
             if ( Updater.GetRegAutoUpdate() )
@@ -420,12 +420,12 @@ namespace Controls
             else
                 this.ClipHold.SelectedIndex = (int)ClipHoldTime.CLIPHOLD_1S;
 
-            this.SetValue(MixerModeUiValueProperty, (EnumMixerMode)data.deviceMode);
+            this.SetValue(MixerModeUiValueProperty, data.deviceMode);
 
             Monitoring.SetValue(HSliderCtrl.SliderValueProperty, data.monitoringLevel);
         }
 
-        private void SetupDecice(Device device)
+        private void SetupDevice(Device device)
         {
             Binding b;
 
@@ -537,10 +537,10 @@ namespace Controls
             BufferSize.SelectedValuePath = "Key";
 
             // The binding is attached after ItemsSource so the device value can be matched against
-            // the keys. If nothing matches, SetupDecice falls back to index 0.
-            Binding sampleRate = new Binding("BufferSize");
-            sampleRate.Source = device;
-            BufferSize.SetBinding(ComboBox.SelectedValueProperty, sampleRate);
+            // the keys. If nothing matches, SetupDevice falls back to index 0.
+            Binding bufferSize = new Binding("BufferSize");
+            bufferSize.Source = device;
+            BufferSize.SetBinding(ComboBox.SelectedValueProperty, bufferSize);
         }
 
         private void UpdateSampleRate()
