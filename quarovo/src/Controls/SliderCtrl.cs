@@ -319,8 +319,8 @@ namespace Controls
         {
             get
             {
-                double height;
-                double topOffset = 0.0, bottom = 0.0;
+                double fraction;
+                double topOffset = 0.0, height = 0.0;
 
                 switch (ctrlstyle)
                 {
@@ -328,36 +328,36 @@ namespace Controls
                     case SStyle.LOG_YELLOW:
                         if (this.sliderValue > this.levelValue)
                         {
-                            height = this.sliderValue;
+                            fraction = this.sliderValue;
                         }
                         else
                         {
-                            height = this.levelValue;
+                            fraction = this.levelValue;
                         }
                         // Yellow fill runs from max(slider, level) down to the bottom of the bar.
                         // The drawable range is levelHeight - 4.
-                        topOffset = (this.LevelBarHeight - 2.0 * lightBorderStroke) * height;
-                        bottom = (this.LevelBarHeight - 2.0 * lightBorderStroke) * (1.0 - height);
+                        topOffset = (this.LevelBarHeight - 2.0 * lightBorderStroke) * fraction;
+                        height = (this.LevelBarHeight - 2.0 * lightBorderStroke) * (1.0 - fraction);
                         break;
                     case SStyle.LIN_GREEN:
                     case SStyle.LOG_GREEN:
                         if (this.sliderValue > this.levelValue)
                         {
-                            height = this.levelValue;
+                            fraction = this.levelValue;
                         }
                         else
                         {
-                            height = this.sliderValue;
+                            fraction = this.sliderValue;
                         }
                         // Green fill runs from the top of the bar down to min(slider, level).
-                        bottom = (this.LevelBarHeight - 2.0 * lightBorderStroke) * height;
+                        height = (this.LevelBarHeight - 2.0 * lightBorderStroke) * fraction;
                         break;
                     default:
                         break;
                 }
                 // 8.0 equals arrowWidth + lightBorderStroke, the same offset as LevelMargin. It
                 // does not follow those constants if they change.
-                return new Rect(8.0, 2.0 * lightBorderStroke + topOffset, this.LevelBarWidth, bottom);
+                return new Rect(8.0, 2.0 * lightBorderStroke + topOffset, this.LevelBarWidth, height);
             }
         }
 
@@ -365,7 +365,7 @@ namespace Controls
         {
             get
             {
-                double height = 0.0, topOffset = 0.0;
+                double topOffset = 0.0, height = 0.0;
 
                 switch (ctrlstyle)
                 {
@@ -373,25 +373,24 @@ namespace Controls
                     case SStyle.LOG_YELLOW:
                         if (this.sliderValue > this.levelValue)
                         {
-                            height = (this.LevelBarHeight - 2.0 * lightBorderStroke) * levelValue;
-                            topOffset = (this.LevelBarHeight - 2.0 * lightBorderStroke) * (sliderValue - this.levelValue);
+                            topOffset = (this.LevelBarHeight - 2.0 * lightBorderStroke) * levelValue;
+                            height = (this.LevelBarHeight - 2.0 * lightBorderStroke) * (sliderValue - this.levelValue);
                         }
                         break;
                     case SStyle.LIN_GREEN:
                     case SStyle.LOG_GREEN:
                         if (this.levelValue > this.sliderValue)
                         {
-                            height = (this.LevelBarHeight - 2.0 * lightBorderStroke) * sliderValue;
-                            topOffset = (this.LevelBarHeight - 2.0 * lightBorderStroke) * (levelValue - sliderValue);
+                            topOffset = (this.LevelBarHeight - 2.0 * lightBorderStroke) * sliderValue;
+                            height = (this.LevelBarHeight - 2.0 * lightBorderStroke) * (levelValue - sliderValue);
                         }
                         break;
                     default:
                         break;
                 }
-                // Here height holds the y offset and topOffset holds the rectangle height. The
-                // strip lies between the slider and the level, in whichever order the style shows
+                // The strip lies between the slider and the level, in whichever order the style shows
                 // it.
-                return new Rect(8.0, 2.0 * lightBorderStroke + height, this.LevelBarWidth, topOffset);
+                return new Rect(8.0, 2.0 * lightBorderStroke + topOffset, this.LevelBarWidth, height);
             }
         }
 
@@ -531,38 +530,38 @@ namespace Controls
         public static double linToDb(double val)
 		{
 			int loop = 0;
-			double pval = (dbmap.Length - 1) * dbmapInc;
-			double nval = 0.0;
+			double lowDb = (dbmap.Length - 1) * dbmapInc;
+			double highDb = 0.0;
 			double dbval;
-			double valok;
+			double error;
 			// Positions under 0.018 return -61 dB, which ValueStr shows as minus infinity.
 			// Positions above 1.0 return +1 dB.
 			if (val < dbmap[dbmap.Length - 1])
 			{
-				return pval - 1.0;
+				return lowDb - 1.0;
 			}
 			else if (val > dbmap[0])
 			{
-				return nval + 1.0;
+				return highDb + 1.0;
 			}
 			do 
 			{
 				loop++;
-				dbval = 0.5 * (pval + nval);
-				valok = dbToLin(dbval) - val;
+				dbval = 0.5 * (lowDb + highDb);
+				error = dbToLin(dbval) - val;
 				// dbToLin rises with dB, so a result below the target moves the lower bound up.
-				if (valok < 0.0)
+				if (error < 0.0)
 				{
-					pval = dbval;
+					lowDb = dbval;
 				}
 				else
 				{
-					nval = dbval;
+					highDb = dbval;
 				}
 			}
-			while ((Math.Abs(valok) > 0.001) && (loop < 20));
+			while ((Math.Abs(error) > 0.001) && (loop < 20));
 
-			if (Math.Abs(valok) <= 0.001)
+			if (Math.Abs(error) <= 0.001)
 			{
 				return dbval;
 			}
@@ -782,8 +781,8 @@ namespace Controls
 		/// </summary>
 		private void OnTimedEvent_timerLevel(object sender, EventArgs e)
 		{
-            double val, db;
-            int Ticks;
+            double val, fill;
+            int elapsed;
 
             int now = System.Environment.TickCount;
 
@@ -802,8 +801,8 @@ namespace Controls
                 {
                     val = -dbLinMax;
                 }
-                // db here is a fill fraction, not decibels. Example: -10 dB gives 0.75.
-                db = 1.0 + val / dbLinMax;
+                // fill is the fraction of the bar to draw, not decibels. Example: -10 dB gives 0.75.
+                fill = 1.0 + val / dbLinMax;
             }
             else if ((mode == LevelMode.MODE_GAIN) && (ctrlstyle == SStyle.LOG_YELLOW))
             {
@@ -815,7 +814,7 @@ namespace Controls
                     val = 0.0;
                 }
                 // Example: a gain of -10 dB gives 1 - 0.8 = 0.2 of reduction, drawn from the top.
-                db = 1.0 - dbToLin(val);
+                fill = 1.0 - dbToLin(val);
             }
             else
             {
@@ -823,25 +822,25 @@ namespace Controls
             }
 
             // Skips redraws while both the held peak and the new reading are zero.
-            if ((level > 0.0) || (db > 0.0)) 
+            if ((level > 0.0) || (fill > 0.0)) 
             {
                 // Subtracting the int tick counts still gives the right elapsed time across the
                 // TickCount wrap, in an unchecked context.
-                Ticks = now - levelTicks;
+                elapsed = now - levelTicks;
 
                 // The decay is proportional to the held peak, so any peak reaches zero tc seconds
                 // after it was set.
-                val = level * (1.0 - 0.001 * Ticks / tc);
+                val = level * (1.0 - 0.001 * elapsed / tc);
                 if (val < 0.0)
                 {
                     val = 0;
                 }
 
-                if (val < db)
+                if (val < fill)
                 {
-                    level = db;
+                    level = fill;
                     levelTicks = now;
-                    val = db;
+                    val = fill;
                 }
                 if ((ctrlstyle == SStyle.LOG_GREEN) || (ctrlstyle == SStyle.LIN_GREEN))
                 {
