@@ -344,8 +344,8 @@ namespace Controls
 
                 if (data.bin != null && data.pid.ToLower() == pid && data.vid.ToLower() == vid)
                 {
-                    string text_file = Utilities.GetFirmwareVersion(data);
-                    string text_hw = args.device.GetFirmwareVersion();
+                    string fileVersion = Utilities.GetFirmwareVersion(data);
+                    string deviceVersion = args.device.GetFirmwareVersion();
 
                     if (data.majorInt != args.majorInt || data.minorInt != args.minorInt || data.revisionInt != args.revisionInt)
                     {
@@ -354,7 +354,7 @@ namespace Controls
                     }
                     else
                     {
-                        if (MessageBoxEx.Show(String.Format(Dict["FirmwareUpdate_Confirm"], text_file, text_hw), Dict["Dialog_Question"], MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                        if (MessageBoxEx.Show(String.Format(Dict["FirmwareUpdate_Confirm"], fileVersion, deviceVersion), Dict["Dialog_Question"], MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                             update = true;
                         else
                             manual = true;
@@ -394,13 +394,13 @@ namespace Controls
                             data = Utilities.GetFirmware(bin);
                             if (data.bin != null && data.pid.ToLower() == pid && data.vid.ToLower() == vid)
                             {
-                                string text_file = Utilities.GetFirmwareVersion(data);
-                                string text_hw = args.device.GetFirmwareVersion();
-                                if (text_file == text_hw)
+                                string fileVersion = Utilities.GetFirmwareVersion(data);
+                                string deviceVersion = args.device.GetFirmwareVersion();
+                                if (fileVersion == deviceVersion)
                                 {
-                                    MessageBoxEx.Show(String.Format(Dict["FirmwareUpdate_NotNew1"], text_file), Dict["Dialog_Info"], MessageBoxButton.OK, MessageBoxImage.Information);
+                                    MessageBoxEx.Show(String.Format(Dict["FirmwareUpdate_NotNew1"], fileVersion), Dict["Dialog_Info"], MessageBoxButton.OK, MessageBoxImage.Information);
                                 }
-                                else if (MessageBoxEx.Show(String.Format(Dict["FirmwareUpdate_Confirm"], text_file, text_hw), Dict["Dialog_Question"], MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                                else if (MessageBoxEx.Show(String.Format(Dict["FirmwareUpdate_Confirm"], fileVersion, deviceVersion), Dict["Dialog_Question"], MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                                 {
                                     update = true;
                                 }
@@ -447,11 +447,11 @@ namespace Controls
                 {
                     try
                     {
-                        PELNENIX.DGT.Interfaces.Device testdev;
+                        PELNENIX.DGT.Interfaces.Device device;
 
-                        testdev = iupdate.GetDevice();
+                        device = iupdate.GetDevice();
 
-                        testdev.DownloadFirmware(args.bin);
+                        device.DownloadFirmware(args.bin);
 
                         args.success = true;
 
@@ -472,7 +472,7 @@ namespace Controls
         {
             FirmwareArgs args = (FirmwareArgs)e.Result;
 
-            String text = "0.0.0";
+            String version = "0.0.0";
 
             Devices devs = iupdate.GetDevices();
 
@@ -514,7 +514,7 @@ namespace Controls
 
             if (args.device != null)
             {
-                text = args.device.GetFirmwareVersion();
+                version = args.device.GetFirmwareVersion();
             }
 
             // Remove Blue frame
@@ -530,12 +530,12 @@ namespace Controls
                 if (args.device != null)
                 {
 
-                    MessageBoxEx.Show(String.Format(Dict["FirmwareUpdate_Success"], text), Dict["Dialog_Info"],
+                    MessageBoxEx.Show(String.Format(Dict["FirmwareUpdate_Success"], version), Dict["Dialog_Info"],
                         MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
                 {
-                    MessageBoxEx.Show(String.Format(Dict["FirmwareUpdate_Success1"], text), Dict["Dialog_Info"],
+                    MessageBoxEx.Show(String.Format(Dict["FirmwareUpdate_Success1"], version), Dict["Dialog_Info"],
                         MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
