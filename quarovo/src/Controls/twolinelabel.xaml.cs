@@ -58,8 +58,8 @@ namespace Controls
         public string TextHeading
         {
             get { return (string)GetValue(TextHeadingProperty); }
-            set { string gv = (string)GetValue(TextHeadingProperty);
-                  if (value != gv)
+            set { string current = (string)GetValue(TextHeadingProperty);
+                  if (value != current)
                   {
                       SetValue(TextHeadingProperty, value);
                   } }
