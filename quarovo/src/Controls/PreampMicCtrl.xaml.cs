@@ -53,12 +53,12 @@ namespace Controls
 		// Highpass.
 		public static readonly DependencyProperty HighpassUiValueProperty =
 			DependencyProperty.Register("HighpassUiValue", typeof(int), typeof(PreampMicCtrl),
-		new FrameworkPropertyMetadata(0, new PropertyChangedCallback(OnPropertyChanged)));
+		new FrameworkPropertyMetadata(highpassUiDefault, new PropertyChangedCallback(OnPropertyChanged)));
 
 		// Attenuation.
 		public static readonly DependencyProperty AttenuationUiValueProperty =
 			DependencyProperty.Register("AttenuationUiValue", typeof(int), typeof(PreampMicCtrl),
-		new FrameworkPropertyMetadata(0, new PropertyChangedCallback(OnPropertyChanged)));
+		new FrameworkPropertyMetadata(attenuationUiDefault, new PropertyChangedCallback(OnPropertyChanged)));
 
 		//
 		// Clipping indicator.
