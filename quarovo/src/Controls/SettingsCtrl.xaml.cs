@@ -755,7 +755,7 @@ namespace Controls
         private void Click_ModeButton(object sender, RoutedEventArgs e)
         {
             EnumMixerMode mixerMode = default(EnumMixerMode);
-            bool handled = false;
+            bool unknownSender = false;
 
             if (sender == CardioidButton)
                 mixerMode = EnumMixerMode.CARDIOID;
@@ -766,9 +766,9 @@ namespace Controls
             else if (sender == LineinButton)
                 mixerMode = EnumMixerMode.LINEIN;
             else
-                handled = true;
+                unknownSender = true;
 
-            if (!handled)
+            if (!unknownSender)
             {
                 // Because the binding is two-way, setting the property also pushes the mode to the
                 // device. When the value changes, OnPropertyChanged passes it on to ilinksettings.
