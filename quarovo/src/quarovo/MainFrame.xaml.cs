@@ -88,7 +88,7 @@ namespace quarovo
             if (device == null ? devices.Count > 0 : !devices.Contains(device)) SelectDevice();
         }
 
-        private XmlHelper.EnumDeviceType FileType() { return (XmlHelper.EnumDeviceType)(int)device.DeviceType; }
+        private XmlHelper.EnumDeviceType FileType() { return (XmlHelper.EnumDeviceType)device.DeviceType; }
 
         private static string FxFile(int i) { return "PresetFx" + i + ".xml"; }
 
