@@ -137,8 +137,7 @@ namespace quarovo
             }
 
             // Pair all info with SortedDictionary and sort
-            SortedDictionary<double, Tick> tmpSorted;
-            tmpSorted = new SortedDictionary<double, Tick>();
+            SortedDictionary<double, Tick> sorted = new SortedDictionary<double, Tick>();
             for(int i = 0; i < duckerResponse.ChildNodes.Count; i++)
             {
                 // The "." separator parses these regardless of the UI culture chosen at startup.
@@ -148,7 +147,7 @@ namespace quarovo
                 double releaseMs = Convert.ToDouble(duckerResponse.ChildNodes[i].ChildNodes[2].InnerText, formatInfo);
                 try
                 {
-                    tmpSorted.Add(value, new Tick(delayMs, attackMs, releaseMs));
+                    sorted.Add(value, new Tick(delayMs, attackMs, releaseMs));
                 }
                 catch (ArgumentException)
                 {
@@ -157,10 +156,10 @@ namespace quarovo
             }
 
             // Set to arrays
-            Keys = new double[tmpSorted.Count];
-            Ticks = new Tick[tmpSorted.Count];
+            Keys = new double[sorted.Count];
+            Ticks = new Tick[sorted.Count];
             int j = 0;
-            foreach (KeyValuePair< double, Tick> p in tmpSorted)
+            foreach (KeyValuePair< double, Tick> p in sorted)
             {
                 Keys[j] = p.Key;
                 Ticks[j] = p.Value;
