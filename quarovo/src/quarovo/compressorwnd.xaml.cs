@@ -144,9 +144,8 @@ namespace quarovo
             AddTicks();
 
             timerMetering = new DispatcherTimer();
-            timerMetering.Tick += new EventHandler(timerVolumePeaks_OnTimedEvent);
-            // TimeSpan ticks are 100 ns, so 500000 ticks give the 50 ms polling period.
-            timerMetering.Interval = new TimeSpan(500000);   // = 50 ms
+            timerMetering.Tick += new EventHandler(timerMetering_OnTimedEvent);
+            timerMetering.Interval = TimeSpan.FromMilliseconds(timerMeteringMs);
             timerMetering.IsEnabled = true;
         }
 
@@ -273,11 +272,9 @@ namespace quarovo
                 e.RightButton == MouseButtonState.Released
             )
             {
-                Point p = new Point();
-                Point pt = new Point();
-                pt = e.MouseDevice.GetPosition(this);
+                Point pt = e.MouseDevice.GetPosition(this);
 
-                p = PointToScreen(pt);
+                Point p = PointToScreen(pt);
                 // Only a press inside the 32 px title strip starts a window move. heightTop must
                 // match the height of the first grid row.
                 if (pt.X >= 0 && pt.X < ActualWidth && pt.Y >= 0 && pt.Y < heightTop)
@@ -331,8 +328,7 @@ namespace quarovo
                 if (handle != IntPtr.Zero)
                 {
                     int x, y;
-                    Point p = new Point();
-                    p = e.GetPosition(this);
+                    Point p = e.GetPosition(this);
                     p = PointToScreen(p);
 
                     x = (int)Math.Round(x1 + p.X - x0);
@@ -517,7 +513,7 @@ namespace quarovo
             timerMetering.IsEnabled = false;
         }
 
-        private void timerVolumePeaks_OnTimedEvent(object sender, EventArgs e)
+        private void timerMetering_OnTimedEvent(object sender, EventArgs e)
         {
             const double epsilon = 0.0001;
             double value;
