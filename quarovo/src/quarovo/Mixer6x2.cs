@@ -119,8 +119,8 @@ namespace quarovo
 			// is logged and nothing is written.
 			if (idxHw == 1)
 			{
-				mixerChannel1 = o[0];
-				mixerChannel2 = o[1];
+				mixerChannel1 = o[MixerIO.outHeadph0];
+				mixerChannel2 = o[MixerIO.outHeadph1];
 			}
 			else
 			{
@@ -129,8 +129,8 @@ namespace quarovo
 					Logger.GetInstance().Err($"RouteHw(): Invalid index (idxHw={idxHw}, idxMode={idxMode}).\n");
 					return;
 				}
-				mixerChannel1 = o[2];
-				mixerChannel2 = o[3];
+				mixerChannel1 = o[MixerIO.outIn340];
+				mixerChannel2 = o[MixerIO.outIn341];
 			}
 			// Every case writes both destination weights for all twelve sources, zeros included,
 			// so a previous routing on this pair never lingers.
@@ -173,12 +173,12 @@ namespace quarovo
 						{
 							// Sources 6 and 7 are the first playback pair; they go straight
 							// through, left to left and right to right, at the current level.
-							if (j == 6)
+							if (j == MixerIO.inOut120)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 							}
-							else if (j == 7)
+							else if (j == MixerIO.inOut121)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
@@ -195,12 +195,12 @@ namespace quarovo
 					{
 						for (int j = 0; j < i.Length; j++)
 						{
-							if (j == 8)
+							if (j == MixerIO.inOut340)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 							}
-							else if (j == 9)
+							else if (j == MixerIO.inOut341)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
@@ -217,12 +217,12 @@ namespace quarovo
 					{
 						for (int j = 0; j < i.Length; j++)
 						{
-							if (j == 10)
+							if (j == MixerIO.inOut560)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 							}
-							else if (j == 11)
+							else if (j == MixerIO.inOut561)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
@@ -240,12 +240,12 @@ namespace quarovo
 						for (int j = 0; j < i.Length; j++)
 						{
 							// Sources 2 and 3 carry In1; In2 below uses sources 4 and 5.
-							if (j == 2)
+							if (j == MixerIO.inIn0Left)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 							}
-							else if (j == 3)
+							else if (j == MixerIO.inIn0Right)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
@@ -262,12 +262,12 @@ namespace quarovo
 					{
 						for (int j = 0; j < i.Length; j++)
 						{
-							if (j == 4)
+							if (j == MixerIO.inIn1Left)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 							}
-							else if (j == 5)
+							else if (j == MixerIO.inIn1Right)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
@@ -288,12 +288,12 @@ namespace quarovo
 						{
 							for (int j = 0; j < i.Length; j++)
 							{
-								if (j == 2)
+								if (j == MixerIO.inIn0Left)
 								{
 									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
 									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 								}
-								else if (j == 4)
+								else if (j == MixerIO.inIn1Left)
 								{
 									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
@@ -310,12 +310,12 @@ namespace quarovo
 						// and 5, each scaled by monoGain so the summed level stays near unity.
 						for (int j = 0; j < i.Length; j++)
 						{
-							if (j == 2 || j == 4)
+							if (j == MixerIO.inIn0Left || j == MixerIO.inIn1Left)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, monoGain * level);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 							}
-							else if (j == 3 || j == 5)
+							else if (j == MixerIO.inIn0Right || j == MixerIO.inIn1Right)
 							{
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, monoGain * level);
@@ -369,23 +369,23 @@ namespace quarovo
 		/// </summary>
 		public override void UpdateAttenuation(PresetData presetData)
 		{
-			MixerChannel mixerChannel1 = o[4];
-			MixerChannel mixerChannel2 = o[5];
+			MixerChannel mixerChannel1 = o[MixerIO.outMixA0];
+			MixerChannel mixerChannel2 = o[MixerIO.outMixA1];
 			double linAtt = (presetData.monitorMute ? 0.0 : presetData.attenuation[0]);
 			isetmixer.SetOutAttenuationSafe(mixerChannel1.ch, mixerChannel1.idx, linAtt);
 			isetmixer.SetOutAttenuationSafe(mixerChannel2.ch, mixerChannel2.idx, linAtt);
-			mixerChannel1 = o[6];
-			mixerChannel2 = o[7];
+			mixerChannel1 = o[MixerIO.outMixB0];
+			mixerChannel2 = o[MixerIO.outMixB1];
 			linAtt = (presetData.outputMute ? 0.0 : presetData.attenuation[1]);
 			isetmixer.SetOutAttenuationSafe(mixerChannel1.ch, mixerChannel1.idx, linAtt);
 			isetmixer.SetOutAttenuationSafe(mixerChannel2.ch, mixerChannel2.idx, linAtt);
-			mixerChannel1 = o[0];
-			mixerChannel2 = o[1];
+			mixerChannel1 = o[MixerIO.outHeadph0];
+			mixerChannel2 = o[MixerIO.outHeadph1];
 			// Pair o[0]/o[1] is handled as the headphone out (idxOut 3, solo aware); pair
 			// o[2]/o[3] uses attenuation[5] as its own level.
 			UpdateAttenuationHW(presetData, mixerChannel1, mixerChannel2, presetData.hwSel1, 3, presetData.out3Mute, presetData.outPad3);
-			mixerChannel1 = o[2];
-			mixerChannel2 = o[3];
+			mixerChannel1 = o[MixerIO.outIn340];
+			mixerChannel2 = o[MixerIO.outIn341];
 			UpdateAttenuationVirt(presetData, mixerChannel1, mixerChannel2, presetData.hwSel3, 5, presetData.out5Mute, presetData.outPad5);
 		}
 
@@ -396,12 +396,12 @@ namespace quarovo
 		/// </summary>
 		public override void SetupDevice(PresetData presetData, bool deviceLinked)
 		{
-			MixerChannel mixerChannel1 = o[4];
-			MixerChannel mixerChannel2 = o[5];
-			MixerChannel mixerChannel3 = o[6];
-			MixerChannel mixerChannel4 = o[7];
-			MixerChannel mixerChannel5 = i[0];
-			MixerChannel mixerChannel6 = i[1];
+			MixerChannel mixerChannel1 = o[MixerIO.outMixA0];
+			MixerChannel mixerChannel2 = o[MixerIO.outMixA1];
+			MixerChannel mixerChannel3 = o[MixerIO.outMixB0];
+			MixerChannel mixerChannel4 = o[MixerIO.outMixB1];
+			MixerChannel mixerChannel5 = i[MixerIO.inIn0Direct];
+			MixerChannel mixerChannel6 = i[MixerIO.inIn1Direct];
 			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel3.ch, mixerChannel3.idx, 0.0);
@@ -412,36 +412,36 @@ namespace quarovo
 			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel4.ch, mixerChannel4.idx, 0.0);
 			// These cross terms, left source to right mix and the reverse, are never written by
 			// the matrix setup, so they are cleared here once.
-			mixerChannel5 = i[6];
-			mixerChannel6 = i[7];
+			mixerChannel5 = i[MixerIO.inOut120];
+			mixerChannel6 = i[MixerIO.inOut121];
 			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel4.ch, mixerChannel4.idx, 0.0);
 			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel3.ch, mixerChannel3.idx, 0.0);
-			mixerChannel5 = i[8];
-			mixerChannel6 = i[9];
+			mixerChannel5 = i[MixerIO.inOut340];
+			mixerChannel6 = i[MixerIO.inOut341];
 			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel4.ch, mixerChannel4.idx, 0.0);
 			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel3.ch, mixerChannel3.idx, 0.0);
-			mixerChannel5 = i[10];
-			mixerChannel6 = i[11];
+			mixerChannel5 = i[MixerIO.inOut560];
+			mixerChannel6 = i[MixerIO.inOut561];
 			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
 			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
 			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel4.ch, mixerChannel4.idx, 0.0);
 			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel3.ch, mixerChannel3.idx, 0.0);
-			MixerChannel mixerChannel7 = oapp[0];
-			MixerChannel mixerChannel8 = oapp[1];
+			MixerChannel mixerChannel7 = oapp[MixerIO.outAppIn0];
+			MixerChannel mixerChannel8 = oapp[MixerIO.outAppIn1];
 			for (int j = 0; j < i.Length; j++)
 			{
 				// Source 0 goes only to app channel 0 and source 1 only to app channel 1, so the
 				// computer records the raw inputs whatever the monitor mix holds.
-				if (j == 0)
+				if (j == MixerIO.inIn0Direct)
 				{
 					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel7.ch, mixerChannel7.idx, 1.0);
 					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel8.ch, mixerChannel8.idx, 0.0);
 				}
-				else if (j == 1)
+				else if (j == MixerIO.inIn1Direct)
 				{
 					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel7.ch, mixerChannel7.idx, 0.0);
 					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel8.ch, mixerChannel8.idx, 1.0);
@@ -468,93 +468,93 @@ namespace quarovo
 			switch (pin)
 			{
 				case Pin.inMeterIn0:
-					mixerChannel = imeter[0];
+					mixerChannel = imeter[MixerIO.inMeterIn0];
 					meterData.meterPos = MeterData.MeterPos.PreInput;
 					break;
 				case Pin.inMeterIn1:
-					mixerChannel = imeter[1];
+					mixerChannel = imeter[MixerIO.inMeterIn1];
 					meterData.meterPos = MeterData.MeterPos.PreInput;
 					break;
 				case Pin.inMeterOut120:
-					mixerChannel = imeter[2];
+					mixerChannel = imeter[MixerIO.inMeterOut120];
 					meterData.meterPos = MeterData.MeterPos.PreInput;
 					break;
 				case Pin.inMeterOut121:
-					mixerChannel = imeter[3];
+					mixerChannel = imeter[MixerIO.inMeterOut121];
 					meterData.meterPos = MeterData.MeterPos.PreInput;
 					break;
 				case Pin.inMeterOut340:
-					mixerChannel = imeter[4];
+					mixerChannel = imeter[MixerIO.inMeterOut340];
 					meterData.meterPos = MeterData.MeterPos.PreInput;
 					break;
 				case Pin.inMeterOut341:
-					mixerChannel = imeter[5];
+					mixerChannel = imeter[MixerIO.inMeterOut341];
 					meterData.meterPos = MeterData.MeterPos.PreInput;
 					break;
 				case Pin.inMeterOut560:
-					mixerChannel = imeter[6];
+					mixerChannel = imeter[MixerIO.inMeterOut560];
 					meterData.meterPos = MeterData.MeterPos.PreInput;
 					break;
 				case Pin.inMeterOut561:
-					mixerChannel = imeter[7];
+					mixerChannel = imeter[MixerIO.inMeterOut561];
 					meterData.meterPos = MeterData.MeterPos.PreInput;
 					break;
 				case Pin.outMixA0:
-					mixerChannel = o[4];
+					mixerChannel = o[MixerIO.outMixA0];
 					meterData.meterPos = MeterData.MeterPos.PostOutput;
 					break;
 				case Pin.outMixA1:
-					mixerChannel = o[5];
+					mixerChannel = o[MixerIO.outMixA1];
 					meterData.meterPos = MeterData.MeterPos.PostOutput;
 					break;
 				case Pin.outMixB0:
-					mixerChannel = o[6];
+					mixerChannel = o[MixerIO.outMixB0];
 					meterData.meterPos = MeterData.MeterPos.PostOutput;
 					break;
 				case Pin.outMixB1:
-					mixerChannel = o[7];
+					mixerChannel = o[MixerIO.outMixB1];
 					meterData.meterPos = MeterData.MeterPos.PostOutput;
 					break;
 				case Pin.outHeadph0:
-					mixerChannel = o[0];
+					mixerChannel = o[MixerIO.outHeadph0];
 					meterData.meterPos = MeterData.MeterPos.PostOutput;
 					break;
 				case Pin.outHeadph1:
-					mixerChannel = o[1];
+					mixerChannel = o[MixerIO.outHeadph1];
 					meterData.meterPos = MeterData.MeterPos.PostOutput;
 					break;
 				case Pin.outIn0:
-					mixerChannel = o[2];
+					mixerChannel = o[MixerIO.outIn340];
 					meterData.meterPos = MeterData.MeterPos.PostOutput;
 					break;
 				case Pin.outIn1:
-					mixerChannel = o[3];
+					mixerChannel = o[MixerIO.outIn341];
 					meterData.meterPos = MeterData.MeterPos.PostOutput;
 					break;
 				// The effect meter positions reuse the raw input channels and differ only in
 				// meterPos.
 				case Pin.inFx1In0:
-					mixerChannel = imeter[0];
+					mixerChannel = imeter[MixerIO.inMeterIn0];
 					meterData.meterPos = MeterData.MeterPos.UserDefined1;
 					break;
 				case Pin.inFx1In1:
-					mixerChannel = imeter[1];
+					mixerChannel = imeter[MixerIO.inMeterIn1];
 					meterData.meterPos = MeterData.MeterPos.UserDefined1;
 					break;
 				case Pin.inFx2In0:
-					mixerChannel = imeter[0];
+					mixerChannel = imeter[MixerIO.inMeterIn0];
 					meterData.meterPos = MeterData.MeterPos.UserDefined2;
 					break;
 				case Pin.inFx2In1:
-					mixerChannel = imeter[1];
+					mixerChannel = imeter[MixerIO.inMeterIn1];
 					meterData.meterPos = MeterData.MeterPos.UserDefined2;
 					break;
 				case Pin.inFx3In0:
-					mixerChannel = imeter[0];
+					mixerChannel = imeter[MixerIO.inMeterIn0];
 					meterData.meterPos = MeterData.MeterPos.UserDefined3;
 					break;
 				case Pin.inFx3In1:
-					mixerChannel = imeter[1];
+					mixerChannel = imeter[MixerIO.inMeterIn1];
 					meterData.meterPos = MeterData.MeterPos.UserDefined3;
 					break;
 				default:
@@ -576,18 +576,18 @@ namespace quarovo
 			switch (pin)
 			{
 				case Pin.inOut120:
-					result = i[6].ch;
+					result = i[MixerIO.inOut120].ch;
 					break;
 				case Pin.inOut340:
-					result = i[8].ch;
+					result = i[MixerIO.inOut340].ch;
 					break;
 				case Pin.inIn0Left:
-					result = i[2].ch;
+					result = i[MixerIO.inIn0Left].ch;
 					break;
 				case Pin.inIn1Left:
-					// This returns i[2].ch while getChannelIndex uses i[4]; both are Inputs, so
+					// This returns inIn0Left's ch while getChannelIndex uses inIn1Left; both are Inputs, so
 					// the type returned is the same.
-					result = i[2].ch;
+					result = i[MixerIO.inIn0Left].ch;
 					break;
 				default:
 					// Only these four pins are mapped; any other pin throws here rather than
@@ -603,16 +603,16 @@ namespace quarovo
 			switch (pin)
 			{
 				case Pin.inOut120:
-					result = i[6].idx;
+					result = i[MixerIO.inOut120].idx;
 					break;
 				case Pin.inOut340:
-					result = i[8].idx;
+					result = i[MixerIO.inOut340].idx;
 					break;
 				case Pin.inIn0Left:
-					result = i[2].idx;
+					result = i[MixerIO.inIn0Left].idx;
 					break;
 				case Pin.inIn1Left:
-					result = i[4].idx;
+					result = i[MixerIO.inIn1Left].idx;
 					break;
 				default:
 					throw new Exception($"Unimplemented pin {pin}");
@@ -687,15 +687,15 @@ namespace quarovo
 			double sqrt2 = Math.Sqrt(2.0);
 			OutSelection idxOut = OutSelection.MONITOR;
 			double weight = default(double);
-			MixerChannel mixerChannel = o[4];
-			MixerChannel mixerChannel2 = o[5];
-			int row = 0;
+			MixerChannel mixerChannel = o[MixerIO.outMixA0];
+			MixerChannel mixerChannel2 = o[MixerIO.outMixA1];
+			int row = MixerIO.inIn0Direct;
 			matmixa0[row] = 0.0;
 			matmixa1[row] = 0.0;
-			row = 1;
+			row = MixerIO.inIn1Direct;
 			matmixa0[row] = 0.0;
 			matmixa1[row] = 0.0;
-			row = 2;
+			row = MixerIO.inIn0Left;
 			// A set MuteMon flag zeroes both sides for the pair.
 			bool solo = presetData.input00MuteMon;
 			if (solo)
@@ -706,11 +706,11 @@ namespace quarovo
 			{
 				// In mono the gain is split across both sides divided by sqrt(2); a weight of 1.0
 				// gives about 0.707 on each.
-				weight = presetData.weight[idxOut][0] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In00] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][0];
+				weight = presetData.weight[idxOut][OutIn.In00];
 			}
 			matmixa0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
@@ -720,7 +720,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][0] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In00] / sqrt2;
 			}
 			else
 			{
@@ -728,7 +728,7 @@ namespace quarovo
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 3;
+			row = MixerIO.inIn0Right;
 			// Linked mode uses one weight slot for the whole pair, sources 2 and 4, so source 3 is
 			// silent; unlinked, source 3 is the right half of pair 0.
 			if (solo)
@@ -737,7 +737,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono && !deviceLinked)
 			{
-				weight = presetData.weight[idxOut][0] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In00] / sqrt2;
 			}
 			else
 			{
@@ -753,11 +753,11 @@ namespace quarovo
 			{
 				if (presetData.monitorMono)
 				{
-					weight = presetData.weight[idxOut][0] / sqrt2;
+					weight = presetData.weight[idxOut][OutIn.In00] / sqrt2;
 				}
 				else
 				{
-					weight = presetData.weight[idxOut][0];
+					weight = presetData.weight[idxOut][OutIn.In00];
 				}
 			}
 			else
@@ -766,7 +766,7 @@ namespace quarovo
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 4;
+			row = MixerIO.inIn1Left;
 			bool solo2 = presetData.input01MuteMon;
 			// No else branch sets this when unmuted, stereo and linked, so weight carries over
 			// from source 3's right side, which was 0.0 when linked.
@@ -776,11 +776,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][1] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In01] / sqrt2;
 			}
 			else if (!deviceLinked)
 			{
-				weight = presetData.weight[idxOut][1];
+				weight = presetData.weight[idxOut][OutIn.In01];
 			}
 			matmixa0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
@@ -790,11 +790,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][1] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In01] / sqrt2;
 			}
 			else if (deviceLinked)
 			{
-				weight = presetData.weight[idxOut][1];
+				weight = presetData.weight[idxOut][OutIn.In01];
 			}
 			else
 			{
@@ -802,14 +802,14 @@ namespace quarovo
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 5;
+			row = MixerIO.inIn1Right;
 			if (solo2)
 			{
 				weight = 0.0;
 			}
 			else if (presetData.monitorMono && !deviceLinked)
 			{
-				weight = presetData.weight[idxOut][1] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In01] / sqrt2;
 			}
 			else
 			{
@@ -825,11 +825,11 @@ namespace quarovo
 			{
 				if (presetData.monitorMono)
 				{
-					weight = presetData.weight[idxOut][1] / sqrt2;
+					weight = presetData.weight[idxOut][OutIn.In01] / sqrt2;
 				}
 				else
 				{
-					weight = presetData.weight[idxOut][1];
+					weight = presetData.weight[idxOut][OutIn.In01];
 				}
 			}
 			else
@@ -840,7 +840,7 @@ namespace quarovo
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
 			// Playback pairs keep their stereo image: the even source goes only left and the odd
 			// source only right unless mono sums both sides.
-			row = 6;
+			row = MixerIO.inOut120;
 			bool solo3 = presetData.input1MuteMon;
 			if (solo3)
 			{
@@ -848,11 +848,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][3] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In1] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][3];
+				weight = presetData.weight[idxOut][OutIn.In1];
 			}
 			matmixa0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
@@ -862,7 +862,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][3] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In1] / sqrt2;
 			}
 			else
 			{
@@ -870,14 +870,14 @@ namespace quarovo
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 7;
+			row = MixerIO.inOut121;
 			if (solo3)
 			{
 				weight = 0.0;
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][3] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In1] / sqrt2;
 			}
 			else
 			{
@@ -891,15 +891,15 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][3] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In1] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][3];
+				weight = presetData.weight[idxOut][OutIn.In1];
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 8;
+			row = MixerIO.inOut340;
 			bool solo4 = presetData.input2MuteMon;
 			if (solo4)
 			{
@@ -907,11 +907,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][4] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In2] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][4];
+				weight = presetData.weight[idxOut][OutIn.In2];
 			}
 			matmixa0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
@@ -921,7 +921,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][4] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In2] / sqrt2;
 			}
 			else
 			{
@@ -929,14 +929,14 @@ namespace quarovo
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 9;
+			row = MixerIO.inOut341;
 			if (solo4)
 			{
 				weight = 0.0;
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][4] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In2] / sqrt2;
 			}
 			else
 			{
@@ -950,15 +950,15 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][4] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In2] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][4];
+				weight = presetData.weight[idxOut][OutIn.In2];
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 10;
+			row = MixerIO.inOut560;
 			bool solo5 = presetData.input3MuteMon;
 			if (solo5)
 			{
@@ -966,11 +966,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][5] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In3] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][5];
+				weight = presetData.weight[idxOut][OutIn.In3];
 			}
 			matmixa0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
@@ -980,7 +980,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][5] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In3] / sqrt2;
 			}
 			else
 			{
@@ -988,14 +988,14 @@ namespace quarovo
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 11;
+			row = MixerIO.inOut561;
 			if (solo5)
 			{
 				weight = 0.0;
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][5] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In3] / sqrt2;
 			}
 			else
 			{
@@ -1009,11 +1009,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][5] / sqrt2;
+				weight = presetData.weight[idxOut][OutIn.In3] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][5];
+				weight = presetData.weight[idxOut][OutIn.In3];
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
@@ -1026,30 +1026,30 @@ namespace quarovo
 		private void SetupOutputMatrix(PresetData presetData, bool deviceLinked)
 		{
 			double weight;
-			MixerChannel mixerChannel = o[6];
-			MixerChannel mixerChannel2 = o[7];
-			int row = 0;
+			MixerChannel mixerChannel = o[MixerIO.outMixB0];
+			MixerChannel mixerChannel2 = o[MixerIO.outMixB1];
+			int row = MixerIO.inIn0Direct;
 			matmixb0[row] = 0.0;
 			matmixb1[row] = 0.0;
-			row = 1;
+			row = MixerIO.inIn1Direct;
 			matmixb0[row] = 0.0;
 			matmixb1[row] = 0.0;
 			bool mute = presetData.input00MuteOut;
-			row = 2;
+			row = MixerIO.inIn0Left;
 			if (mute)
 			{
 				weight = 0.0;
 			}
 			else
 			{
-				weight = presetData.weight[OutSelection.OUTPUT][0];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In00];
 			}
 			matmixb0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
 			weight = 0.0;
 			matmixb1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 3;
+			row = MixerIO.inIn0Right;
 			weight = 0.0;
 			matmixb0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
@@ -1059,7 +1059,7 @@ namespace quarovo
 			}
 			else if (!deviceLinked)
 			{
-				weight = presetData.weight[OutSelection.OUTPUT][0];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In00];
 			}
 			else
 			{
@@ -1068,7 +1068,7 @@ namespace quarovo
 			matmixb1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
 			bool mute2 = presetData.input01MuteOut;
-			row = 4;
+			row = MixerIO.inIn1Left;
 			// When linked and unmuted no branch assigns this, so the 0.0 left from the previous
 			// step is used.
 			if (mute2)
@@ -1077,7 +1077,7 @@ namespace quarovo
 			}
 			else if (!deviceLinked)
 			{
-				weight = presetData.weight[OutSelection.OUTPUT][1];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
 			}
 			matmixb0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
@@ -1087,7 +1087,7 @@ namespace quarovo
 			}
 			else if (deviceLinked)
 			{
-				weight = presetData.weight[OutSelection.OUTPUT][1];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
 			}
 			else
 			{
@@ -1095,7 +1095,7 @@ namespace quarovo
 			}
 			matmixb1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 5;
+			row = MixerIO.inIn1Right;
 			weight = 0.0;
 			matmixb0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
@@ -1105,7 +1105,7 @@ namespace quarovo
 			}
 			else if (!deviceLinked)
 			{
-				weight = presetData.weight[OutSelection.OUTPUT][1];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
 			}
 			else
 			{
@@ -1115,7 +1115,7 @@ namespace quarovo
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
 			// Each playback pair maps straight through, even source to the left side only and odd
 			// source to the right side only.
-			row = 6;
+			row = MixerIO.inOut120;
 			bool mute3 = presetData.input1MuteOut;
 			if (mute3)
 			{
@@ -1123,24 +1123,24 @@ namespace quarovo
 			}
 			else
 			{
-				weight = presetData.weight[OutSelection.OUTPUT][3];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In1];
 			}
 			matmixb0[row] = weight;
 			matmixb1[row] = 0.0;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			row = 7;
+			row = MixerIO.inOut121;
 			if (mute3)
 			{
 				weight = 0.0;
 			}
 			else
 			{
-				weight = presetData.weight[OutSelection.OUTPUT][3];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In1];
 			}
 			matmixb0[row] = 0.0;
 			matmixb1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 8;
+			row = MixerIO.inOut340;
 			bool mute4 = presetData.input2MuteOut;
 			if (mute4)
 			{
@@ -1148,24 +1148,24 @@ namespace quarovo
 			}
 			else
 			{
-				weight = presetData.weight[OutSelection.OUTPUT][4];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In2];
 			}
 			matmixb0[row] = weight;
 			matmixb1[row] = 0.0;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			row = 9;
+			row = MixerIO.inOut341;
 			if (mute4)
 			{
 				weight = 0.0;
 			}
 			else
 			{
-				weight = presetData.weight[OutSelection.OUTPUT][4];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In2];
 			}
 			matmixb0[row] = 0.0;
 			matmixb1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			row = 10;
+			row = MixerIO.inOut560;
 			bool mute5 = presetData.input3MuteOut;
 			if (mute5)
 			{
@@ -1173,19 +1173,19 @@ namespace quarovo
 			}
 			else
 			{
-				weight = presetData.weight[OutSelection.OUTPUT][5];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In3];
 			}
 			matmixb0[row] = weight;
 			matmixb1[row] = 0.0;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			row = 11;
+			row = MixerIO.inOut561;
 			if (mute5)
 			{
 				weight = 0.0;
 			}
 			else
 			{
-				weight = presetData.weight[OutSelection.OUTPUT][5];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In3];
 			}
 			matmixb0[row] = 0.0;
 			matmixb1[row] = weight;
