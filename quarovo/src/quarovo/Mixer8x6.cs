@@ -48,8 +48,7 @@ namespace quarovo
 		}
 
 		/// <summary>
-		/// Logical output slots, used to index presetData.attenuation. RouteHw also adds 8 to these
-		/// to reach the inOut* entries of i.
+		/// Logical output slots, used to index presetData.attenuation.
 		/// </summary>
 		private class IdxOut
 		{
@@ -244,23 +243,23 @@ namespace quarovo
 			// and outIn56 constants.
 			if (idxHw == 0)
 			{
-				outl = o[0];
-				outr = o[1];
+				outl = o[MixerIO.outLoudsp0];
+				outr = o[MixerIO.outLoudsp1];
 			}
 			else if (idxHw == 1)
 			{
-				outl = o[2];
-				outr = o[3];
+				outl = o[MixerIO.outHeadph0];
+				outr = o[MixerIO.outHeadph1];
 			}
 			else if (idxHw == 2)
 			{
-				outl = o[4];
-				outr = o[5];
+				outl = o[MixerIO.outPhone0];
+				outr = o[MixerIO.outPhone1];
 			}
 			else if (idxHw == 3)
 			{
-				outl = o[6];
-				outr = o[7];
+				outl = o[MixerIO.outIn560];
+				outr = o[MixerIO.outIn561];
 			}
 			else
 			{
@@ -301,13 +300,12 @@ namespace quarovo
 			case OutSelectionHW.Out12:
 				for (var x = 0; x < i.Length; x++)
 				{
-					// MixA + 8 = 8, which is MixerIO.inOut120. MixB + 8 = 9, which is inOut121.
-					if (x == IdxOut.MixA + 8)
+					if (x == MixerIO.inOut120)
 					{
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, soloLevel);
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, 0);
 					}
-					else if (x == IdxOut.MixB + 8)
+					else if (x == MixerIO.inOut121)
 					{
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, 0);
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, soloLevel);
@@ -322,13 +320,12 @@ namespace quarovo
 			case OutSelectionHW.Out34:
 				for (var x = 0; x < i.Length; x++)
 				{
-					// Speaker + 8 = 10 and Headphone + 8 = 11, which are inOut340 and inOut341.
-					if (x == IdxOut.Speaker + 8)
+					if (x == MixerIO.inOut340)
 					{
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, soloLevel);
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, 0);
 					}
-					else if (x == IdxOut.Headphone + 8)
+					else if (x == MixerIO.inOut341)
 					{
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, 0);
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, soloLevel);
@@ -343,13 +340,12 @@ namespace quarovo
 			case OutSelectionHW.Out56:
 				for (var x = 0; x < i.Length; x++)
 				{
-					// Phone + 8 = 12 and In56 + 8 = 13, which are inOut560 and inOut561.
-					if (x == IdxOut.Phone + 8)
+					if (x == MixerIO.inOut560)
 					{
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, soloLevel);
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, 0);
 					}
-					else if (x == IdxOut.In56 + 8)
+					else if (x == MixerIO.inOut561)
 					{
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, 0);
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, soloLevel);
@@ -364,13 +360,12 @@ namespace quarovo
 			case OutSelectionHW.In1:
 				for (var x = 0; x < i.Length; x++)
 				{
-					// In1 + 2 = 2 (inIn0Left) and In1 + 3 = 3 (inIn0Right).
-					if (x == IdxIn.In1 + 2)
+					if (x == MixerIO.inIn0Left)
 					{
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, soloLevel);
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, 0);
 					}
-					else if (x == IdxIn.In1 + 3)
+					else if (x == MixerIO.inIn0Right)
 					{
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, 0);
 						isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, soloLevel);
@@ -410,7 +405,7 @@ namespace quarovo
 				{
 					for (var x = 0; x < i.Length; x++)
 					{
-						if (x == IdxIn.In1 + 2)
+						if (x == MixerIO.inIn0Left)
 						{
 							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, soloLevel);
 							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, 0);
@@ -569,10 +564,9 @@ namespace quarovo
 
 			MixerChannel ch0, ch1;
 
-			// outLoudsp0 and outLoudsp1 are 0 and 1, so these address the direct input entries of
-			// i. Both are kept off both mix buses.
-			ch0 = i[MixerIO.outLoudsp0];
-			ch1 = i[MixerIO.outLoudsp1];
+			// The direct inputs are kept off both mix buses.
+			ch0 = i[MixerIO.inIn0Direct];
+			ch1 = i[MixerIO.inIn1Direct];
 			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixal.ch, outmixal.idx, 0);
 			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixar.ch, outmixar.idx, 0);
 			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixbl.ch, outmixbl.idx, 0);
