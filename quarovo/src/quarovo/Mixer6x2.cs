@@ -64,10 +64,10 @@ namespace quarovo
 			public MeterData.ChannelType ch;
 			public int idx;
 
-			public MixerChannel(MeterData.ChannelType ch1, int idx1)
+			public MixerChannel(MeterData.ChannelType ch, int idx)
 			{
-				ch = ch1;
-				idx = idx1;
+				this.ch = ch;
+				this.idx = idx;
 			}
 		}
 
@@ -113,14 +113,14 @@ namespace quarovo
 				idxMode = getSoloMode(presetData, idxHw);
 				level = presetData.soloLevel;
 			}
-			MixerChannel mixerChannel1;
-			MixerChannel mixerChannel2;
+			MixerChannel outl;
+			MixerChannel outr;
 			// idxHw 1 drives mixer outputs o[0]/o[1] and idxHw 3 drives o[2]/o[3]; any other index
 			// is logged and nothing is written.
 			if (idxHw == 1)
 			{
-				mixerChannel1 = o[MixerIO.outHeadph0];
-				mixerChannel2 = o[MixerIO.outHeadph1];
+				outl = o[MixerIO.outHeadph0];
+				outr = o[MixerIO.outHeadph1];
 			}
 			else
 			{
@@ -129,8 +129,8 @@ namespace quarovo
 					Logger.GetInstance().Err($"RouteHw(): Invalid index (idxHw={idxHw}, idxMode={idxMode}).\n");
 					return;
 				}
-				mixerChannel1 = o[MixerIO.outIn340];
-				mixerChannel2 = o[MixerIO.outIn341];
+				outl = o[MixerIO.outIn340];
+				outr = o[MixerIO.outIn341];
 			}
 			// Every case writes both destination weights for all twelve sources, zeros included,
 			// so a previous routing on this pair never lingers.
@@ -152,8 +152,8 @@ namespace quarovo
 						// SetupMonitorMatrix, scaled by the solo level when soloing; the cache is
 						// built lazily above so the first call before UpdateMatrix still gets real
 						// values.
-						isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, matmixa0[j] * level);
-						isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, matmixa1[j] * level);
+						isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, matmixa0[j] * level);
+						isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, matmixa1[j] * level);
 					}
 					break;
 				case OutSelectionHW.MixB:
@@ -163,8 +163,8 @@ namespace quarovo
 					}
 					for (int j = 0; j < i.Length; j++)
 					{
-						isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, matmixb0[j] * level);
-						isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, matmixb1[j] * level);
+						isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, matmixb0[j] * level);
+						isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, matmixb1[j] * level);
 					}
 					break;
 				case OutSelectionHW.Out12:
@@ -175,18 +175,18 @@ namespace quarovo
 							// through, left to left and right to right, at the current level.
 							if (j == MixerIO.inOut120)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 							else if (j == MixerIO.inOut121)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, level);
 							}
 							else
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 						}
 						break;
@@ -197,18 +197,18 @@ namespace quarovo
 						{
 							if (j == MixerIO.inOut340)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 							else if (j == MixerIO.inOut341)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, level);
 							}
 							else
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 						}
 						break;
@@ -219,18 +219,18 @@ namespace quarovo
 						{
 							if (j == MixerIO.inOut560)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 							else if (j == MixerIO.inOut561)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, level);
 							}
 							else
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 						}
 						break;
@@ -242,18 +242,18 @@ namespace quarovo
 							// Sources 2 and 3 carry In1; In2 below uses sources 4 and 5.
 							if (j == MixerIO.inIn0Left)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 							else if (j == MixerIO.inIn0Right)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, level);
 							}
 							else
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 						}
 						break;
@@ -264,18 +264,18 @@ namespace quarovo
 						{
 							if (j == MixerIO.inIn1Left)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 							else if (j == MixerIO.inIn1Right)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, level);
 							}
 							else
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 						}
 						break;
@@ -290,18 +290,18 @@ namespace quarovo
 							{
 								if (j == MixerIO.inIn0Left)
 								{
-									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, level);
-									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, level);
+									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 								}
 								else if (j == MixerIO.inIn1Left)
 								{
-									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, level);
+									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, level);
 								}
 								else
 								{
-									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+									isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 								}
 							}
 							break;
@@ -312,18 +312,18 @@ namespace quarovo
 						{
 							if (j == MixerIO.inIn0Left || j == MixerIO.inIn1Left)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, monoGain * level);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, monoGain * level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 							else if (j == MixerIO.inIn0Right || j == MixerIO.inIn1Right)
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, monoGain * level);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, monoGain * level);
 							}
 							else
 							{
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+								isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 							}
 						}
 						break;
@@ -332,8 +332,8 @@ namespace quarovo
 					{
 						for (int j = 0; j < i.Length; j++)
 						{
-							isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-							isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
+							isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outl.ch, outl.idx, 0.0);
+							isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outr.ch, outr.idx, 0.0);
 						}
 						break;
 					}
@@ -369,24 +369,24 @@ namespace quarovo
 		/// </summary>
 		public override void UpdateAttenuation(PresetData presetData)
 		{
-			MixerChannel mixerChannel1 = o[MixerIO.outMixA0];
-			MixerChannel mixerChannel2 = o[MixerIO.outMixA1];
+			MixerChannel ch0 = o[MixerIO.outMixA0];
+			MixerChannel ch1 = o[MixerIO.outMixA1];
 			double linAtt = (presetData.monitorMute ? 0.0 : presetData.attenuation[0]);
-			isetmixer.SetOutAttenuationSafe(mixerChannel1.ch, mixerChannel1.idx, linAtt);
-			isetmixer.SetOutAttenuationSafe(mixerChannel2.ch, mixerChannel2.idx, linAtt);
-			mixerChannel1 = o[MixerIO.outMixB0];
-			mixerChannel2 = o[MixerIO.outMixB1];
+			isetmixer.SetOutAttenuationSafe(ch0.ch, ch0.idx, linAtt);
+			isetmixer.SetOutAttenuationSafe(ch1.ch, ch1.idx, linAtt);
+			ch0 = o[MixerIO.outMixB0];
+			ch1 = o[MixerIO.outMixB1];
 			linAtt = (presetData.outputMute ? 0.0 : presetData.attenuation[1]);
-			isetmixer.SetOutAttenuationSafe(mixerChannel1.ch, mixerChannel1.idx, linAtt);
-			isetmixer.SetOutAttenuationSafe(mixerChannel2.ch, mixerChannel2.idx, linAtt);
-			mixerChannel1 = o[MixerIO.outHeadph0];
-			mixerChannel2 = o[MixerIO.outHeadph1];
+			isetmixer.SetOutAttenuationSafe(ch0.ch, ch0.idx, linAtt);
+			isetmixer.SetOutAttenuationSafe(ch1.ch, ch1.idx, linAtt);
+			ch0 = o[MixerIO.outHeadph0];
+			ch1 = o[MixerIO.outHeadph1];
 			// Pair o[0]/o[1] is handled as the headphone out (idxOut 3, solo aware); pair
 			// o[2]/o[3] uses attenuation[5] as its own level.
-			UpdateAttenuationHW(presetData, mixerChannel1, mixerChannel2, presetData.hwSel1, 3, presetData.out3Mute, presetData.outPad3);
-			mixerChannel1 = o[MixerIO.outIn340];
-			mixerChannel2 = o[MixerIO.outIn341];
-			UpdateAttenuationVirt(presetData, mixerChannel1, mixerChannel2, presetData.hwSel3, 5, presetData.out5Mute, presetData.outPad5);
+			UpdateAttenuationHW(presetData, ch0, ch1, presetData.hwSel1, 3, presetData.out3Mute, presetData.outPad3);
+			ch0 = o[MixerIO.outIn340];
+			ch1 = o[MixerIO.outIn341];
+			UpdateAttenuationVirt(presetData, ch0, ch1, presetData.hwSel3, 5, presetData.out5Mute, presetData.outPad5);
 		}
 
 		/// <summary>
@@ -396,60 +396,60 @@ namespace quarovo
 		/// </summary>
 		public override void SetupDevice(PresetData presetData, bool deviceLinked)
 		{
-			MixerChannel mixerChannel1 = o[MixerIO.outMixA0];
-			MixerChannel mixerChannel2 = o[MixerIO.outMixA1];
-			MixerChannel mixerChannel3 = o[MixerIO.outMixB0];
-			MixerChannel mixerChannel4 = o[MixerIO.outMixB1];
-			MixerChannel mixerChannel5 = i[MixerIO.inIn0Direct];
-			MixerChannel mixerChannel6 = i[MixerIO.inIn1Direct];
-			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel3.ch, mixerChannel3.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel4.ch, mixerChannel4.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel3.ch, mixerChannel3.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel4.ch, mixerChannel4.idx, 0.0);
+			MixerChannel outmixal = o[MixerIO.outMixA0];
+			MixerChannel outmixar = o[MixerIO.outMixA1];
+			MixerChannel outmixbl = o[MixerIO.outMixB0];
+			MixerChannel outmixbr = o[MixerIO.outMixB1];
+			MixerChannel ch0 = i[MixerIO.inIn0Direct];
+			MixerChannel ch1 = i[MixerIO.inIn1Direct];
+			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixal.ch, outmixal.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixar.ch, outmixar.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixbl.ch, outmixbl.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixbr.ch, outmixbr.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch1.ch, ch1.idx, outmixal.ch, outmixal.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch1.ch, ch1.idx, outmixar.ch, outmixar.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch1.ch, ch1.idx, outmixbl.ch, outmixbl.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch1.ch, ch1.idx, outmixbr.ch, outmixbr.idx, 0.0);
 			// These cross terms, left source to right mix and the reverse, are never written by
 			// the matrix setup, so they are cleared here once.
-			mixerChannel5 = i[MixerIO.inOut120];
-			mixerChannel6 = i[MixerIO.inOut121];
-			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel4.ch, mixerChannel4.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel3.ch, mixerChannel3.idx, 0.0);
-			mixerChannel5 = i[MixerIO.inOut340];
-			mixerChannel6 = i[MixerIO.inOut341];
-			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel4.ch, mixerChannel4.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel3.ch, mixerChannel3.idx, 0.0);
-			mixerChannel5 = i[MixerIO.inOut560];
-			mixerChannel6 = i[MixerIO.inOut561];
-			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel2.ch, mixerChannel2.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel1.ch, mixerChannel1.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel5.ch, mixerChannel5.idx, mixerChannel4.ch, mixerChannel4.idx, 0.0);
-			isetmixer.SetMixerWeightSafe(mixerChannel6.ch, mixerChannel6.idx, mixerChannel3.ch, mixerChannel3.idx, 0.0);
-			MixerChannel mixerChannel7 = oapp[MixerIO.outAppIn0];
-			MixerChannel mixerChannel8 = oapp[MixerIO.outAppIn1];
+			ch0 = i[MixerIO.inOut120];
+			ch1 = i[MixerIO.inOut121];
+			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixar.ch, outmixar.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch1.ch, ch1.idx, outmixal.ch, outmixal.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixbr.ch, outmixbr.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch1.ch, ch1.idx, outmixbl.ch, outmixbl.idx, 0.0);
+			ch0 = i[MixerIO.inOut340];
+			ch1 = i[MixerIO.inOut341];
+			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixar.ch, outmixar.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch1.ch, ch1.idx, outmixal.ch, outmixal.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixbr.ch, outmixbr.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch1.ch, ch1.idx, outmixbl.ch, outmixbl.idx, 0.0);
+			ch0 = i[MixerIO.inOut560];
+			ch1 = i[MixerIO.inOut561];
+			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixar.ch, outmixar.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch1.ch, ch1.idx, outmixal.ch, outmixal.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch0.ch, ch0.idx, outmixbr.ch, outmixbr.idx, 0.0);
+			isetmixer.SetMixerWeightSafe(ch1.ch, ch1.idx, outmixbl.ch, outmixbl.idx, 0.0);
+			MixerChannel outapppcmlr = oapp[MixerIO.outAppIn0];
+			MixerChannel outappuacmlr = oapp[MixerIO.outAppIn1];
 			for (int j = 0; j < i.Length; j++)
 			{
 				// Source 0 goes only to app channel 0 and source 1 only to app channel 1, so the
 				// computer records the raw inputs whatever the monitor mix holds.
 				if (j == MixerIO.inIn0Direct)
 				{
-					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel7.ch, mixerChannel7.idx, 1.0);
-					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel8.ch, mixerChannel8.idx, 0.0);
+					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outapppcmlr.ch, outapppcmlr.idx, 1.0);
+					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outappuacmlr.ch, outappuacmlr.idx, 0.0);
 				}
 				else if (j == MixerIO.inIn1Direct)
 				{
-					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel7.ch, mixerChannel7.idx, 0.0);
-					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel8.ch, mixerChannel8.idx, 1.0);
+					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outapppcmlr.ch, outapppcmlr.idx, 0.0);
+					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outappuacmlr.ch, outappuacmlr.idx, 1.0);
 				}
 				else
 				{
-					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel7.ch, mixerChannel7.idx, 0.0);
-					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, mixerChannel8.ch, mixerChannel8.idx, 0.0);
+					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outapppcmlr.ch, outapppcmlr.idx, 0.0);
+					isetmixer.SetMixerWeightSafe(i[j].ch, i[j].idx, outappuacmlr.ch, outappuacmlr.idx, 0.0);
 				}
 			}
 			UpdateAttenuation(presetData);
@@ -686,9 +686,9 @@ namespace quarovo
 		{
 			double sqrt2 = Math.Sqrt(2.0);
 			OutSelection idxOut = OutSelection.MONITOR;
-			double weight = default(double);
-			MixerChannel mixerChannel = o[MixerIO.outMixA0];
-			MixerChannel mixerChannel2 = o[MixerIO.outMixA1];
+			double weight;
+			MixerChannel outl = o[MixerIO.outMixA0];
+			MixerChannel outr = o[MixerIO.outMixA1];
 			int row = MixerIO.inIn0Direct;
 			matmixa0[row] = 0.0;
 			matmixa1[row] = 0.0;
@@ -697,8 +697,8 @@ namespace quarovo
 			matmixa1[row] = 0.0;
 			row = MixerIO.inIn0Left;
 			// A set MuteMon flag zeroes both sides for the pair.
-			bool solo = presetData.input00MuteMon;
-			if (solo)
+			bool mute_in00 = presetData.input00MuteMon;
+			if (mute_in00)
 			{
 				weight = 0.0;
 			}
@@ -713,8 +713,8 @@ namespace quarovo
 				weight = presetData.weight[idxOut][OutIn.In00];
 			}
 			matmixa0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (solo)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in00)
 			{
 				weight = 0.0;
 			}
@@ -727,11 +727,11 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inIn0Right;
 			// Linked mode uses one weight slot for the whole pair, sources 2 and 4, so source 3 is
 			// silent; unlinked, source 3 is the right half of pair 0.
-			if (solo)
+			if (mute_in00)
 			{
 				weight = 0.0;
 			}
@@ -744,8 +744,8 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (solo)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in00)
 			{
 				weight = 0.0;
 			}
@@ -765,12 +765,12 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inIn1Left;
-			bool solo2 = presetData.input01MuteMon;
+			bool mute_in01 = presetData.input01MuteMon;
 			// No else branch sets this when unmuted, stereo and linked, so weight carries over
 			// from source 3's right side, which was 0.0 when linked.
-			if (solo2)
+			if (mute_in01)
 			{
 				weight = 0.0;
 			}
@@ -783,8 +783,8 @@ namespace quarovo
 				weight = presetData.weight[idxOut][OutIn.In01];
 			}
 			matmixa0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (solo2)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in01)
 			{
 				weight = 0.0;
 			}
@@ -801,9 +801,9 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inIn1Right;
-			if (solo2)
+			if (mute_in01)
 			{
 				weight = 0.0;
 			}
@@ -816,8 +816,8 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (solo2)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in01)
 			{
 				weight = 0.0;
 			}
@@ -837,12 +837,12 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			// Playback pairs keep their stereo image: the even source goes only left and the odd
 			// source only right unless mono sums both sides.
 			row = MixerIO.inOut120;
-			bool solo3 = presetData.input1MuteMon;
-			if (solo3)
+			bool mute_in1 = presetData.input1MuteMon;
+			if (mute_in1)
 			{
 				weight = 0.0;
 			}
@@ -855,8 +855,8 @@ namespace quarovo
 				weight = presetData.weight[idxOut][OutIn.In1];
 			}
 			matmixa0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (solo3)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in1)
 			{
 				weight = 0.0;
 			}
@@ -869,9 +869,9 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inOut121;
-			if (solo3)
+			if (mute_in1)
 			{
 				weight = 0.0;
 			}
@@ -884,8 +884,8 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (solo3)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in1)
 			{
 				weight = 0.0;
 			}
@@ -898,10 +898,10 @@ namespace quarovo
 				weight = presetData.weight[idxOut][OutIn.In1];
 			}
 			matmixa1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inOut340;
-			bool solo4 = presetData.input2MuteMon;
-			if (solo4)
+			bool mute_in2 = presetData.input2MuteMon;
+			if (mute_in2)
 			{
 				weight = 0.0;
 			}
@@ -914,8 +914,8 @@ namespace quarovo
 				weight = presetData.weight[idxOut][OutIn.In2];
 			}
 			matmixa0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (solo4)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in2)
 			{
 				weight = 0.0;
 			}
@@ -928,9 +928,9 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inOut341;
-			if (solo4)
+			if (mute_in2)
 			{
 				weight = 0.0;
 			}
@@ -943,8 +943,8 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (solo4)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in2)
 			{
 				weight = 0.0;
 			}
@@ -957,10 +957,10 @@ namespace quarovo
 				weight = presetData.weight[idxOut][OutIn.In2];
 			}
 			matmixa1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inOut560;
-			bool solo5 = presetData.input3MuteMon;
-			if (solo5)
+			bool mute_in3 = presetData.input3MuteMon;
+			if (mute_in3)
 			{
 				weight = 0.0;
 			}
@@ -973,8 +973,8 @@ namespace quarovo
 				weight = presetData.weight[idxOut][OutIn.In3];
 			}
 			matmixa0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (solo5)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in3)
 			{
 				weight = 0.0;
 			}
@@ -987,9 +987,9 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inOut561;
-			if (solo5)
+			if (mute_in3)
 			{
 				weight = 0.0;
 			}
@@ -1002,8 +1002,8 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixa0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (solo5)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in3)
 			{
 				weight = 0.0;
 			}
@@ -1016,7 +1016,7 @@ namespace quarovo
 				weight = presetData.weight[idxOut][OutIn.In3];
 			}
 			matmixa1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 		}
 
 		/// <summary>
@@ -1026,17 +1026,17 @@ namespace quarovo
 		private void SetupOutputMatrix(PresetData presetData, bool deviceLinked)
 		{
 			double weight;
-			MixerChannel mixerChannel = o[MixerIO.outMixB0];
-			MixerChannel mixerChannel2 = o[MixerIO.outMixB1];
+			MixerChannel outl = o[MixerIO.outMixB0];
+			MixerChannel outr = o[MixerIO.outMixB1];
 			int row = MixerIO.inIn0Direct;
 			matmixb0[row] = 0.0;
 			matmixb1[row] = 0.0;
 			row = MixerIO.inIn1Direct;
 			matmixb0[row] = 0.0;
 			matmixb1[row] = 0.0;
-			bool mute = presetData.input00MuteOut;
+			bool mute_in00 = presetData.input00MuteOut;
 			row = MixerIO.inIn0Left;
-			if (mute)
+			if (mute_in00)
 			{
 				weight = 0.0;
 			}
@@ -1045,15 +1045,15 @@ namespace quarovo
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In00];
 			}
 			matmixb0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 			weight = 0.0;
 			matmixb1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inIn0Right;
 			weight = 0.0;
 			matmixb0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (mute)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in00)
 			{
 				weight = 0.0;
 			}
@@ -1066,12 +1066,12 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixb1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
-			bool mute2 = presetData.input01MuteOut;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
+			bool mute_in01 = presetData.input01MuteOut;
 			row = MixerIO.inIn1Left;
 			// When linked and unmuted no branch assigns this, so the 0.0 left from the previous
 			// step is used.
-			if (mute2)
+			if (mute_in01)
 			{
 				weight = 0.0;
 			}
@@ -1080,8 +1080,8 @@ namespace quarovo
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
 			}
 			matmixb0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (mute2)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in01)
 			{
 				weight = 0.0;
 			}
@@ -1094,12 +1094,12 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixb1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inIn1Right;
 			weight = 0.0;
 			matmixb0[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
-			if (mute2)
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
+			if (mute_in01)
 			{
 				weight = 0.0;
 			}
@@ -1112,12 +1112,12 @@ namespace quarovo
 				weight = 0.0;
 			}
 			matmixb1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			// Each playback pair maps straight through, even source to the left side only and odd
 			// source to the right side only.
 			row = MixerIO.inOut120;
-			bool mute3 = presetData.input1MuteOut;
-			if (mute3)
+			bool mute_in1 = presetData.input1MuteOut;
+			if (mute_in1)
 			{
 				weight = 0.0;
 			}
@@ -1127,9 +1127,9 @@ namespace quarovo
 			}
 			matmixb0[row] = weight;
 			matmixb1[row] = 0.0;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 			row = MixerIO.inOut121;
-			if (mute3)
+			if (mute_in1)
 			{
 				weight = 0.0;
 			}
@@ -1139,10 +1139,10 @@ namespace quarovo
 			}
 			matmixb0[row] = 0.0;
 			matmixb1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inOut340;
-			bool mute4 = presetData.input2MuteOut;
-			if (mute4)
+			bool mute_in2 = presetData.input2MuteOut;
+			if (mute_in2)
 			{
 				weight = 0.0;
 			}
@@ -1152,9 +1152,9 @@ namespace quarovo
 			}
 			matmixb0[row] = weight;
 			matmixb1[row] = 0.0;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 			row = MixerIO.inOut341;
-			if (mute4)
+			if (mute_in2)
 			{
 				weight = 0.0;
 			}
@@ -1164,10 +1164,10 @@ namespace quarovo
 			}
 			matmixb0[row] = 0.0;
 			matmixb1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 			row = MixerIO.inOut560;
-			bool mute5 = presetData.input3MuteOut;
-			if (mute5)
+			bool mute_in3 = presetData.input3MuteOut;
+			if (mute_in3)
 			{
 				weight = 0.0;
 			}
@@ -1177,9 +1177,9 @@ namespace quarovo
 			}
 			matmixb0[row] = weight;
 			matmixb1[row] = 0.0;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel.ch, mixerChannel.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 			row = MixerIO.inOut561;
-			if (mute5)
+			if (mute_in3)
 			{
 				weight = 0.0;
 			}
@@ -1189,7 +1189,7 @@ namespace quarovo
 			}
 			matmixb0[row] = 0.0;
 			matmixb1[row] = weight;
-			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, mixerChannel2.ch, mixerChannel2.idx, weight);
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 		}
 
 		/// <summary>
@@ -1281,18 +1281,18 @@ namespace quarovo
 			}
 			else if (mixAtt >= 0.0 || padAtt >= 0.0)
 			{
-				double[] linAtts2 = new double[2];
-				linAtts2[0] = linAtt;
+				double[] linAtts = new double[2];
+				linAtts[0] = linAtt;
 				if (mixAtt >= 0.0)
 				{
-					linAtts2[1] = mixAtt;
+					linAtts[1] = mixAtt;
 				}
 				else
 				{
-					linAtts2[1] = padAtt;
+					linAtts[1] = padAtt;
 				}
-				isetmixer.SetOutAttenuationSafe(ch0.ch, ch0.idx, linAtts2);
-				isetmixer.SetOutAttenuationSafe(ch1.ch, ch1.idx, linAtts2);
+				isetmixer.SetOutAttenuationSafe(ch0.ch, ch0.idx, linAtts);
+				isetmixer.SetOutAttenuationSafe(ch1.ch, ch1.idx, linAtts);
 			}
 			else
 			{

@@ -123,10 +123,10 @@ namespace quarovo
 			public MeterData.ChannelType ch;
 			public int idx;
 
-			public MixerChannel(MeterData.ChannelType ch1, int idx1)
+			public MixerChannel(MeterData.ChannelType ch, int idx)
 			{
-				ch = ch1;
-				idx = idx1;
+				this.ch = ch;
+				this.idx = idx;
 			}
 		}
 
@@ -218,7 +218,7 @@ namespace quarovo
 		{
 			// 1/sqrt(2), about 0.7071, or -3 dB. The unlinked In12 case uses it so that two inputs
 			// summed on one side do not get louder.
-			double a = 1.0 / Math.Sqrt(2);
+			double monoGain = 1.0 / Math.Sqrt(2);
 			MixerChannel outl;
 			MixerChannel outr;
 
@@ -428,13 +428,13 @@ namespace quarovo
 					{
 						if (x == MixerIO.inIn0Left || x == MixerIO.inIn1Left)
 						{
-							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, a * soloLevel);
+							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, monoGain * soloLevel);
 							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, 0);
 						}
 						else if (x == MixerIO.inIn0Right || x == MixerIO.inIn1Right)
 						{
 							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outl.ch, outl.idx, 0);
-							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, a * soloLevel);
+							isetmixer.SetMixerWeightSafe(i[x].ch, i[x].idx, outr.ch, outr.idx, monoGain * soloLevel);
 						}
 						else
 						{
@@ -518,14 +518,14 @@ namespace quarovo
 		public override void UpdateAttenuation(PresetData presetData)
 		{
 			MixerChannel ch0 = o[MixerIO.outMixA0], ch1 = o[MixerIO.outMixA1];
-			var attenuationl = presetData.monitorMute ? 0.0 : presetData.attenuation[IdxOut.MixA];
-			isetmixer.SetOutAttenuationSafe(ch0.ch, ch0.idx, attenuationl);
-			isetmixer.SetOutAttenuationSafe(ch1.ch, ch1.idx, attenuationl);
+			var attenuationMixA = presetData.monitorMute ? 0.0 : presetData.attenuation[IdxOut.MixA];
+			isetmixer.SetOutAttenuationSafe(ch0.ch, ch0.idx, attenuationMixA);
+			isetmixer.SetOutAttenuationSafe(ch1.ch, ch1.idx, attenuationMixA);
 			ch0 = o[MixerIO.outMixB0];
 			ch1 = o[MixerIO.outMixB1];
-			var attenuationr = presetData.outputMute ? 0.0 : presetData.attenuation[IdxOut.MixB];
-			isetmixer.SetOutAttenuationSafe(ch0.ch, ch0.idx, attenuationr);
-			isetmixer.SetOutAttenuationSafe(ch1.ch, ch1.idx, attenuationr);
+			var attenuationMixB = presetData.outputMute ? 0.0 : presetData.attenuation[IdxOut.MixB];
+			isetmixer.SetOutAttenuationSafe(ch0.ch, ch0.idx, attenuationMixB);
+			isetmixer.SetOutAttenuationSafe(ch1.ch, ch1.idx, attenuationMixB);
 
 			ch0 = o[MixerIO.outLoudsp0];
 			ch1 = o[MixerIO.outLoudsp1];
@@ -906,19 +906,19 @@ namespace quarovo
 		}
 
 		/// <summary>
-		/// Builds the monitor bus (MixA). In stereo, a left source feeds a0 and a right source
-		/// feeds a1 at the preset weight. In mono, each source feeds both sides at weight/sqrt(2);
+		/// Builds the monitor bus (MixA). In stereo, a left source feeds outl and a right source
+		/// feeds outr at the preset weight. In mono, each source feeds both sides at weight/sqrt(2);
 		/// for example, weight 1.0 gives 0.7071 on each side. Input mute zeroes both sides.
 		/// </summary>
 		private void SetupMonitorMatrix(PresetData presetData, bool deviceLinked)
 		{
 			var rt2 = Math.Sqrt(2);
 			var selout = OutSelection.MONITOR;
-			double a;
-			MixerChannel a0, a1;
+			double weight;
+			MixerChannel outl, outr;
 
-			a0 = o[MixerIO.outMixA0];
-			a1 = o[MixerIO.outMixA1];
+			outl = o[MixerIO.outMixA0];
+			outr = o[MixerIO.outMixA1];
 
 			// The direct inputs never reach the monitor bus.
 			matmixa0[MixerIO.inIn0Direct] = 0;
@@ -929,252 +929,252 @@ namespace quarovo
 			var i1 = MixerIO.inIn0Left;
 			bool mute_in00 = presetData.input00MuteMon;
 			if (mute_in00)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In00] / rt2;
+				weight = presetData.weight[selout][OutIn.In00] / rt2;
 			else
-				a = presetData.weight[selout][OutIn.In00];
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = presetData.weight[selout][OutIn.In00];
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in00)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In00] / rt2;
+				weight = presetData.weight[selout][OutIn.In00] / rt2;
 			else
-				a = 0;
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = 0;
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			// When linked, In1's right channel is silent on the bus, and In2's left channel
-			// supplies the right side instead (see the a1 weight for inIn1Left).
+			// supplies the right side instead (see the outr weight for inIn1Left).
 			i1 = MixerIO.inIn0Right;
 			if (mute_in00)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono && deviceLinked == false)
-				a = presetData.weight[selout][OutIn.In00] / rt2;
+				weight = presetData.weight[selout][OutIn.In00] / rt2;
 			else
-				a = 0;
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = 0;
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in00)
-				a = 0;
+				weight = 0;
 			else if (deviceLinked == false)
 			{
 				if (presetData.monitorMono)
-					a = presetData.weight[selout][OutIn.In00] / rt2;
+					weight = presetData.weight[selout][OutIn.In00] / rt2;
 				else
-					a = presetData.weight[selout][OutIn.In00];
+					weight = presetData.weight[selout][OutIn.In00];
 			}
 			else
-				a = 0;
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = 0;
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inIn1Left;
 			bool mute_in01 = presetData.input01MuteMon;
 			if (mute_in01)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In01] / rt2;
+				weight = presetData.weight[selout][OutIn.In01] / rt2;
 			else if (deviceLinked == false)
-				a = presetData.weight[selout][OutIn.In01];
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = presetData.weight[selout][OutIn.In01];
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in01)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In01] / rt2;
+				weight = presetData.weight[selout][OutIn.In01] / rt2;
 			else if (deviceLinked)
-				a = presetData.weight[selout][OutIn.In01];
+				weight = presetData.weight[selout][OutIn.In01];
 			else
-				a = 0;
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = 0;
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inIn1Right;
 			if (mute_in01)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono && deviceLinked == false)
-				a = presetData.weight[selout][OutIn.In01] / rt2;
+				weight = presetData.weight[selout][OutIn.In01] / rt2;
 			else
-				a = 0;
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = 0;
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in01)
-				a = 0;
+				weight = 0;
 			else if (deviceLinked == false)
 			{
 				if (presetData.monitorMono)
-					a = presetData.weight[selout][OutIn.In01] / rt2;
+					weight = presetData.weight[selout][OutIn.In01] / rt2;
 				else
-					a = presetData.weight[selout][OutIn.In01];
+					weight = presetData.weight[selout][OutIn.In01];
 			}
 			else
-				a = 0;
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = 0;
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			// Each stereo pair below follows the same pattern: its own weight and mute flag, left
-			// to a0, right to a1, or both sides at /sqrt(2) in mono.
+			// to outl, right to outr, or both sides at /sqrt(2) in mono.
 			i1 = MixerIO.inPhone0;
 			bool mute_in02 = presetData.input02MuteMon;
 			if (mute_in02)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In02] / rt2;
+				weight = presetData.weight[selout][OutIn.In02] / rt2;
 			else
-				a = presetData.weight[selout][OutIn.In02];
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = presetData.weight[selout][OutIn.In02];
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in02)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In02] / rt2;
+				weight = presetData.weight[selout][OutIn.In02] / rt2;
 			else
-				a = 0;
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = 0;
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inPhone1;
 			if (mute_in02)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In02] / rt2;
+				weight = presetData.weight[selout][OutIn.In02] / rt2;
 			else
-				a = 0;
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = 0;
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in02)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In02] / rt2;
+				weight = presetData.weight[selout][OutIn.In02] / rt2;
 			else
-				a = presetData.weight[selout][OutIn.In02];
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = presetData.weight[selout][OutIn.In02];
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inOut120;
 			bool mute_in1 = presetData.input1MuteMon;
 			if (mute_in1)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In1] / rt2;
+				weight = presetData.weight[selout][OutIn.In1] / rt2;
 			else
-				a = presetData.weight[selout][OutIn.In1];
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = presetData.weight[selout][OutIn.In1];
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in1)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In1] / rt2;
+				weight = presetData.weight[selout][OutIn.In1] / rt2;
 			else
-				a = 0;
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = 0;
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inOut121;
 			if (mute_in1)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In1] / rt2;
+				weight = presetData.weight[selout][OutIn.In1] / rt2;
 			else
-				a = 0;
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = 0;
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in1)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In1] / rt2;
+				weight = presetData.weight[selout][OutIn.In1] / rt2;
 			else
-				a = presetData.weight[selout][OutIn.In1];
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = presetData.weight[selout][OutIn.In1];
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inOut340;
 			bool mute_in2 = presetData.input2MuteMon;
 			if (mute_in2)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In2] / rt2;
+				weight = presetData.weight[selout][OutIn.In2] / rt2;
 			else
-				a = presetData.weight[selout][OutIn.In2];
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = presetData.weight[selout][OutIn.In2];
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in2)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In2] / rt2;
+				weight = presetData.weight[selout][OutIn.In2] / rt2;
 			else
-				a = 0;
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = 0;
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inOut341;
 			if (mute_in2)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In2] / rt2;
+				weight = presetData.weight[selout][OutIn.In2] / rt2;
 			else
-				a = 0;
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = 0;
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in2)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In2] / rt2;
+				weight = presetData.weight[selout][OutIn.In2] / rt2;
 			else
-				a = presetData.weight[selout][OutIn.In2];
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = presetData.weight[selout][OutIn.In2];
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inOut560;
 			bool mute_in3 = presetData.input3MuteMon;
 			if (mute_in3)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In3] / rt2;
+				weight = presetData.weight[selout][OutIn.In3] / rt2;
 			else
-				a = presetData.weight[selout][OutIn.In3];
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = presetData.weight[selout][OutIn.In3];
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in3)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In3] / rt2;
+				weight = presetData.weight[selout][OutIn.In3] / rt2;
 			else
-				a = 0;
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = 0;
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inOut561;
 			if (mute_in3)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In3] / rt2;
+				weight = presetData.weight[selout][OutIn.In3] / rt2;
 			else
-				a = 0;
-			matmixa0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = 0;
+			matmixa0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in3)
-				a = 0;
+				weight = 0;
 			else if (presetData.monitorMono)
-				a = presetData.weight[selout][OutIn.In3] / rt2;
+				weight = presetData.weight[selout][OutIn.In3] / rt2;
 			else
-				a = presetData.weight[selout][OutIn.In3];
-			matmixa1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = presetData.weight[selout][OutIn.In3];
+			matmixa1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 		}
 
 		/// <summary>
@@ -1183,11 +1183,11 @@ namespace quarovo
 		/// </summary>
 		private void SetupOutputMatrix(PresetData presetData, bool deviceLinked)
 		{
-			double a;
-			MixerChannel a0, a1;
+			double weight;
+			MixerChannel outl, outr;
 
-			a0 = o[MixerIO.outMixB0];
-			a1 = o[MixerIO.outMixB1];
+			outl = o[MixerIO.outMixB0];
+			outr = o[MixerIO.outMixB1];
 
 			matmixb0[MixerIO.inIn0Direct] = 0;
 			matmixb1[MixerIO.inIn0Direct] = 0;
@@ -1197,139 +1197,139 @@ namespace quarovo
 			var i1 = MixerIO.inIn0Left;
 			bool mute_in00 = presetData.input00MuteOut;
 			if (mute_in00)
-				a = 0;
+				weight = 0;
 			else
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In00];
-			matmixb0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In00];
+			matmixb0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
-			a = 0;
-			matmixb1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+			weight = 0;
+			matmixb1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inIn0Right;
-			a = 0;
-			matmixb0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+			weight = 0;
+			matmixb0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in00)
-				a = 0;
+				weight = 0;
 			else if (deviceLinked == false)
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In00];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In00];
 			else
-				a = 0;
-			matmixb1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = 0;
+			matmixb1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inIn1Left;
 			bool mute_in01 = presetData.input01MuteOut;
 			if (mute_in01)
-				a = 0;
+				weight = 0;
 			else if (deviceLinked == false)
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
-			matmixb0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
+			matmixb0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in01)
-				a = 0;
+				weight = 0;
 			else if (deviceLinked)
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
 			else
-				a = 0;
-			matmixb1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = 0;
+			matmixb1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inIn1Right;
-			a = 0;
-			matmixb0[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+			weight = 0;
+			matmixb0[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in01)
-				a = 0;
+				weight = 0;
 			else if (deviceLinked == false)
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
 			else
-				a = 0;
-			matmixb1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+				weight = 0;
+			matmixb1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inPhone0;
 			bool mute_in02 = presetData.input02MuteOut;
 			if (mute_in02)
-				a = 0;
+				weight = 0;
 			else
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In02];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In02];
 			// Only the fed side is written to the device. The opposite side is zeroed once in
 			// SetupDevice, and only the array is cleared here.
-			matmixb0[i1] = a;
+			matmixb0[i1] = weight;
 			matmixb1[i1] = 0;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			i1 = MixerIO.inPhone1;
 			if (mute_in02)
-				a = 0;
+				weight = 0;
 			else
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In02];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In02];
 			matmixb0[i1] = 0;
-			matmixb1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+			matmixb1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inOut120;
 			bool mute_in1 = presetData.input1MuteOut;
 			if (mute_in1)
-				a = 0;
+				weight = 0;
 			else
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In1];
-			matmixb0[i1] = a;
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In1];
+			matmixb0[i1] = weight;
 			matmixb1[i1] = 0;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			i1 = MixerIO.inOut121;
 			if (mute_in1)
-				a = 0;
+				weight = 0;
 			else
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In1];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In1];
 			matmixb0[i1] = 0;
-			matmixb1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+			matmixb1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inOut340;
 			bool mute_in2 = presetData.input2MuteOut;
 			if (mute_in2)
-				a = 0;
+				weight = 0;
 			else
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In2];
-			matmixb0[i1] = a;
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In2];
+			matmixb0[i1] = weight;
 			matmixb1[i1] = 0;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			i1 = MixerIO.inOut341;
 			if (mute_in2)
-				a = 0;
+				weight = 0;
 			else
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In2];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In2];
 			matmixb0[i1] = 0;
-			matmixb1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+			matmixb1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 
 			i1 = MixerIO.inOut560;
 			bool mute_in3 = presetData.input3MuteOut;
 			if (mute_in3)
-				a = 0;
+				weight = 0;
 			else
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In3];
-			matmixb0[i1] = a;
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In3];
+			matmixb0[i1] = weight;
 			matmixb1[i1] = 0;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a0.ch, a0.idx, a);
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
 
 			i1 = MixerIO.inOut561;
 			if (mute_in3)
-				a = 0;
+				weight = 0;
 			else
-				a = presetData.weight[OutSelection.OUTPUT][OutIn.In3];
+				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In3];
 			matmixb0[i1] = 0;
-			matmixb1[i1] = a;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, a1.ch, a1.idx, a);
+			matmixb1[i1] = weight;
+			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
 		}
 
 		/// <summary>
