@@ -685,7 +685,7 @@ namespace quarovo
 		private void SetupMonitorMatrix(PresetData presetData, bool deviceLinked)
 		{
 			double sqrt2 = Math.Sqrt(2.0);
-			OutSelection idxOut = OutSelection.MONITOR;
+			OutSelection selout = OutSelection.MONITOR;
 			double weight;
 			MixerChannel outl = o[MixerIO.outMixA0];
 			MixerChannel outr = o[MixerIO.outMixA1];
@@ -706,11 +706,11 @@ namespace quarovo
 			{
 				// In mono the gain is split across both sides divided by sqrt(2); a weight of 1.0
 				// gives about 0.707 on each.
-				weight = presetData.weight[idxOut][OutIn.In00] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In00] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][OutIn.In00];
+				weight = presetData.weight[selout][OutIn.In00];
 			}
 			matmixa0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
@@ -720,7 +720,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In00] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In00] / sqrt2;
 			}
 			else
 			{
@@ -737,7 +737,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono && !deviceLinked)
 			{
-				weight = presetData.weight[idxOut][OutIn.In00] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In00] / sqrt2;
 			}
 			else
 			{
@@ -753,11 +753,11 @@ namespace quarovo
 			{
 				if (presetData.monitorMono)
 				{
-					weight = presetData.weight[idxOut][OutIn.In00] / sqrt2;
+					weight = presetData.weight[selout][OutIn.In00] / sqrt2;
 				}
 				else
 				{
-					weight = presetData.weight[idxOut][OutIn.In00];
+					weight = presetData.weight[selout][OutIn.In00];
 				}
 			}
 			else
@@ -776,11 +776,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In01] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In01] / sqrt2;
 			}
 			else if (!deviceLinked)
 			{
-				weight = presetData.weight[idxOut][OutIn.In01];
+				weight = presetData.weight[selout][OutIn.In01];
 			}
 			matmixa0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
@@ -790,11 +790,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In01] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In01] / sqrt2;
 			}
 			else if (deviceLinked)
 			{
-				weight = presetData.weight[idxOut][OutIn.In01];
+				weight = presetData.weight[selout][OutIn.In01];
 			}
 			else
 			{
@@ -809,7 +809,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono && !deviceLinked)
 			{
-				weight = presetData.weight[idxOut][OutIn.In01] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In01] / sqrt2;
 			}
 			else
 			{
@@ -825,11 +825,11 @@ namespace quarovo
 			{
 				if (presetData.monitorMono)
 				{
-					weight = presetData.weight[idxOut][OutIn.In01] / sqrt2;
+					weight = presetData.weight[selout][OutIn.In01] / sqrt2;
 				}
 				else
 				{
-					weight = presetData.weight[idxOut][OutIn.In01];
+					weight = presetData.weight[selout][OutIn.In01];
 				}
 			}
 			else
@@ -848,11 +848,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In1] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In1] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][OutIn.In1];
+				weight = presetData.weight[selout][OutIn.In1];
 			}
 			matmixa0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
@@ -862,7 +862,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In1] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In1] / sqrt2;
 			}
 			else
 			{
@@ -877,7 +877,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In1] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In1] / sqrt2;
 			}
 			else
 			{
@@ -891,11 +891,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In1] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In1] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][OutIn.In1];
+				weight = presetData.weight[selout][OutIn.In1];
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
@@ -907,11 +907,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In2] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In2] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][OutIn.In2];
+				weight = presetData.weight[selout][OutIn.In2];
 			}
 			matmixa0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
@@ -921,7 +921,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In2] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In2] / sqrt2;
 			}
 			else
 			{
@@ -936,7 +936,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In2] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In2] / sqrt2;
 			}
 			else
 			{
@@ -950,11 +950,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In2] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In2] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][OutIn.In2];
+				weight = presetData.weight[selout][OutIn.In2];
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
@@ -966,11 +966,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In3] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In3] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][OutIn.In3];
+				weight = presetData.weight[selout][OutIn.In3];
 			}
 			matmixa0[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
@@ -980,7 +980,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In3] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In3] / sqrt2;
 			}
 			else
 			{
@@ -995,7 +995,7 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In3] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In3] / sqrt2;
 			}
 			else
 			{
@@ -1009,11 +1009,11 @@ namespace quarovo
 			}
 			else if (presetData.monitorMono)
 			{
-				weight = presetData.weight[idxOut][OutIn.In3] / sqrt2;
+				weight = presetData.weight[selout][OutIn.In3] / sqrt2;
 			}
 			else
 			{
-				weight = presetData.weight[idxOut][OutIn.In3];
+				weight = presetData.weight[selout][OutIn.In3];
 			}
 			matmixa1[row] = weight;
 			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);

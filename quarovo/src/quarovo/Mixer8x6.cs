@@ -926,7 +926,7 @@ namespace quarovo
 			matmixa0[MixerIO.inIn1Direct] = 0;
 			matmixa1[MixerIO.inIn1Direct] = 0;
 
-			var i1 = MixerIO.inIn0Left;
+			var row = MixerIO.inIn0Left;
 			bool mute_in00 = presetData.input00MuteMon;
 			if (mute_in00)
 				weight = 0;
@@ -934,8 +934,8 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In00] / rt2;
 			else
 				weight = presetData.weight[selout][OutIn.In00];
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in00)
 				weight = 0;
@@ -943,20 +943,20 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In00] / rt2;
 			else
 				weight = 0;
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
 			// When linked, In1's right channel is silent on the bus, and In2's left channel
 			// supplies the right side instead (see the outr weight for inIn1Left).
-			i1 = MixerIO.inIn0Right;
+			row = MixerIO.inIn0Right;
 			if (mute_in00)
 				weight = 0;
 			else if (presetData.monitorMono && deviceLinked == false)
 				weight = presetData.weight[selout][OutIn.In00] / rt2;
 			else
 				weight = 0;
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in00)
 				weight = 0;
@@ -969,10 +969,10 @@ namespace quarovo
 			}
 			else
 				weight = 0;
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inIn1Left;
+			row = MixerIO.inIn1Left;
 			bool mute_in01 = presetData.input01MuteMon;
 			if (mute_in01)
 				weight = 0;
@@ -980,8 +980,8 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In01] / rt2;
 			else if (deviceLinked == false)
 				weight = presetData.weight[selout][OutIn.In01];
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in01)
 				weight = 0;
@@ -991,18 +991,18 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In01];
 			else
 				weight = 0;
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inIn1Right;
+			row = MixerIO.inIn1Right;
 			if (mute_in01)
 				weight = 0;
 			else if (presetData.monitorMono && deviceLinked == false)
 				weight = presetData.weight[selout][OutIn.In01] / rt2;
 			else
 				weight = 0;
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in01)
 				weight = 0;
@@ -1015,12 +1015,12 @@ namespace quarovo
 			}
 			else
 				weight = 0;
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
 			// Each stereo pair below follows the same pattern: its own weight and mute flag, left
 			// to outl, right to outr, or both sides at /sqrt(2) in mono.
-			i1 = MixerIO.inPhone0;
+			row = MixerIO.inPhone0;
 			bool mute_in02 = presetData.input02MuteMon;
 			if (mute_in02)
 				weight = 0;
@@ -1028,8 +1028,8 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In02] / rt2;
 			else
 				weight = presetData.weight[selout][OutIn.In02];
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in02)
 				weight = 0;
@@ -1037,18 +1037,18 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In02] / rt2;
 			else
 				weight = 0;
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inPhone1;
+			row = MixerIO.inPhone1;
 			if (mute_in02)
 				weight = 0;
 			else if (presetData.monitorMono)
 				weight = presetData.weight[selout][OutIn.In02] / rt2;
 			else
 				weight = 0;
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in02)
 				weight = 0;
@@ -1056,10 +1056,10 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In02] / rt2;
 			else
 				weight = presetData.weight[selout][OutIn.In02];
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inOut120;
+			row = MixerIO.inOut120;
 			bool mute_in1 = presetData.input1MuteMon;
 			if (mute_in1)
 				weight = 0;
@@ -1067,8 +1067,8 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In1] / rt2;
 			else
 				weight = presetData.weight[selout][OutIn.In1];
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in1)
 				weight = 0;
@@ -1076,18 +1076,18 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In1] / rt2;
 			else
 				weight = 0;
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inOut121;
+			row = MixerIO.inOut121;
 			if (mute_in1)
 				weight = 0;
 			else if (presetData.monitorMono)
 				weight = presetData.weight[selout][OutIn.In1] / rt2;
 			else
 				weight = 0;
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in1)
 				weight = 0;
@@ -1095,10 +1095,10 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In1] / rt2;
 			else
 				weight = presetData.weight[selout][OutIn.In1];
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inOut340;
+			row = MixerIO.inOut340;
 			bool mute_in2 = presetData.input2MuteMon;
 			if (mute_in2)
 				weight = 0;
@@ -1106,8 +1106,8 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In2] / rt2;
 			else
 				weight = presetData.weight[selout][OutIn.In2];
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in2)
 				weight = 0;
@@ -1115,18 +1115,18 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In2] / rt2;
 			else
 				weight = 0;
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inOut341;
+			row = MixerIO.inOut341;
 			if (mute_in2)
 				weight = 0;
 			else if (presetData.monitorMono)
 				weight = presetData.weight[selout][OutIn.In2] / rt2;
 			else
 				weight = 0;
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in2)
 				weight = 0;
@@ -1134,10 +1134,10 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In2] / rt2;
 			else
 				weight = presetData.weight[selout][OutIn.In2];
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inOut560;
+			row = MixerIO.inOut560;
 			bool mute_in3 = presetData.input3MuteMon;
 			if (mute_in3)
 				weight = 0;
@@ -1145,8 +1145,8 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In3] / rt2;
 			else
 				weight = presetData.weight[selout][OutIn.In3];
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in3)
 				weight = 0;
@@ -1154,18 +1154,18 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In3] / rt2;
 			else
 				weight = 0;
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inOut561;
+			row = MixerIO.inOut561;
 			if (mute_in3)
 				weight = 0;
 			else if (presetData.monitorMono)
 				weight = presetData.weight[selout][OutIn.In3] / rt2;
 			else
 				weight = 0;
-			matmixa0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixa0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in3)
 				weight = 0;
@@ -1173,8 +1173,8 @@ namespace quarovo
 				weight = presetData.weight[selout][OutIn.In3] / rt2;
 			else
 				weight = presetData.weight[selout][OutIn.In3];
-			matmixa1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixa1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 		}
 
 		/// <summary>
@@ -1194,23 +1194,23 @@ namespace quarovo
 			matmixb0[MixerIO.inIn1Direct] = 0;
 			matmixb1[MixerIO.inIn1Direct] = 0;
 
-			var i1 = MixerIO.inIn0Left;
+			var row = MixerIO.inIn0Left;
 			bool mute_in00 = presetData.input00MuteOut;
 			if (mute_in00)
 				weight = 0;
 			else
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In00];
-			matmixb0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixb0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			weight = 0;
-			matmixb1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixb1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inIn0Right;
+			row = MixerIO.inIn0Right;
 			weight = 0;
-			matmixb0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixb0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in00)
 				weight = 0;
@@ -1218,17 +1218,17 @@ namespace quarovo
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In00];
 			else
 				weight = 0;
-			matmixb1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixb1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inIn1Left;
+			row = MixerIO.inIn1Left;
 			bool mute_in01 = presetData.input01MuteOut;
 			if (mute_in01)
 				weight = 0;
 			else if (deviceLinked == false)
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
-			matmixb0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixb0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in01)
 				weight = 0;
@@ -1236,13 +1236,13 @@ namespace quarovo
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
 			else
 				weight = 0;
-			matmixb1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixb1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inIn1Right;
+			row = MixerIO.inIn1Right;
 			weight = 0;
-			matmixb0[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixb0[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
 			if (mute_in01)
 				weight = 0;
@@ -1250,10 +1250,10 @@ namespace quarovo
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In01];
 			else
 				weight = 0;
-			matmixb1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixb1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inPhone0;
+			row = MixerIO.inPhone0;
 			bool mute_in02 = presetData.input02MuteOut;
 			if (mute_in02)
 				weight = 0;
@@ -1261,75 +1261,75 @@ namespace quarovo
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In02];
 			// Only the fed side is written to the device. The opposite side is zeroed once in
 			// SetupDevice, and only the array is cleared here.
-			matmixb0[i1] = weight;
-			matmixb1[i1] = 0;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixb0[row] = weight;
+			matmixb1[row] = 0;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
-			i1 = MixerIO.inPhone1;
+			row = MixerIO.inPhone1;
 			if (mute_in02)
 				weight = 0;
 			else
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In02];
-			matmixb0[i1] = 0;
-			matmixb1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixb0[row] = 0;
+			matmixb1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inOut120;
+			row = MixerIO.inOut120;
 			bool mute_in1 = presetData.input1MuteOut;
 			if (mute_in1)
 				weight = 0;
 			else
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In1];
-			matmixb0[i1] = weight;
-			matmixb1[i1] = 0;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixb0[row] = weight;
+			matmixb1[row] = 0;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
-			i1 = MixerIO.inOut121;
+			row = MixerIO.inOut121;
 			if (mute_in1)
 				weight = 0;
 			else
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In1];
-			matmixb0[i1] = 0;
-			matmixb1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixb0[row] = 0;
+			matmixb1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inOut340;
+			row = MixerIO.inOut340;
 			bool mute_in2 = presetData.input2MuteOut;
 			if (mute_in2)
 				weight = 0;
 			else
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In2];
-			matmixb0[i1] = weight;
-			matmixb1[i1] = 0;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixb0[row] = weight;
+			matmixb1[row] = 0;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
-			i1 = MixerIO.inOut341;
+			row = MixerIO.inOut341;
 			if (mute_in2)
 				weight = 0;
 			else
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In2];
-			matmixb0[i1] = 0;
-			matmixb1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixb0[row] = 0;
+			matmixb1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 
-			i1 = MixerIO.inOut560;
+			row = MixerIO.inOut560;
 			bool mute_in3 = presetData.input3MuteOut;
 			if (mute_in3)
 				weight = 0;
 			else
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In3];
-			matmixb0[i1] = weight;
-			matmixb1[i1] = 0;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outl.ch, outl.idx, weight);
+			matmixb0[row] = weight;
+			matmixb1[row] = 0;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outl.ch, outl.idx, weight);
 
-			i1 = MixerIO.inOut561;
+			row = MixerIO.inOut561;
 			if (mute_in3)
 				weight = 0;
 			else
 				weight = presetData.weight[OutSelection.OUTPUT][OutIn.In3];
-			matmixb0[i1] = 0;
-			matmixb1[i1] = weight;
-			isetmixer.SetMixerWeightSafe(i[i1].ch, i[i1].idx, outr.ch, outr.idx, weight);
+			matmixb0[row] = 0;
+			matmixb1[row] = weight;
+			isetmixer.SetMixerWeightSafe(i[row].ch, i[row].idx, outr.ch, outr.idx, weight);
 		}
 
 		/// <summary>
