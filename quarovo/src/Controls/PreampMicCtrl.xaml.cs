@@ -547,7 +547,7 @@ namespace Controls
 				if (device != null && device.MixerModeUi == EnumMixerMode.XyStereo)
 					enabled = true;
 				else
-					enabled = LinkButton.IsChecked == false ? true : false;
+					enabled = LinkButton.IsChecked == false;
 				return enabled;
 			}
 		}
@@ -579,7 +579,7 @@ namespace Controls
 				if (device != null && device.MixerModeUi == EnumMixerMode.XyStereo)
 					return true;
 				else
-					enabled = LinkButton.IsChecked == false ? true : false;
+					enabled = LinkButton.IsChecked == false;
 				return enabled;
 			}
 		}
@@ -987,15 +987,15 @@ namespace Controls
 			// never store 160 Hz.
 			if (device.DeviceType == EnumDeviceType.Desktop)
 			{
-				preset.preampLowcut0 = LowcutButton00.IsChecked == true ? true : false;
-				preset.preampLowcutHigh0 = LowcutButton01.IsChecked == true ? true : false;
+				preset.preampLowcut0 = LowcutButton00.IsChecked == true;
+				preset.preampLowcutHigh0 = LowcutButton01.IsChecked == true;
 			}
 			else // its ALIEN1
 			{
-				preset.preampLowcut0 = LowcutButton02.IsChecked == true ? true : false;
+				preset.preampLowcut0 = LowcutButton02.IsChecked == true;
 				preset.preampLowcutHigh0 = false;
 			}
-			preset.preampLink = LinkButton.IsChecked == true ? true : false;
+			preset.preampLink = LinkButton.IsChecked == true;
 		}
 
 		public void ClipReset()

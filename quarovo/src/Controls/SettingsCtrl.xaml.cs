@@ -432,7 +432,7 @@ namespace Controls
             string value = device.GetSettingsProperty("isPre185");
             // Only the exact string "1" marks pre-185 firmware. Any other value takes the combo
             // box path.
-            isPre185 = value == "1" ? true : false;
+            isPre185 = value == "1";
 
             if (isPre185)
             {
